@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace CalbeLor.LegacyMigrator.Views;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+}

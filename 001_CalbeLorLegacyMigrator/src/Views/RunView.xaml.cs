@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace CalbeLor.LegacyMigrator.Views;
+
+public partial class RunView : UserControl
+{
+    public RunView()
+    {
+        InitializeComponent();
+    }
+}

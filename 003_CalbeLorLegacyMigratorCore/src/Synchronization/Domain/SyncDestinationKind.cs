@@ -1,0 +1,4 @@
+namespace CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
+
+/// <summary>Where validated records are written.</summary>
+public enum SyncDestinationKind { Database, RestApi }

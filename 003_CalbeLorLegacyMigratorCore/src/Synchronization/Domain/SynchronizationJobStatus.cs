@@ -1,0 +1,21 @@
+namespace CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
+
+/// <summary>Lifecycle status for a synchronization job (mirrors contract sync.retrieval.completed statuses).</summary>
+public enum SynchronizationJobStatus
+{
+    /// <summary>
+    /// Completed, Failed, PartiallyCompleted and Cancelled are end states; RetryPending runs again.
+    /// </summary>
+    Scheduled,
+    Queued,
+    Running,
+    Retrieving,
+    Validating,
+    Synchronizing,
+    Verifying,
+    Completed,
+    Failed,
+    PartiallyCompleted,
+    Cancelled,
+    RetryPending
+}
