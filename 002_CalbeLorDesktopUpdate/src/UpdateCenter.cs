@@ -347,7 +347,7 @@ public sealed class UpdateCenter : INotifyPropertyChanged, IDisposable
       // Hosts that do not supply this keep running.
       _host.CloseForInstall?.Invoke();
     }
-    catch (UpdateException exception)
+    catch (Exception exception) when (exception is not OperationCanceledException)
     {
       _busy = false;
       LastError = exception.Message;
@@ -421,6 +421,10 @@ public sealed class UpdateCenter : INotifyPropertyChanged, IDisposable
       _busy = false;
       Report(priorState, priorStatus);
       return;
+    }
+    catch (Exception exception)
+    {
+      result = new UpdateCheckResult(UpdateCheckOutcome.Failed, exception.Message);
     }
 
     _busy = false;
@@ -505,8 +509,9 @@ public sealed class UpdateCenter : INotifyPropertyChanged, IDisposable
 
   private void RememberCheck()
   {
-    // Written only after a check reads the catalog successfully; failed checks leave the previous
-    // time in LastCheckedText.
+    // Written only after a check reads the catalog successfully, which also clears the last
+    // problem; failed checks leave the previous time in LastCheckedText.
+    LastError = null;
     _preferences.LastCheckedUtc = _time.GetUtcNow();
     _store?.Save(_preferences);
   }
