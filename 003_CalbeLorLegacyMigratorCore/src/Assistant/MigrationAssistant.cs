@@ -43,7 +43,7 @@ public static class MigrationAssistant
                     blocked.Name,
                     blocked.Message,
                     "Resolve this blocking preflight check, then re-run preflight.",
-                    Blocking: true));
+                    RequiresApproval: true));
             }
 
             // Only warnings are matched here. A blocked branch check is already covered above, and
@@ -58,7 +58,7 @@ public static class MigrationAssistant
                     "Branch mappings may target the wrong environment",
                     warning.Message,
                     "On Mapping, reload target organisations from the same environment this run writes to, rematch branches, and save.",
-                    Blocking: true));
+                    RequiresApproval: true));
             }
 
             if (preflight.Checks.Any(c =>
@@ -71,7 +71,7 @@ public static class MigrationAssistant
                     "Documents selected without item codes",
                     "Invoice/receipt lines need EGCodeId. Running documents alone only works if the catalogue is already populated.",
                     "Include the Item codes module, or confirm SKitsConfigs.EGCodes is already complete.",
-                    Blocking: true));
+                    RequiresApproval: true));
             }
 
             // The table-lock rule needs both the setting and a "Target" warning from preflight, so
@@ -90,7 +90,7 @@ public static class MigrationAssistant
                         "Table lock on a populated target",
                         "UseTableLock is enabled and the target already has content warnings.",
                         "Disable Use table lock on Options unless you intentionally need exclusive locks.",
-                        Blocking: true));
+                        RequiresApproval: true));
                 }
             }
         }
@@ -99,7 +99,7 @@ public static class MigrationAssistant
         {
             // Info-level findings are ignored; only Warning and above become recommendations, and
             // every one of them is marked blocking.
-            foreach (var finding in dataProfile.Findings.Where(f => f.Severity >= ProfileSeverity.Warning))
+            foreach (var finding in dataProfile.Findings.Where(f => f.Severity >= ProfileFindingSeverity.Warning))
             {
                 // Unknown finding codes fall through to the default arm, which keeps the finding
                 // code as the title and maps Error or worse to Critical.
@@ -111,7 +111,7 @@ public static class MigrationAssistant
                         "Unmapped organisations",
                         finding.Message,
                         "Map every legacy company/branch/POS used by the source data before production.",
-                        Blocking: true),
+                        RequiresApproval: true),
                     "DuplicateSourceKey" => new MigrationRecommendation(
                         finding.Code,
                         RecommendationSeverity.Warning,
@@ -119,21 +119,21 @@ public static class MigrationAssistant
                         finding.Message,
                         "No action required to run: one row per key migrates. Review the DuplicateKey "
                         + "warnings in the run report to confirm the kept submissions.",
-                        Blocking: true),
+                        RequiresApproval: true),
                     "EmptyItemCode" => new MigrationRecommendation(
                         finding.Code,
                         RecommendationSeverity.Warning,
                         "Empty item codes",
                         finding.Message,
                         "Fill or exclude blank ItemCode rows, or rely on placeholder policy with care.",
-                        Blocking: true),
+                        RequiresApproval: true),
                     _ => new MigrationRecommendation(
                         finding.Code,
-                        finding.Severity >= ProfileSeverity.Error ? RecommendationSeverity.Critical : RecommendationSeverity.Warning,
+                        finding.Severity >= ProfileFindingSeverity.Error ? RecommendationSeverity.Critical : RecommendationSeverity.Warning,
                         finding.Code,
                         finding.Message,
                         "Review the profiling finding and fix source data or mappings.",
-                        Blocking: true),
+                        RequiresApproval: true),
                 });
             }
         }
@@ -153,7 +153,7 @@ public static class MigrationAssistant
                     "Organisation mappings incomplete",
                     $"{unresolved} company/branch/POS row(s) are neither mapped to a target nor excluded.",
                     "Finish Mapping: pick a target for every legacy organisation, or tick Skip for the ones this tenant does not own.",
-                    Blocking: true));
+                    RequiresApproval: true));
             }
 
             if (settings.Api.UseSecureApi && string.IsNullOrWhiteSpace(settings.Api.ApiKey))
@@ -164,7 +164,7 @@ public static class MigrationAssistant
                     "Migration API key missing",
                     "Secure Migration API is selected but no API key is set.",
                     "Paste a key on Connections and Handshake before preflight.",
-                    Blocking: true));
+                    RequiresApproval: true));
             }
 
             // Sum() on an empty count dictionary is 0, so this needs more than 1000 discovered
@@ -177,7 +177,7 @@ public static class MigrationAssistant
                     "Retries disabled on a large source",
                     "MaxRetries is 0 while discovery reports a large document volume.",
                     "Raise Max retries on Options (e.g. 3) so transient SQL/network faults do not fail the run.",
-                    Blocking: true));
+                    RequiresApproval: true));
             }
 
             // Whether the target counts as production depends on the transport: the API
@@ -198,7 +198,7 @@ public static class MigrationAssistant
                     "Dry run is still enabled",
                     "Dry run is on while targeting production. Start will not write.",
                     "Leave Dry run on for a rehearsal, then clear it on Options before the real production run.",
-                    Blocking: true));
+                    RequiresApproval: true));
             }
 
             // hasResumableCheckpoint comes from the caller; this rule only checks that skipping
@@ -211,7 +211,7 @@ public static class MigrationAssistant
                     "Resume without skip-already-migrated",
                     "A prior checkpoint exists but Skip already migrated is off.",
                     "Enable Skip already migrated (Resume last run does this automatically) to avoid duplicate writes.",
-                    Blocking: true));
+                    RequiresApproval: true));
             }
         }
 
@@ -225,7 +225,7 @@ public static class MigrationAssistant
                 "No documents discovered",
                 "Selected modules reported zero header rows in the legacy database.",
                 "Confirm the source connection points at the intended legacy database.",
-                Blocking: true));
+                RequiresApproval: true));
         }
 
         // Telemetry rules need settings to compare against batch size and pipeline depth;
@@ -243,7 +243,7 @@ public static class MigrationAssistant
                     "Bottleneck suggests smaller batches",
                     telemetry.BottleneckLabel,
                     $"Halve Batch size on Options (currently {settings.Options.BatchSize}) to reduce write/network pressure.",
-                    Blocking: true));
+                    RequiresApproval: true));
             }
 
             // A zero write rate means nothing has been written yet, so the source-read bottleneck
@@ -258,7 +258,7 @@ public static class MigrationAssistant
                     "Source read is the bottleneck",
                     telemetry.BottleneckLabel,
                     "Raise Pipeline depth on Options so the writer stays fed while the source reads.",
-                    Blocking: false));
+                    RequiresApproval: false));
             }
         }
 
@@ -270,7 +270,7 @@ public static class MigrationAssistant
                 "Run a dry run before production",
                 "A dry run transforms and validates without committing target writes.",
                 "Use Estimate dry run (or enable Dry run on Options) and review creates/skips/errors.",
-                Blocking: false));
+                RequiresApproval: false));
         }
 
         // This test runs before deduplication, so "Healthy" appears only when no other rule
@@ -283,7 +283,7 @@ public static class MigrationAssistant
                 "No urgent recommendations",
                 "Preflight and profiling did not surface actionable issues.",
                 "Proceed with dry run, then production with confirmation safeguards.",
-                Blocking: false));
+                RequiresApproval: false));
         }
 
         // Deduplicate case-insensitively by code, keeping the first added, then sort by severity

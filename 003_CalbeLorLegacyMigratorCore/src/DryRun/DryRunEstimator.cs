@@ -30,7 +30,7 @@ public static class DryRunEstimator
         var dryProfile = CloneWithDryRun(profile);
         // The collector stores at most 100,000 issues. The estimate reports only the first 50
         // errors among them.
-        var issues = new IssueCollector(maxStored: 100_000);
+        var issues = new IssueCollector(maxRetained: 100_000);
         var lineage = new TransformLineageSampler(maxSamples: 80);
         var runId = Guid.NewGuid();
         var mappings = StatusMappingRules.LoadOrDefault();

@@ -44,7 +44,7 @@ public sealed class MigrationRunner : IDisposable
     /// Beyond 100,000 issues the collector keeps counting but stops storing, which is why the
     /// result carries both the list and TotalCount.
     /// </summary>
-    private readonly IssueCollector _issues = new(capacity: 100_000);
+    private readonly IssueCollector _issues = new(maxRetained: 100_000);
 
     private Guid _runId;
     private MigrationCheckpointStore? _checkpoints;

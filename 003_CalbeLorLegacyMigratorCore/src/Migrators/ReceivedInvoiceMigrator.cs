@@ -578,7 +578,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
             var join = LineTaxJoiner.Resolve(tax.LineCode, lineIds, context.Options.OrphanLineTax);
             // The configured OrphanLineTax option decides how a tax whose line code has no written
             // line is resolved.
-            if (join.Kind != LineTaxJoinKind.Matched)
+            if (join.Kind != LineTaxJoinKind.Exact)
             {
                 context.Issues.Add(new MigrationIssue(Module, "SysDocPurTrnTax", uuid, "internalCode",
                     "OrphanLineTax", LineTaxJoiner.Describe(join, tax.LineCode, lineIds.Count), IssueSeverity.Warning));

@@ -34,5 +34,10 @@ public enum MigrationPipelinePhase
     /// <summary>
     /// Only reachable for records the ledger can undo, per the rollback capability.
     /// </summary>
-    RolledBack = 14
+    RolledBack = 14,
+    Paused = 15,
+    /// <summary>
+    /// A rollback was asked for but the rollback capability does not allow it.
+    /// </summary>
+    RollbackBlocked = 16
 }

@@ -43,7 +43,7 @@ public static class MigrationReadinessScorer
         {
             // Only the first five findings at Warning severity or above become recommendations, in
             // the profile's own order. The >= test depends on how ProfileSeverity is ordered.
-            foreach (var finding in profile.Findings.Where(f => f.Severity >= ProfileSeverity.Warning).Take(5))
+            foreach (var finding in profile.Findings.Where(f => f.Severity >= ProfileFindingSeverity.Warning).Take(5))
             {
                 recommendations.Add(finding.Message);
             }
