@@ -105,10 +105,10 @@ public sealed class ProfileStore
         profile.Target.Registry.ProtectPassword();
         profile.Target.DirectTenantDatabase?.ProtectPassword();
 
-        if (!string.IsNullOrEmpty(profile.Api.ApiKey))
-        {
-            profile.Api.ProtectedApiKey = SecretProtector.Protect(profile.Api.ApiKey, SecretProtectionScope.CurrentUser);
-        }
+        // Like the passwords: a cleared key clears the stored one, and nothing is protected where DPAPI is missing.
+        profile.Api.ProtectedApiKey = string.IsNullOrEmpty(profile.Api.ApiKey) || !SecretProtector.IsSupported
+            ? string.Empty
+            : SecretProtector.Protect(profile.Api.ApiKey, SecretProtectionScope.CurrentUser);
 
         string path = PathFor(profile.Name);
         // Writing to a temp file and then replacing the target means an interrupted save never
