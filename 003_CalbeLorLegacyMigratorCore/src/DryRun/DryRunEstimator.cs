@@ -58,7 +58,7 @@ public static class DryRunEstimator
             // BatchSize of 0 or less makes batchLimit at most 0, so every document becomes its own
             // batch.
             var batchLimit = Math.Min(dryProfile.Options.BatchSize, 200);
-            var batch = new List<object>(batchLimit);
+            var batch = new List<object>(Math.Max(batchLimit, 0));
             await foreach (var doc in MigrationModuleFactory.ExtractAsObjectsAsync(module, context, cancellationToken).ConfigureAwait(false))
             {
                 var previewKey = ExtractPreviewKey(doc);
@@ -185,18 +185,25 @@ public static class DryRunEstimator
         Source = profile.Source,
         Target = profile.Target,
         Api = profile.Api,
+        ThirdPartyApi = profile.ThirdPartyApi,
         Mappings = profile.Mappings,
         Options = new MigrationOptions
         {
             BatchSize = profile.Options.BatchSize,
+            PipelineDepth = profile.Options.PipelineDepth,
             SkipAlreadyMigrated = profile.Options.SkipAlreadyMigrated,
+            ResumeFromLastPosition = profile.Options.ResumeFromLastPosition,
             DryRun = true,
+            UseTableLock = profile.Options.UseTableLock,
             FallbackTimeZoneId = profile.Options.FallbackTimeZoneId,
             MissingItemCode = profile.Options.MissingItemCode,
             OrphanLineTax = profile.Options.OrphanLineTax,
             SelectedModules = [.. profile.Options.SelectedModules],
             MaxRetries = profile.Options.MaxRetries,
             RetryBaseDelay = profile.Options.RetryBaseDelay,
+            LateArrivalLookbackDays = profile.Options.LateArrivalLookbackDays,
+            CreateSourceIndexes = profile.Options.CreateSourceIndexes,
+            UploadConcurrency = profile.Options.UploadConcurrency,
         },
     };
 
@@ -266,8 +273,8 @@ public static class DryRunEstimator
 
     /// <summary>
     /// Returns the first non-blank value among the listed property names, checked in that order, so
-    /// "SourceKey" wins over "Id". It returns null for a null document or when none of the
-    /// properties holds text.
+    /// "SourceKey" wins over "Id". ReceiptNumber is the receipts' source key. It returns null for a
+    /// null document or when none of the properties holds text.
     /// </summary>
     internal static string? ExtractPreviewKey(object? document)
     {
@@ -276,7 +283,7 @@ public static class DryRunEstimator
             return null;
         }
 
-        foreach (var name in new[] { "SourceKey", "Uuid", "InternalId", "Id", "Code", "ItemCode" })
+        foreach (var name in new[] { "SourceKey", "Uuid", "InternalId", "ReceiptNumber", "Id", "Code", "ItemCode" })
         {
             var prop = document.GetType().GetProperty(name);
             if (prop?.GetValue(document) is { } value)

@@ -1,6 +1,6 @@
 namespace CalbeLor.LegacyMigrator.Core.Observability;
 
-// SKELETON (issue 6)
+/// <summary>Stage rates at one moment and the stage holding the pipeline back.</summary>
 public sealed record ThroughputSnapshot(
     double SourceReadBytesPerSecond,
     double TransformDocsPerSecond,
@@ -8,5 +8,12 @@ public sealed record ThroughputSnapshot(
     double TargetWriteDocsPerSecond,
     MigrationBottleneck Bottleneck)
 {
-    public string BottleneckLabel => throw new NotImplementedException();
+    public string BottleneckLabel => Bottleneck switch
+    {
+        MigrationBottleneck.SourceRead => $"Source read is the slowest stage ({SourceReadBytesPerSecond:N0} B/s).",
+        MigrationBottleneck.Transform => $"Transform is the slowest stage ({TransformDocsPerSecond:N0} docs/s).",
+        MigrationBottleneck.Network => $"Network is the slowest stage ({NetworkBytesPerSecond:N0} B/s).",
+        MigrationBottleneck.TargetWrite => $"Target write is the slowest stage ({TargetWriteDocsPerSecond:N0} docs/s).",
+        _ => "No bottleneck detected.",
+    };
 }

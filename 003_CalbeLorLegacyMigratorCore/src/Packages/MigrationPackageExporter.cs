@@ -1,25 +1,91 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using CalbeLor.LegacyMigrator.Core.Configuration;
+using CalbeLor.LegacyMigrator.Core.Logging;
 using CalbeLor.LegacyMigrator.Core.Mapping;
+using CalbeLor.LegacyMigrator.Core.Pipeline;
 
 namespace CalbeLor.LegacyMigrator.Core.Packages;
 
-// SKELETON (issue 6)
+/// <summary>
+/// Writes a profile's modules, mappings and target identity as a JSON package. The package type
+/// holds no connection strings, passwords or API keys, so none can leave with it.
+/// </summary>
 public static class MigrationPackageExporter
 {
-    public static IReadOnlyDictionary<string, RollbackCapability> DefaultRollbackPolicies() => throw new NotImplementedException();
+    internal static readonly JsonSerializerOptions JsonOptions = new()
+    {
+        WriteIndented = true,
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        Converters = { new JsonStringEnumConverter() },
+    };
 
-    public static string RollbackLabel(RollbackCapability capability) => throw new NotImplementedException();
+    /// <summary>The item-code catalogue is shared by every document, so only documents roll back, and only through the ledger.</summary>
+    public static IReadOnlyDictionary<string, RollbackCapability> DefaultRollbackPolicies() =>
+        Enum.GetValues<MigrationModule>().ToDictionary(
+            m => m.ToString(),
+            m => m == MigrationModule.ItemCodes ? RollbackCapability.NotAvailable : RollbackCapability.LedgerBounded,
+            StringComparer.OrdinalIgnoreCase);
 
-    public static MigrationPackage FromProfile(MigrationProfile profile, MappingDocument mappings) => throw new NotImplementedException();
+    public static string RollbackLabel(RollbackCapability capability) => capability switch
+    {
+        RollbackCapability.LedgerBounded => "Rollback limited to records in the migration ledger",
+        _ => "No rollback; migrated records stay in the target",
+    };
 
-    public static Task<string> ExportAsync(MigrationPackage package, string? path = null, CancellationToken cancellationToken = default) =>
-        throw new NotImplementedException();
+    public static MigrationPackage FromProfile(MigrationProfile profile, MappingDocument mappings)
+    {
+        ArgumentNullException.ThrowIfNull(profile);
+        return new MigrationPackage
+        {
+            SourceProfileId = mappings.SourceProfileId,
+            DisplayName = profile.Name,
+            Author = mappings.Author ?? Environment.UserName,
+            SelectedModules = [.. ModuleDependencyGraph.Order(profile.Options.SelectedModules).Select(m => m.ToString())],
+            RollbackByModule = new(DefaultRollbackPolicies(), StringComparer.OrdinalIgnoreCase),
+            Mappings = mappings,
+            SourceDatabaseName = profile.Source.Database,
+            TargetTenantId = profile.Target.TenantId,
+            TargetEnvironment = profile.Api.UseSecureApi
+                ? profile.Api.TargetEnvironment.ToString()
+                : profile.Target.IsProductionTarget ? "Production" : "Direct",
+        };
+    }
+
+    /// <summary>Saves to <paramref name="path"/>, or to a new time-stamped file in the reports folder.</summary>
+    public static async Task<string> ExportAsync(MigrationPackage package, string? path = null, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(package);
+        path ??= MigrationLog.ReportPath("package", "json");
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        await using var stream = File.Create(path);
+        await JsonSerializer.SerializeAsync(stream, package, JsonOptions, cancellationToken).ConfigureAwait(false);
+        return path;
+    }
 }
 
-// SKELETON (issue 6)
 public static class MigrationPackageImporter
 {
-    public static Task<MigrationPackage> LoadAsync(string path, CancellationToken cancellationToken = default) => throw new NotImplementedException();
+    public static async Task<MigrationPackage> LoadAsync(string path, CancellationToken cancellationToken = default)
+    {
+        await using var stream = File.OpenRead(path);
+        return await JsonSerializer.DeserializeAsync<MigrationPackage>(stream, MigrationPackageExporter.JsonOptions, cancellationToken).ConfigureAwait(false)
+            ?? throw new InvalidDataException("The file holds no migration package.");
+    }
 
-    public static void ApplyToProfile(MigrationPackage package, MigrationProfile profile) => throw new NotImplementedException();
+    /// <summary>Applies the package's known modules (when it lists any) and its organisation mappings.</summary>
+    public static void ApplyToProfile(MigrationPackage package, MigrationProfile profile)
+    {
+        ArgumentNullException.ThrowIfNull(package);
+        ArgumentNullException.ThrowIfNull(profile);
+        var modules = package.SelectedModules
+            .Select(name => Enum.TryParse<MigrationModule>(name, true, out var module) ? module : (MigrationModule?)null)
+            .OfType<MigrationModule>()
+            .ToHashSet();
+        if (modules.Count > 0)
+            profile.Options.SelectedModules = modules;
+        if (package.Mappings is not null)
+            new MappingDocumentStore().ApplyToProfile(package.Mappings, profile);
+    }
 }

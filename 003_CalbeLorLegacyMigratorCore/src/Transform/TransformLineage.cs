@@ -1,9 +1,26 @@
 namespace CalbeLor.LegacyMigrator.Core.Transform;
 
-// SKELETON (issue 6)
+/// <summary>One field of one source document as read and as it would be written.</summary>
 public sealed record TransformLineageEntry(string Module, string SourceKey, string Field, string? Before, string? After);
 
+/// <summary>Thread-safe buffer of the most recent <c>maxSamples</c> lineage entries, oldest first.</summary>
 public sealed class TransformLineageSampler(int maxSamples)
 {
-    public IReadOnlyList<TransformLineageEntry> Snapshot() => throw new NotImplementedException();
+    private readonly Queue<TransformLineageEntry> _entries = new();
+
+    public void Record(TransformLineageEntry entry)
+    {
+        lock (_entries)
+        {
+            _entries.Enqueue(entry);
+            while (_entries.Count > Math.Max(maxSamples, 0))
+                _entries.Dequeue();
+        }
+    }
+
+    public IReadOnlyList<TransformLineageEntry> Snapshot()
+    {
+        lock (_entries)
+            return [.. _entries];
+    }
 }
