@@ -11,6 +11,7 @@ using CalbeLor.LegacyMigrator.Core.Planning;
 using CalbeLor.LegacyMigrator.Core.Profiling;
 using CalbeLor.LegacyMigrator.Core.Reporting;
 using CalbeLor.LegacyMigrator.Core.Schema;
+using CalbeLor.LegacyMigrator.Core.Transform;
 using CalbeLor.LegacyMigrator.Core.Validation;
 
 namespace CalbeLor.LegacyMigrator.Tests;
@@ -96,6 +97,19 @@ public sealed class ReadinessTests : IDisposable
     }
 
     private static LegacyReceipt Receipt(string number) => new() { Header = [], SysRcpId = 1, ReceiptNumber = number };
+
+    [Fact]
+    public void Lineage_pairs_buffered_values_with_the_source_fields_of_the_same_name()
+    {
+        var table = new System.Data.DataTable("Receipts") { Columns = { "ReceiptNumber", "TotalAmount", "TenantId" } };
+        table.Rows.Add("R1", "12.50", "t");
+        var receipt = new LegacyReceipt { Header = new(StringComparer.OrdinalIgnoreCase) { ["totalAmount"] = 12.500m }, SysRcpId = 1, ReceiptNumber = "R1" };
+        var sampler = new TransformLineageSampler(1);
+
+        sampler.Record("Receipts", "R1", receipt, [table.Rows[0]]);
+
+        Assert.Equal(new TransformLineageEntry("Receipts", "R1", "Receipts.TotalAmount", "12.500", "12.50"), Assert.Single(sampler.Snapshot()));
+    }
 
     [Fact]
     public async Task Report_files_hold_the_issues_the_summary_and_the_reconciliation()

@@ -35,6 +35,7 @@ public static class DryRunEstimator
         var runId = Guid.NewGuid();
         var mappings = StatusMappingRules.LoadOrDefault();
         var context = environment.CreateContext(dryProfile, runId, issues, mappings);
+        context.Lineage = lineage;
 
         long creates = 0, errors = 0, skips = 0, bytes = 0;
         var preview = new List<DryRunPreviewCard>();

@@ -84,6 +84,12 @@ public sealed class MigrationRunContext
     /// <summary>Continuous-synchronization window, or <c>null</c> for a full migration.</summary>
     public SyncScope? SyncScope { get; init; }
 
+    /// <summary>
+    /// Set only by the dry-run estimate: the module factory records the buffered values of each
+    /// batch's first document here, so the preview cards show field changes.
+    /// </summary>
+    public TransformLineageSampler? Lineage { get; set; }
+
     /// <summary>Persisted boundary for incremental source discovery.</summary>
     public DateTimeOffset? CheckpointDate { get; init; }
 

@@ -42,7 +42,7 @@ public static class MigrationReadinessScorer
         if (profile is not null)
         {
             // Only the first five findings at Warning severity or above become recommendations, in
-            // the profile's own order. The >= test depends on how ProfileSeverity is ordered.
+            // the profile's own order. The >= test depends on how ProfileFindingSeverity is ordered.
             foreach (var finding in profile.Findings.Where(f => f.Severity >= ProfileFindingSeverity.Warning).Take(5))
             {
                 recommendations.Add(finding.Message);

@@ -1,3 +1,8 @@
+using System.Collections;
+using System.Data;
+using System.Globalization;
+using System.Reflection;
+
 namespace CalbeLor.LegacyMigrator.Core.Transform;
 
 /// <summary>One field of one source document as read and as it would be written.</summary>
@@ -7,6 +12,28 @@ public sealed record TransformLineageEntry(string Module, string SourceKey, stri
 public sealed class TransformLineageSampler(int maxSamples)
 {
     private readonly Queue<TransformLineageEntry> _entries = new();
+
+    /// <summary>
+    /// Records the target values buffered for one document that have a source value of the same
+    /// name (a header column or a property of the document), as "Table.Column" with both values.
+    /// </summary>
+    public void Record(string module, string sourceKey, object document, IEnumerable<DataRow> rows)
+    {
+        var header = document.GetType().GetProperty("Header")?.GetValue(document) as IDictionary;
+        foreach (var row in rows)
+        {
+            foreach (DataColumn column in row.Table.Columns)
+            {
+                var source = header?.Contains(column.ColumnName) == true
+                    ? header[column.ColumnName]
+                    : document.GetType().GetProperty(column.ColumnName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.GetValue(document);
+                if (source is null || row.IsNull(column))
+                    continue;
+                Record(new TransformLineageEntry(module, sourceKey, row.Table.TableName + "." + column.ColumnName,
+                    Convert.ToString(source, CultureInfo.InvariantCulture), Convert.ToString(row[column], CultureInfo.InvariantCulture)));
+            }
+        }
+    }
 
     public void Record(TransformLineageEntry entry)
     {
