@@ -49,7 +49,7 @@ public static class MigrationPackageExporter
             TargetTenantId = profile.Target.TenantId,
             TargetEnvironment = profile.Api.UseSecureApi
                 ? profile.Api.TargetEnvironment.ToString()
-                : profile.Target.IsProductionTarget ? "Production" : "Direct",
+                : profile.Target.IsProductionTarget ? "Production" : "Non-production",
         };
     }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Discovery;
 using CalbeLor.LegacyMigrator.Core.Pipeline;
@@ -33,12 +34,13 @@ public static class DataProfiler
             var organisations = new List<(int?, int?, long)>();
             if (t.Organisation.Length > 0)
             {
-                var branch = t.Organisation.Length > 1 ? t.Organisation[1] : "CAST(NULL AS int)";
+                var columns = string.Join(", ", t.Organisation);
                 await using var command = new SqlCommand(
-                    $"SELECT {t.Organisation[0]}, {branch}, COUNT_BIG(*) FROM dbo.[{t.Source}] GROUP BY {t.Organisation[0]}, {branch};", connection) { CommandTimeout = 0 };
+                    $"SELECT {columns}, COUNT_BIG(*) FROM dbo.[{t.Source}] GROUP BY {columns};", connection) { CommandTimeout = 0 };
                 await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+                int? Id(int i) => i < t.Organisation.Length && !reader.IsDBNull(i) ? Convert.ToInt32(reader.GetValue(i), CultureInfo.InvariantCulture) : null;
                 while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
-                    organisations.Add((reader.IsDBNull(0) ? null : Convert.ToInt32(reader.GetValue(0)), reader.IsDBNull(1) ? null : Convert.ToInt32(reader.GetValue(1)), reader.GetInt64(2)));
+                    organisations.Add((Id(0), Id(1), reader.GetInt64(t.Organisation.Length)));
             }
 
             modules.Add(new ModuleProfile(
