@@ -493,7 +493,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             var confirm = new Views.ProductionConfirmDialog(
                 _state.Profile.Target.TenantId,
                 requiredPhrase: "MIGRATE PRODUCTION",
-                isDryRun: _state.Profile.Options.DryRun)
+                dryRunActive: _state.Profile.Options.DryRun)
             {
                 Owner = System.Windows.Application.Current?.MainWindow
             };
@@ -555,12 +555,14 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
         {
             Status = "The run was stopped. Everything already committed is safe, and a resumed run will skip it.";
             Badge = "Stopped";
+            CloseRun(MigrationPipelinePhase.Cancelled);
         }
         catch (Exception ex)
         {
             Status = ConnectionStringRedactor.Redact(ex.Message);
             Badge = "Failed";
             Log.Error(ex, "Migration failed.");
+            CloseRun(MigrationPipelinePhase.FailedResumable);
         }
         finally
         {
@@ -675,9 +677,25 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             }
         }
 
+        // The session's final status sets the phase, as on Stop; a dry run stays in DryRunning, like
+        // a database dry run.
+        CloseRun(_state.Profile.Options.DryRun ? MigrationPipelinePhase.DryRunning : session.Status switch
+        {
+            MigrationSessionStatus.Completed => MigrationPipelinePhase.Completed,
+            MigrationSessionStatus.Cancelled => MigrationPipelinePhase.Cancelled,
+            MigrationSessionStatus.CompletedWithMismatch => MigrationPipelinePhase.CompletedWithMismatch,
+            _ => MigrationPipelinePhase.FailedResumable
+        });
         Badge = session.Status.ToString();
         CanStart = true;
         UpdateElapsed(stopwatch);
+    }
+
+    /// <summary>Sets a finished run's phase and closes its analytics record under that phase's name.</summary>
+    private void CloseRun(MigrationPipelinePhase phase)
+    {
+        _state.PipelinePhase = phase;
+        _ = _shell.CommandCenter.FinalizeAnalyticsRunAsync(phase.ToString(), _shell.CommandCenter.HealthScore);
     }
 
     [RelayCommand]
@@ -844,10 +862,18 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
 
         // On the API channel, or with no destination configured, the connection string stays null
         // and only the local checkpoint store is listed.
-        var store = new MigrationCheckpointStore(targetConnectionString);
-        var runs = await store.ListRecentAsync(15, cancellationToken).ConfigureAwait(true);
-        foreach (var run in runs)
-            RecentRuns.Add(new RecentCheckpointItem(run));
+        try
+        {
+            var store = new MigrationCheckpointStore(targetConnectionString);
+            var runs = await store.ListRecentAsync(15, cancellationToken).ConfigureAwait(true);
+            foreach (var run in runs)
+                RecentRuns.Add(new RecentCheckpointItem(run));
+        }
+        catch (Exception ex)
+        {
+            Status = "Recent runs could not be listed: " + ConnectionStringRedactor.Redact(ex.Message);
+            Log.Warning(ex, "Listing checkpoints failed.");
+        }
     }
 
     [RelayCommand]
@@ -857,7 +883,16 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             return;
         // Deletion uses a store built without a target connection, and the item leaves the list
         // only after the delete returns.
-        await new MigrationCheckpointStore().DeleteAsync(item.Checkpoint.RunId).ConfigureAwait(true);
+        try
+        {
+            await new MigrationCheckpointStore().DeleteAsync(item.Checkpoint.RunId).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            Status = "Checkpoint " + item.ShortId + " could not be removed: " + ex.Message;
+            Log.Warning(ex, "Checkpoint delete failed.");
+            return;
+        }
         RecentRuns.Remove(item);
         Status = "Removed checkpoint " + item.ShortId + ".";
         _state.AppendActivity("Checkpoint", Status, "INF");
@@ -867,7 +902,17 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
     private async Task PruneCheckpointsAsync(CancellationToken cancellationToken)
     {
         // Keeps the newest 15 local checkpoint files, matching the 15 runs listed.
-        var removed = await new MigrationCheckpointStore().PruneLocalAsync(15, cancellationToken).ConfigureAwait(true);
+        int removed;
+        try
+        {
+            removed = await new MigrationCheckpointStore().PruneLocalAsync(15, cancellationToken).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            Status = "Checkpoints could not be pruned: " + ex.Message;
+            Log.Warning(ex, "Checkpoint prune failed.");
+            return;
+        }
         await LoadRecentRunsAsync(cancellationToken).ConfigureAwait(true);
         Status = removed == 0 ? "No old local checkpoints to prune." : $"Pruned {removed} old local checkpoint file(s); kept the newest 15.";
         _state.AppendActivity("Checkpoint", Status, "INF");
@@ -914,6 +959,19 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
     [RelayCommand]
     private async Task ExportReportAsync(CancellationToken cancellationToken)
     {
+        try
+        {
+            await WriteReportAsync(cancellationToken).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            Status = "The report could not be written: " + ex.Message;
+            Log.Warning(ex, "The failure report could not be written.");
+        }
+    }
+
+    private async Task WriteReportAsync(CancellationToken cancellationToken)
+    {
         if (_lastResult is null)
             return;
 
@@ -957,13 +1015,14 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                     ? MigrationPipelinePhase.CompletedWithMismatch
                     : MigrationPipelinePhase.Completed;
 
-        // Aborted runs and dry runs skip reconciliation, since a dry run writes nothing and an
-        // aborted run is incomplete.
-        if (result.Error is not null || _state.Profile.Options.DryRun)
+        // Aborted, stopped and dry runs skip reconciliation, since a dry run writes nothing and an
+        // aborted or stopped run is incomplete.
+        if (result.Error is not null || result.WasCancelled || _state.Profile.Options.DryRun)
         {
             // A clean dry run is left in DryRunning rather than Completed.
-            if (_state.Profile.Options.DryRun && result.Error is null)
+            if (_state.Profile.Options.DryRun && result.Error is null && !result.WasCancelled)
                 _state.PipelinePhase = MigrationPipelinePhase.DryRunning;
+            CloseRun(_state.PipelinePhase);
             await AutoExportAsync(result).ConfigureAwait(true);
             return;
         }
@@ -1048,7 +1107,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
 
         try
         {
-            await ExportReportAsync(CancellationToken.None).ConfigureAwait(true);
+            await WriteReportAsync(CancellationToken.None).ConfigureAwait(true);
         }
         catch (IOException ex)
         {
@@ -1103,7 +1162,9 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 _state.Telemetry.RecordNetwork((long)(documentsPerSecond * 2048), TimeSpan.FromSeconds(1));
             else
                 _state.Telemetry.RecordSourceRead((long)(documentsPerSecond * 1024), TimeSpan.FromSeconds(1));
-            _state.PublishTelemetry();
+            // Publishing raises AppState changes that the Command Center answers by rebuilding bound
+            // collections, so it runs on the dispatcher.
+            Application.Current?.Dispatcher.BeginInvoke(() => _state.PublishTelemetry());
         }
 
         // Card and counter updates are queued, not awaited, so several snapshots can be pending;

@@ -147,8 +147,8 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         foreach (var day in WeekDays)
             day.SetSelectionChangedHandler(UpdateEditorSummary);
         ResetEditor();
-        // This is fire-and-forget, so the list fills after the constructor returns. An exception
-        // here is not observed.
+        // This is fire-and-forget, so the list fills after the constructor returns. RefreshAsync
+        // reports its own failures in Status.
         _ = RefreshAsync();
     }
 
@@ -178,7 +178,17 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
     {
         // The list is cleared before the await, so it stays empty while the manager loads.
         Schedules.Clear();
-        var schedules = await _manager.ListAsync();
+        IReadOnlyList<SynchronizationSchedule> schedules;
+        try
+        {
+            schedules = await _manager.ListAsync();
+        }
+        catch (Exception ex)
+        {
+            Status = "Could not load schedules: " + ConnectionStringRedactor.Redact(ex.Message);
+            Log.Warning(ex, "Failed to load schedules");
+            return;
+        }
         foreach (var schedule in schedules)
             Schedules.Add(new ScheduleListItem(schedule));
         HasSchedules = Schedules.Count > 0;
@@ -437,8 +447,24 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         item.Schedule.Enabled = !item.Schedule.Enabled;
         if (item.Schedule.Enabled)
             item.Schedule.NextRunUtc = item.Schedule.Frequency.ComputeNextRun(DateTimeOffset.UtcNow);
-        await _manager.SaveAsync(item.Schedule);
-        await RefreshAsync();
+        if (await TrySaveAsync(item.Schedule))
+            await RefreshAsync();
+    }
+
+    /// <summary>Saves through the manager; a failure is shown in Status instead of escaping the command.</summary>
+    private async Task<bool> TrySaveAsync(SynchronizationSchedule schedule)
+    {
+        try
+        {
+            await _manager.SaveAsync(schedule);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Status = ConnectionStringRedactor.Redact(ex.Message);
+            Log.Warning(ex, "Failed to save schedule");
+            return false;
+        }
     }
 
     [RelayCommand]
@@ -451,7 +477,16 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
             MessageBoxButton.YesNo, MessageBoxImage.Warning);
         if (confirm != MessageBoxResult.Yes) return;
 
-        await _manager.DeleteAsync(item.Schedule.Id);
+        try
+        {
+            await _manager.DeleteAsync(item.Schedule.Id);
+        }
+        catch (Exception ex)
+        {
+            Status = ConnectionStringRedactor.Redact(ex.Message);
+            Log.Warning(ex, "Failed to delete schedule");
+            return;
+        }
         // If the deleted schedule is open in the editor, the editor is reset. Otherwise a Save
         // would write it back under its old Id.
         if (EditingId == item.Schedule.Id)
@@ -468,7 +503,8 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         clone.Name = $"{item.Name} (copy)";
         // The copy is rescheduled from now instead of keeping the source's NextRunUtc.
         clone.NextRunUtc = clone.Frequency.ComputeNextRun(DateTimeOffset.UtcNow);
-        await _manager.SaveAsync(clone);
+        if (!await TrySaveAsync(clone))
+            return;
         await RefreshAsync();
         // The editor switches to the copy, so a later Save updates the copy rather than the
         // original.

@@ -58,20 +58,20 @@ public partial class ProductionConfirmDialog : Window
         if (string.IsNullOrWhiteSpace(typed))
         {
             ValidationText.Visibility = Visibility.Collapsed;
-            PhraseBox.BorderBrush = (System.Windows.Media.Brush?)FindResource("SoftBorderBrush") ?? System.Windows.Media.Brushes.Gray;
+            PhraseBox.BorderBrush = (System.Windows.Media.Brush?)TryFindResource("SoftBorderBrush") ?? System.Windows.Media.Brushes.Gray;
             return;
         }
 
         if (matches)
         {
             ValidationText.Visibility = Visibility.Collapsed;
-            PhraseBox.BorderBrush = (System.Windows.Media.Brush?)FindResource("SuccessBrush") ?? System.Windows.Media.Brushes.LimeGreen;
+            PhraseBox.BorderBrush = (System.Windows.Media.Brush?)TryFindResource("SuccessBrush") ?? System.Windows.Media.Brushes.LimeGreen;
             return;
         }
 
         ValidationText.Text = $"Does not match. Type {_requiredPhrase} exactly (case-sensitive).";
         ValidationText.Visibility = Visibility.Visible;
-        PhraseBox.BorderBrush = (System.Windows.Media.Brush?)FindResource("DangerBrush") ?? System.Windows.Media.Brushes.IndianRed;
+        PhraseBox.BorderBrush = (System.Windows.Media.Brush?)TryFindResource("DangerBrush") ?? System.Windows.Media.Brushes.IndianRed;
     }
 
     private void OnConfirm(object sender, RoutedEventArgs e)
