@@ -26,7 +26,7 @@ public sealed partial class AppState : ObservableObject
     private MigrationEnvironment? _environment;
 
     [ObservableProperty]
-    private MigrationPipelinePhase _pipelinePhase = MigrationPipelinePhase.Draft;
+    private MigrationPipelinePhase _pipelinePhase = MigrationPipelinePhase.Created;
 
     [ObservableProperty]
     private double _readinessPercent;
@@ -74,7 +74,7 @@ public sealed partial class AppState : ObservableObject
     {
         Profile = profile;
         Environment = null;
-        PipelinePhase = MigrationPipelinePhase.Draft;
+        PipelinePhase = MigrationPipelinePhase.Created;
         ReadinessPercent = 0;
         ReadinessSummary = "Run preflight to assess readiness.";
         Recommendations.Clear();
@@ -152,7 +152,7 @@ public sealed partial class AppState : ObservableObject
         // If no module is running or waiting, the previous module and stage stay shown rather than
         // being blanked.
         var active = snapshot.Modules.FirstOrDefault(m =>
-            m.State is ModuleState.Running or ModuleState.Waiting);
+            m.State is ModuleState.Running or ModuleState.Preparing);
         if (active is not null)
         {
             LiveRun.CurrentModule = MigrationModuleLabels.Title(active.Module);

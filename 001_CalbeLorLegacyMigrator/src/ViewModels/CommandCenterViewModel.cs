@@ -290,9 +290,9 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             foreach (var module in new[]
             {
                 MigrationModule.ItemCodes,
-                MigrationModule.SentSalesInvoices,
-                MigrationModule.ReceivedSalesInvoices,
-                MigrationModule.CustomerReceipts
+                MigrationModule.SentInvoices,
+                MigrationModule.ReceivedInvoices,
+                MigrationModule.Receipts
             })
             {
                 // Only the first checkpoint found for a module is used.
@@ -311,7 +311,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             if (report.Level != SyncHealthLevel.Healthy)
             {
                 SyncErrors.Add(new SyncErrorItem(
-                    Core.Synchronization.Domain.SyncErrorCategory.Unknown,
+                    Core.Synchronization.Domain.SyncErrorCategory.System,
                     report.Message,
                     "Review connection settings, open Sync Jobs for details, or run a manual synchronization."));
             }
@@ -480,11 +480,11 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
         _state.Recommendations.Clear();
         var report = MigrationAssistant.Build(
             preflight: null,
-            profile: null,
+            dataProfile: null,
             discovery: null,
-            phase: _state.PipelinePhase,
-            migration: _state.Profile,
-            running: false,
+            currentPhase: _state.PipelinePhase,
+            settings: _state.Profile,
+            hasResumableCheckpoint: false,
             telemetry: _state.Telemetry.Snapshot());
         foreach (var recommendation in report)
         {
@@ -596,8 +596,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
         EnsureDashboardTimer();
         // The timer also keeps running while LiveRun still carries a RunId, even after the phase
         // has left the running states.
-        var active = _state.PipelinePhase is MigrationPipelinePhase.Executing
-            or MigrationPipelinePhase.PreflightRunning or MigrationPipelinePhase.Paused or MigrationPipelinePhase.Resuming
+        var active = _state.PipelinePhase is MigrationPipelinePhase.Migrating or MigrationPipelinePhase.Paused
             || !string.IsNullOrWhiteSpace(_state.LiveRun.RunId);
         if (active)
         {
@@ -831,14 +830,14 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             {
                 await _analytics.UpsertModuleAsync(new AnalyticsModuleRecord(
                     RunId: live.RunId,
-                    ModuleKey: module.Module.ToString(),
-                    TotalRecords: module.Total,
-                    ProcessedRecords: module.Succeeded,
-                    SuccessfulRecords: module.Succeeded,
-                    FailedRecords: module.Failed,
-                    SkippedRecords: module.Skipped,
-                    DuplicateRecords: module.DuplicatesPrevented,
-                    ErrorCount: module.Failed,
+                    Module: module.Module.ToString(),
+                    SourceCount: module.Total,
+                    TargetCount: module.Succeeded,
+                    Succeeded: module.Succeeded,
+                    Failed: module.Failed,
+                    Skipped: module.Skipped,
+                    Duplicates: module.DuplicatesPrevented,
+                    ValidationErrors: module.Failed,
                     DurationMs: (long)module.Elapsed.TotalMilliseconds));
             }
         }
@@ -877,8 +876,8 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
                     live.RunId,
                     l.Module.ToString(),
                     l.Measure,
-                    l.Source,
-                    l.Target,
+                    (double)l.Source,
+                    (double)l.Target,
                     l.Matches,
                     l.Matches ? "FullyReconciled" : "RequiresAttention")).ToList();
                 await _analytics.ReplaceReconciliationAsync(live.RunId, lines).ConfigureAwait(false);

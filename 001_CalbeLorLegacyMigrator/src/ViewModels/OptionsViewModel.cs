@@ -102,20 +102,20 @@ public sealed partial class OptionsViewModel : PageViewModel
     public bool CreatePlaceholderItemCodes
     {
         // Any policy other than CreatePlaceholder reads as false, and setting false always writes
-        // Halt.
+        // QuarantineDocument.
         get => Options.MissingItemCode == MissingItemCodePolicy.CreatePlaceholder;
         set => SetOption(
-            v => Options.MissingItemCode = v ? MissingItemCodePolicy.CreatePlaceholder : MissingItemCodePolicy.Halt,
+            v => Options.MissingItemCode = v ? MissingItemCodePolicy.CreatePlaceholder : MissingItemCodePolicy.QuarantineDocument,
             value);
     }
 
     public bool AttachOrphanTaxWhenSingleLine
     {
-        // Any policy other than AttachToSoleLine reads as false, and setting false always writes
-        // Hold.
-        get => Options.OrphanLineTax == OrphanLineTaxPolicy.AttachToSoleLine;
+        // Any policy other than AttachWhenSingleLine reads as false, and setting false always writes
+        // Quarantine.
+        get => Options.OrphanLineTax == OrphanLineTaxPolicy.AttachWhenSingleLine;
         set => SetOption(
-            v => Options.OrphanLineTax = v ? OrphanLineTaxPolicy.AttachToSoleLine : OrphanLineTaxPolicy.Hold,
+            v => Options.OrphanLineTax = v ? OrphanLineTaxPolicy.AttachWhenSingleLine : OrphanLineTaxPolicy.Quarantine,
             value);
     }
 

@@ -267,7 +267,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 card.Update(new ModuleProgress
                 {
                     Module = card.Module,
-                    State = _state.Profile.Options.SelectedModules.Contains(card.Module) ? ModuleState.Ready : ModuleState.Skipped,
+                    State = _state.Profile.Options.SelectedModules.Contains(card.Module) ? ModuleState.Pending : ModuleState.Skipped,
                     Stage = _state.Profile.Options.SelectedModules.Contains(card.Module) ? "Ready" : "Not selected",
                     Total = localReport.SourceCounts.TryGetValue(card.Module, out var count) ? count : 0,
                 });
@@ -343,7 +343,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             ? string.Empty
             : string.Join(" • ", score.Recommendations.Take(3));
         // The phase is set before the assistant is built because the assistant reads it.
-        _state.PipelinePhase = score.CanExecute ? MigrationPipelinePhase.Executing : MigrationPipelinePhase.Validating;
+        _state.PipelinePhase = score.CanExecute ? MigrationPipelinePhase.Ready : MigrationPipelinePhase.Validating;
         var assistantRecommendations = MigrationAssistant.Build(
             preflight,
             profile,
@@ -448,7 +448,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 var (summary, previews) = await DryRunEstimator.EstimateAsync(
                     _state.Profile,
                     environment,
-                    maxPreviewPerModule: 8,
+                    previewLimit: 8,
                     cancellationToken: cancellationToken).ConfigureAwait(true);
                 DryRunEstimateSummary =
                     $"Creates {summary.ExpectedCreates:N0} · Skips {summary.ExpectedSkips:N0} · " +
@@ -533,7 +533,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
         // The label is raised here as well as through AppState's change event.
         OnPropertyChanged(nameof(PipelinePhaseLabel));
         _state.PipelinePhase = _state.Profile.Options.DryRun
-            ? MigrationPipelinePhase.DryRunning
+            ? MigrationPipelinePhase.DryRun
             : MigrationPipelinePhase.Migrating;
 
         var stopwatch = Stopwatch.StartNew();
@@ -562,7 +562,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             Status = ConnectionStringRedactor.Redact(ex.Message);
             Badge = "Failed";
             Log.Error(ex, "Migration failed.");
-            CloseRun(MigrationPipelinePhase.FailedResumable);
+            CloseRun(MigrationPipelinePhase.Failed);
         }
         finally
         {
@@ -677,14 +677,14 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             }
         }
 
-        // The session's final status sets the phase, as on Stop; a dry run stays in DryRunning, like
+        // The session's final status sets the phase, as on Stop; a dry run stays in DryRun, like
         // a database dry run.
-        CloseRun(_state.Profile.Options.DryRun ? MigrationPipelinePhase.DryRunning : session.Status switch
+        CloseRun(_state.Profile.Options.DryRun ? MigrationPipelinePhase.DryRun : session.Status switch
         {
             MigrationSessionStatus.Completed => MigrationPipelinePhase.Completed,
             MigrationSessionStatus.Cancelled => MigrationPipelinePhase.Cancelled,
-            MigrationSessionStatus.CompletedWithMismatch => MigrationPipelinePhase.CompletedWithMismatch,
-            _ => MigrationPipelinePhase.FailedResumable
+            MigrationSessionStatus.CompletedWithMismatch => MigrationPipelinePhase.PartiallyCompleted,
+            _ => MigrationPipelinePhase.Failed
         });
         Badge = session.Status.ToString();
         CanStart = true;
@@ -747,9 +747,9 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                     _state.PipelinePhase = session.Status switch
                     {
                         MigrationSessionStatus.Completed => MigrationPipelinePhase.Completed,
-                        MigrationSessionStatus.FailedResumable => MigrationPipelinePhase.FailedResumable,
+                        MigrationSessionStatus.FailedResumable => MigrationPipelinePhase.Failed,
                         MigrationSessionStatus.Cancelled => MigrationPipelinePhase.Cancelled,
-                        MigrationSessionStatus.CompletedWithMismatch => MigrationPipelinePhase.CompletedWithMismatch,
+                        MigrationSessionStatus.CompletedWithMismatch => MigrationPipelinePhase.PartiallyCompleted,
                         _ => MigrationPipelinePhase.Cancelled
                     };
                 }
@@ -1010,18 +1010,18 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
         _state.PipelinePhase = result.WasCancelled
             ? MigrationPipelinePhase.Cancelled
             : result.Error is not null
-                ? MigrationPipelinePhase.FailedResumable
+                ? MigrationPipelinePhase.Failed
                 : result.Failed > 0
-                    ? MigrationPipelinePhase.CompletedWithMismatch
+                    ? MigrationPipelinePhase.PartiallyCompleted
                     : MigrationPipelinePhase.Completed;
 
         // Aborted, stopped and dry runs skip reconciliation, since a dry run writes nothing and an
         // aborted or stopped run is incomplete.
         if (result.Error is not null || result.WasCancelled || _state.Profile.Options.DryRun)
         {
-            // A clean dry run is left in DryRunning rather than Completed.
+            // A clean dry run is left in DryRun rather than Completed.
             if (_state.Profile.Options.DryRun && result.Error is null && !result.WasCancelled)
-                _state.PipelinePhase = MigrationPipelinePhase.DryRunning;
+                _state.PipelinePhase = MigrationPipelinePhase.DryRun;
             CloseRun(_state.PipelinePhase);
             await AutoExportAsync(result).ConfigureAwait(true);
             return;
@@ -1037,7 +1037,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             foreach (var line in recon.Lines)
                 Reconciliation.Add(line);
 
-            _state.PipelinePhase = recon.IsBalanced ? MigrationPipelinePhase.Completed : MigrationPipelinePhase.CompletedWithMismatch;
+            _state.PipelinePhase = recon.IsBalanced ? MigrationPipelinePhase.Completed : MigrationPipelinePhase.PartiallyCompleted;
             Status = BuildOutcomeMessage(result) +
                      (recon.IsBalanced
                          ? " Source and target reconcile."
@@ -1060,7 +1060,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
         catch (SqlException ex)
         {
             Log.Warning(ex, "Reconciliation could not be completed.");
-            _state.PipelinePhase = MigrationPipelinePhase.CompletedWithMismatch;
+            _state.PipelinePhase = MigrationPipelinePhase.PartiallyCompleted;
             ReconciliationSummary = "Reconciliation could not be completed.";
             Status = BuildOutcomeMessage(result) + " Reconciliation could not be completed: " + ConnectionStringRedactor.Redact(ex.Message);
             // A reconciliation that cannot run is reported as partial with a score of 55.

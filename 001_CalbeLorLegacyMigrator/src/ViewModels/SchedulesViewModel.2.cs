@@ -151,25 +151,25 @@ public sealed class ScheduleListItem
     private static string FormatEntities(IEnumerable<MigrationModule> modules) =>
         string.Join(", ", modules.Select(m => m switch
         {
-            MigrationModule.Items => "Items",
-            MigrationModule.Sent => "Sent",
-            MigrationModule.Received => "Received",
+            MigrationModule.ItemCodes => "Items",
+            MigrationModule.SentInvoices => "Sent",
+            MigrationModule.ReceivedInvoices => "Received",
             MigrationModule.Receipts => "Receipts",
             _ => m.ToString()
         }));
 
     /// <summary>
-    /// For Relative, a value named like LastNDays reads as "Last NDays" after the first "Last" gets
+    /// For Duration, a value named like LastNDays reads as "Last NDays" after the first "Last" gets
     /// a trailing space.
     /// </summary>
     private static string FormatScope(SynchronizationSchedule schedule) => schedule.DateStrategy switch
     {
-        DateStrategy.Incremental => "Incremental",
+        DateStrategy.SinceLastSuccessful => "Incremental",
         DateStrategy.DateRange => "Date range",
-        DateStrategy.Relative => schedule.ScopeDuration.ToString().Replace("Last", "Last ", StringComparison.Ordinal),
-        DateStrategy.Specific => schedule.ScopeDateFrom is { } d ? $"Day {d.ToLocalTime():d}" : "Specific day",
-        DateStrategy.Today => "Current day",
-        DateStrategy.Yesterday => "Previous day",
+        DateStrategy.Duration => schedule.ScopeDuration.ToString().Replace("Last", "Last ", StringComparison.Ordinal),
+        DateStrategy.SpecificDay => schedule.ScopeDateFrom is { } d ? $"Day {d.ToLocalTime():d}" : "Specific day",
+        DateStrategy.CurrentDay => "Current day",
+        DateStrategy.PreviousDay => "Previous day",
         DateStrategy.All => "All records",
         _ => schedule.DateStrategy.ToString()
     };

@@ -29,16 +29,16 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
     public ObservableCollection<ScheduleListItem> Schedules { get; } = [];
     public IReadOnlyList<ScheduleOptionItem<ScheduleFrequencyType>> FrequencyTypes { get; } =
     [
-        new(ScheduleFrequencyType.EveryNMinutes, "Every N minutes"),
-        new(ScheduleFrequencyType.EveryNHours, "Every N hours"),
-        new(ScheduleFrequencyType.DailyAt, "Daily at a specific time"),
-        new(ScheduleFrequencyType.WeeklyOnDays, "Weekly on selected days"),
-        new(ScheduleFrequencyType.CustomIntervalMinutes, "Custom interval (minutes)")
+        new(ScheduleFrequencyType.EveryMinutes, "Every N minutes"),
+        new(ScheduleFrequencyType.EveryHours, "Every N hours"),
+        new(ScheduleFrequencyType.Daily, "Daily at a specific time"),
+        new(ScheduleFrequencyType.Weekly, "Weekly on selected days"),
+        new(ScheduleFrequencyType.CustomInterval, "Custom interval (minutes)")
     ];
 
     public IReadOnlyList<ScheduleOptionItem<DateStrategy>> DateStrategies { get; } =
     [
-        new(DateStrategy.LastSuccessfulSync, "Since last successful sync"),
+        new(DateStrategy.SinceLastSuccessful, "Since last successful sync"),
         new(DateStrategy.CurrentDay, "Current day (resolved at each run)"),
         new(DateStrategy.PreviousDay, "Previous day (resolved at each run)"),
         new(DateStrategy.SpecificDay, "Specific day"),
@@ -49,7 +49,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
 
     public IReadOnlyList<ScheduleOptionItem<SyncSourceKind>> Sources { get; } =
     [
-        new(SyncSourceKind.MssqlDatabase, "Database (MSSQL)"),
+        new(SyncSourceKind.Mssql, "Database (MSSQL)"),
         new(SyncSourceKind.ThirdPartyApi, "Third-Party API")
     ];
 
@@ -61,9 +61,9 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
 
     public IReadOnlyList<ScheduleOptionItem<UpsertMode>> UpsertModes { get; } =
     [
-        new(UpsertMode.SkipExisting, "Skip existing (recommended)"),
-        new(UpsertMode.UpdateExisting, "Update existing — reports conflicts, never overwrites"),
-        new(UpsertMode.UpsertReportConflicts, "Insert or update — reports conflicts, never overwrites"),
+        new(UpsertMode.Skip, "Skip existing (recommended)"),
+        new(UpsertMode.Update, "Update existing — reports conflicts, never overwrites"),
+        new(UpsertMode.Upsert, "Insert or update — reports conflicts, never overwrites"),
         new(UpsertMode.ValidateOnly, "Validate only (dry run, no writes)")
     ];
 
@@ -159,17 +159,17 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
     public bool CanSaveEditor => string.IsNullOrEmpty(EditorValidationMessage) && !IsRunning;
     public bool HasValidationIssue => !string.IsNullOrEmpty(EditorValidationMessage);
 
-    public bool ShowIntervalFields => SelectedFrequencyType?.Value is ScheduleFrequencyType.EveryNMinutes or ScheduleFrequencyType.EveryNHours or ScheduleFrequencyType.CustomIntervalMinutes;
-    public bool ShowDailyTimeFields => SelectedFrequencyType?.Value is ScheduleFrequencyType.DailyAt or ScheduleFrequencyType.WeeklyOnDays;
-    public bool ShowWeeklyDayFields => SelectedFrequencyType?.Value == ScheduleFrequencyType.WeeklyOnDays;
+    public bool ShowIntervalFields => SelectedFrequencyType?.Value is ScheduleFrequencyType.EveryMinutes or ScheduleFrequencyType.EveryHours or ScheduleFrequencyType.CustomInterval;
+    public bool ShowDailyTimeFields => SelectedFrequencyType?.Value is ScheduleFrequencyType.Daily or ScheduleFrequencyType.Weekly;
+    public bool ShowWeeklyDayFields => SelectedFrequencyType?.Value == ScheduleFrequencyType.Weekly;
     public bool ShowDateRangeFields => SelectedDateStrategy?.Value == DateStrategy.DateRange;
     public bool ShowDurationFields => SelectedDateStrategy?.Value == DateStrategy.Duration;
     public bool ShowSpecificDayFields => SelectedDateStrategy?.Value == DateStrategy.SpecificDay;
 
     public string IntervalLabel => SelectedFrequencyType?.Value switch
     {
-        ScheduleFrequencyType.EveryNHours => "Hours",
-        ScheduleFrequencyType.EveryNMinutes or ScheduleFrequencyType.CustomIntervalMinutes => "Minutes",
+        ScheduleFrequencyType.EveryHours => "Hours",
+        ScheduleFrequencyType.EveryMinutes or ScheduleFrequencyType.CustomInterval => "Minutes",
         _ => "Interval"
     };
 
@@ -217,7 +217,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
                 EditorSyncSentInvoices = true;
                 EditorSyncReceivedInvoices = false;
                 EditorSyncReceipts = true;
-                SelectedDateStrategy = DateStrategies[0];        // LastSuccessfulSync
+                SelectedDateStrategy = DateStrategies[0];        // SinceLastSuccessful
                 break;
             case "today-30m":
                 EditorName = "Current-day sync every 30 minutes";
@@ -320,7 +320,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
     {
         // Last-successful-sync is not kept for a Third-Party API source, so switching to that
         // source moves the strategy to CurrentDay. The other strategies are left as they are.
-        if (value?.Value == SyncSourceKind.ThirdPartyApi && SelectedDateStrategy?.Value == DateStrategy.LastSuccessfulSync)
+        if (value?.Value == SyncSourceKind.ThirdPartyApi && SelectedDateStrategy?.Value == DateStrategy.SinceLastSuccessful)
             SelectedDateStrategy = DateStrategies.First(d => d.Value == DateStrategy.CurrentDay);
         UpdateEditorSummary();
     }
@@ -648,10 +648,10 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         if (EditorSyncReceivedInvoices) entityTypes.Add(MigrationModule.ReceivedInvoices);
         if (EditorSyncReceipts) entityTypes.Add(MigrationModule.Receipts);
 
-        var frequencyType = SelectedFrequencyType?.Value ?? ScheduleFrequencyType.DailyAt;
+        var frequencyType = SelectedFrequencyType?.Value ?? ScheduleFrequencyType.Daily;
         var selectedDays = WeekDays.Where(d => d.IsSelected).Select(d => d.Day).ToHashSet();
 
-        var strategy = SelectedDateStrategy?.Value ?? DateStrategy.LastSuccessfulSync;
+        var strategy = SelectedDateStrategy?.Value ?? DateStrategy.SinceLastSuccessful;
 
         // A SpecificDay is stored as local midnight of the chosen day in ScopeDateFrom. CurrentDay
         // and PreviousDay store no dates because they are resolved at each run.
@@ -674,7 +674,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
             Enabled = EditorEnabled,
             ProfileName = _state.Profile.Name,
             ConfigId = _state.Profile.Name,
-            Source = SelectedSource?.Value ?? SyncSourceKind.MssqlDatabase,
+            Source = SelectedSource?.Value ?? SyncSourceKind.Mssql,
             Destination = SelectedDestination?.Value ?? SyncDestinationKind.Database,
             DateStrategy = strategy,
             ScopeDateFrom = dateFrom,
@@ -682,7 +682,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
             ScopeDuration = (SyncDuration)Math.Clamp(SelectedDurationIndex, 0, 5),
             EntityTypes = entityTypes,
             BatchSize = Math.Max(1, EditorBatchSize),
-            UpsertMode = SelectedUpsertMode?.Value ?? UpsertMode.SkipExisting,
+            UpsertMode = SelectedUpsertMode?.Value ?? UpsertMode.Skip,
             ActiveFrom = EditorActiveFrom is null ? null : new DateTimeOffset(EditorActiveFrom.Value),
             ActiveUntil = EditorActiveUntil is null ? null : new DateTimeOffset(EditorActiveUntil.Value.Date.AddDays(1).AddTicks(-1)),
             Frequency = new ScheduleFrequency
@@ -803,7 +803,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
 
     private static int ResolveUpcomingRunCount(SynchronizationSchedule schedule)
     {
-        if (schedule.Frequency.Type != ScheduleFrequencyType.WeeklyOnDays)
+        if (schedule.Frequency.Type != ScheduleFrequencyType.Weekly)
             return 5;
 
         var weeklyRuns = schedule.Frequency.DaysOfWeek.Count;
@@ -843,7 +843,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         if (schedule.Source == SyncSourceKind.ThirdPartyApi
             && _state.Profile.ThirdPartyApi.ConfigurationId == Guid.Empty)
             return "Third-Party API source requires a provider — select one on the Connections page first.";
-        if (schedule.Frequency.Type == ScheduleFrequencyType.WeeklyOnDays && schedule.Frequency.DaysOfWeek.Count == 0)
+        if (schedule.Frequency.Type == ScheduleFrequencyType.Weekly && schedule.Frequency.DaysOfWeek.Count == 0)
             return "Select at least one weekday for a weekly schedule.";
         // The From > To check applies only to DateRange and only when both dates are set. An open
         // end is allowed.

@@ -254,6 +254,14 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
 
     private void OnLogWritten(object? sender, LogEntry entry)
     {
+        // The sink raises on the logging thread; the activity feed may only change on the UI thread.
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        if (dispatcher is not null && !dispatcher.CheckAccess())
+        {
+            dispatcher.BeginInvoke(() => OnLogWritten(sender, entry));
+            return;
+        }
+
         // Information and lower go only to the log page; warnings and errors are also copied into
         // the activity feed.
         if (entry.Level < Core.Abstractions.LogLevel.Warning)

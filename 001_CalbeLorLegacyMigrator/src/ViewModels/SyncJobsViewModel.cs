@@ -62,23 +62,23 @@ public sealed class SyncJobListItem
     /// The status flags compare against enum member names, so they rely on Status holding
     /// job.Status.ToString() unchanged.
     /// </summary>
-    public bool IsFailed => Status == nameof(SyncJobStatus.Failed);
-    public bool IsCancelled => Status == nameof(SyncJobStatus.Cancelled);
+    public bool IsFailed => Status == nameof(SynchronizationJobStatus.Failed);
+    public bool IsCancelled => Status == nameof(SynchronizationJobStatus.Cancelled);
 
-    public bool IsPartiallyCompleted => Status == nameof(SyncJobStatus.PartiallyCompleted);
+    public bool IsPartiallyCompleted => Status == nameof(SynchronizationJobStatus.PartiallyCompleted);
 
     /// <summary>
     /// Queued counts as in progress together with the active phases. It feeds both RunningCount and
     /// the "In progress" filter.
     /// </summary>
-    public bool IsRunning => Status is nameof(SyncJobStatus.Running)
-        or nameof(SyncJobStatus.Retrieving)
-        or nameof(SyncJobStatus.Validating)
-        or nameof(SyncJobStatus.Synchronizing)
-        or nameof(SyncJobStatus.Verifying)
-        or nameof(SyncJobStatus.Queued);
+    public bool IsRunning => Status is nameof(SynchronizationJobStatus.Running)
+        or nameof(SynchronizationJobStatus.Retrieving)
+        or nameof(SynchronizationJobStatus.Validating)
+        or nameof(SynchronizationJobStatus.Synchronizing)
+        or nameof(SynchronizationJobStatus.Verifying)
+        or nameof(SynchronizationJobStatus.Queued);
 
-    public bool IsCompleted => Status == nameof(SyncJobStatus.Completed);
+    public bool IsCompleted => Status == nameof(SynchronizationJobStatus.Completed);
 }
 
 /// <summary>Record-level audit row.</summary>
@@ -330,8 +330,8 @@ public sealed class SyncEntityStatusItem
         Title = module switch
         {
             MigrationModule.ItemCodes => "Item codes",
-            MigrationModule.SaleInvoices => "Sent invoices",
-            MigrationModule.PurchaseInvoices => "Received invoices",
+            MigrationModule.SentInvoices => "Sent invoices",
+            MigrationModule.ReceivedInvoices => "Received invoices",
             MigrationModule.Receipts => "Receipts",
             _ => module.ToString()
         };

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Synchronization;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Abstractions;
-using CalbeLor.LegacyMigrator.Core.Synchronization.Adapters;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Providers;
 using CalbeLor.LegacyMigrator.Core.Security;
@@ -131,7 +130,7 @@ public sealed partial class SynchronizeViewModel : PageViewModel, IPageNavigatio
         // RefreshSourceSummary, ValidateThirdPartySource and BuildScope all read it from the
         // profile, so it must be written before they run.
         _state.Profile.ThirdPartyApi.SourceKind = value == SyncSourceChoice.ThirdPartyApi
-            ? SyncSourceKind.ThirdPartyRest
+            ? SyncSourceKind.ThirdPartyApi
             : default;
         // Choosing the third-party source turns on the secure API and the cloud proxy.
         // ValidateThirdPartySource rejects a third-party run when the secure API is off.
@@ -194,7 +193,7 @@ public sealed partial class SynchronizeViewModel : PageViewModel, IPageNavigatio
     private void RefreshSourceSummary()
     {
         var profile = _state.Profile;
-        if (profile.ThirdPartyApi.SourceKind == SyncSourceKind.ThirdPartyRest)
+        if (profile.ThirdPartyApi.SourceKind == SyncSourceKind.ThirdPartyApi)
         {
             var label = string.IsNullOrWhiteSpace(profile.ThirdPartyApi.ProviderCode)
                 ? profile.ThirdPartyApi.ConfigurationId.ToString("N")[..8]
@@ -229,7 +228,7 @@ public sealed partial class SynchronizeViewModel : PageViewModel, IPageNavigatio
     {
         // The page's choice is rebuilt from the profile each time it is shown, so changes made on
         // the Connections page are reflected here. Setting it also runs OnSourceChoiceChanged.
-        SourceChoice = _state.Profile.ThirdPartyApi.SourceKind == SyncSourceKind.ThirdPartyRest
+        SourceChoice = _state.Profile.ThirdPartyApi.SourceKind == SyncSourceKind.ThirdPartyApi
             ? SyncSourceChoice.ThirdPartyApi
             : SyncSourceChoice.Mssql;
         RefreshSourceSummary();
@@ -245,7 +244,7 @@ public sealed partial class SynchronizeViewModel : PageViewModel, IPageNavigatio
 
     private bool ValidateThirdPartySource()
     {
-        if (_state.Profile.ThirdPartyApi.SourceKind != SyncSourceKind.ThirdPartyRest)
+        if (_state.Profile.ThirdPartyApi.SourceKind != SyncSourceKind.ThirdPartyApi)
             return true;
         if (_state.Profile.ThirdPartyApi.ConfigurationId == Guid.Empty)
         {
@@ -458,9 +457,9 @@ public sealed partial class SynchronizeViewModel : PageViewModel, IPageNavigatio
     private SyncScope BuildScope(bool previewOnly)
     {
         var entityTypes = new HashSet<MigrationModule>();
-        if (SyncItemCodes) entityTypes.Add(MigrationModule.Items);
-        if (SyncSentInvoices) entityTypes.Add(MigrationModule.SalesInvoices);
-        if (SyncReceivedInvoices) entityTypes.Add(MigrationModule.PurchaseInvoices);
+        if (SyncItemCodes) entityTypes.Add(MigrationModule.ItemCodes);
+        if (SyncSentInvoices) entityTypes.Add(MigrationModule.SentInvoices);
+        if (SyncReceivedInvoices) entityTypes.Add(MigrationModule.ReceivedInvoices);
         if (SyncReceipts) entityTypes.Add(MigrationModule.Receipts);
 
         // The commands already check the entity selection before calling this method. This throw
@@ -470,14 +469,14 @@ public sealed partial class SynchronizeViewModel : PageViewModel, IPageNavigatio
 
         var strategy = ScopeChoice switch
         {
-            SyncScopeChoice.SinceLastSync => DateStrategy.SinceLastSync,
+            SyncScopeChoice.SinceLastSync => DateStrategy.SinceLastSuccessful,
             SyncScopeChoice.DateRange => DateStrategy.DateRange,
             SyncScopeChoice.Duration => DateStrategy.Duration,
-            SyncScopeChoice.All => DateStrategy.None,
+            SyncScopeChoice.All => DateStrategy.All,
             SyncScopeChoice.CurrentDay => DateStrategy.CurrentDay,
             SyncScopeChoice.SpecificDay => DateStrategy.SpecificDay,
             SyncScopeChoice.PreviousDay => DateStrategy.PreviousDay,
-            _ => DateStrategy.SinceLastSync
+            _ => DateStrategy.SinceLastSuccessful
         };
 
         // SpecificDay is truncated to midnight of the chosen date, and CurrentDay and PreviousDay

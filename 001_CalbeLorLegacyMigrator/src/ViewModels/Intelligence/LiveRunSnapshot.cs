@@ -12,7 +12,7 @@ public sealed class LiveRunSnapshot
     /// Has no initializer, so it stays null until a run assigns one; readers must allow for that,
     /// unlike the string members below, which start empty.
     /// </summary>
-    public string RunId { get; set; }
+    public string? RunId { get; set; }
     /// <summary>
     /// Starts as "Idle", so a snapshot built before any job reports shows that status.
     /// </summary>
