@@ -4,7 +4,7 @@ using CalbeLor.LegacyMigrator.Core.Configuration;
 
 namespace CalbeLor.LegacyMigrator.ViewModels;
 
-public sealed partial class OptionsViewModel : PageViewModel
+public sealed partial class OptionsViewModel : PageViewModel, IPageNavigationAware
 {
     private readonly AppState _state;
 
@@ -29,6 +29,16 @@ public sealed partial class OptionsViewModel : PageViewModel
     }
 
     private MigrationOptions Options => _state.Profile.Options;
+
+    /// <summary>
+    /// Other pages change the options without notice (a loaded profile, an imported package,
+    /// resume's SkipAlreadyMigrated), so every field is read again on each visit.
+    /// </summary>
+    public void OnNavigatedTo()
+    {
+        OnPropertyChanged(string.Empty);
+        RefreshBadge();
+    }
 
     public int BatchSize
     {
