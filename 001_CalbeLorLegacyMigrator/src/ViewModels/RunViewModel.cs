@@ -562,7 +562,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             Status = ConnectionStringRedactor.Redact(ex.Message);
             Badge = "Failed";
             Log.Error(ex, "Migration failed.");
-            CloseRun(MigrationPipelinePhase.FailedResumable);
+            CloseRun(MigrationPipelinePhase.Failed);
         }
         finally
         {
@@ -677,14 +677,14 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             }
         }
 
-        // The session's final status sets the phase, as on Stop; a dry run stays in DryRunning, like
+        // The session's final status sets the phase, as on Stop; a dry run stays in DryRun, like
         // a database dry run.
-        CloseRun(_state.Profile.Options.DryRun ? MigrationPipelinePhase.DryRunning : session.Status switch
+        CloseRun(_state.Profile.Options.DryRun ? MigrationPipelinePhase.DryRun : session.Status switch
         {
             MigrationSessionStatus.Completed => MigrationPipelinePhase.Completed,
             MigrationSessionStatus.Cancelled => MigrationPipelinePhase.Cancelled,
-            MigrationSessionStatus.CompletedWithMismatch => MigrationPipelinePhase.CompletedWithMismatch,
-            _ => MigrationPipelinePhase.FailedResumable
+            MigrationSessionStatus.CompletedWithMismatch => MigrationPipelinePhase.PartiallyCompleted,
+            _ => MigrationPipelinePhase.Failed
         });
         Badge = session.Status.ToString();
         CanStart = true;
