@@ -24,7 +24,7 @@ namespace CalbeLor.LegacyMigrator.Core.Adapters;
 /// cached and the extraction pages the source a second time.
 /// </para>
 /// </remarks>
-public sealed class ThirdPartyApiDocumentSource : IModuleDocumentSource
+public sealed class ThirdPartyApiDocumentSource : IModuleDocumentSource, IDisposable
 {
     /// <summary>Hard stop on paging. A vendor that ignores the cap could otherwise page forever.</summary>
     private const int MaxPages = 10000;
