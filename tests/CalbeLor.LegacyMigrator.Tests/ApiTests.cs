@@ -80,6 +80,16 @@ public sealed class ApiTests
   }
 
   [Fact]
+  public async Task A_refused_batch_ends_the_run_with_the_module_failed()
+  {
+    _profile.Options.SelectedModules = [MigrationModule.Receipts];
+    var progress = new Sink();
+    using var client = new ApiMigrationClientAdapter(Http((_, _) => (HttpStatusCode.InternalServerError, "")), new Documents(["a"]));
+    await Assert.ThrowsAsync<HttpRequestException>(() => client.RunAsync(_profile, Environment(), Guid.NewGuid(), progress));
+    Assert.Equal(ModuleState.Failed, progress.Items[^1].Modules.Single(m => m.Module == MigrationModule.Receipts).State);
+  }
+
+  [Fact]
   public async Task Third_party_pages_follow_the_continuation_token_to_the_last_page()
   {
     const string page1 = """{"records":[{"sourceKey":"R1","payload":{"receiptNumber":"R1"}}],"hasMore":true,"continuationToken":"t/2"}""";
