@@ -124,6 +124,8 @@ public sealed partial class SynchronizeViewModel : PageViewModel, IPageNavigatio
 
     public ObservableCollection<SyncKpiCard> PreviewKpis { get; } = [];
 
+    private bool _secureApiOnForThirdParty;
+
     partial void OnSourceChoiceChanged(SyncSourceChoice value)
     {
         // The source kind is stored on the shared profile, not only on this page.
@@ -132,16 +134,23 @@ public sealed partial class SynchronizeViewModel : PageViewModel, IPageNavigatio
         _state.Profile.ThirdPartyApi.SourceKind = value == SyncSourceChoice.ThirdPartyApi
             ? SyncSourceKind.ThirdPartyApi
             : default;
-        // Choosing the third-party source turns on the secure API and the cloud proxy.
+        // Choosing the third-party source turns on the secure API and the cloud proxy; going back
+        // to MSSQL turns the secure API off again when this page was the one that turned it on.
         // ValidateThirdPartySource rejects a third-party run when the secure API is off.
         // SinceLastSync is also swapped for CurrentDay here, so the third-party source never
         // starts out with an incremental scope.
         if (value == SyncSourceChoice.ThirdPartyApi)
         {
+            _secureApiOnForThirdParty |= !_state.Profile.Api.UseSecureApi;
             _state.Profile.Api.UseSecureApi = true;
             _state.Profile.ThirdPartyApi.UseCloudProxy = true;
             if (ScopeChoice == SyncScopeChoice.SinceLastSync)
                 ScopeChoice = SyncScopeChoice.CurrentDay;
+        }
+        else if (_secureApiOnForThirdParty)
+        {
+            _state.Profile.Api.UseSecureApi = false;
+            _secureApiOnForThirdParty = false;
         }
 
         RefreshSourceSummary();
