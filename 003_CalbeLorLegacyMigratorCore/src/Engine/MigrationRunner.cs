@@ -2,6 +2,7 @@ using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Pipeline;
 using CalbeLor.LegacyMigrator.Core.Profiles;
 using CalbeLor.LegacyMigrator.Core.Sessions;
+using CalbeLor.LegacyMigrator.Core.Synchronization;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Abstractions;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Infrastructure;
@@ -97,6 +98,8 @@ public sealed class MigrationRunner : IDisposable
         ArgumentNullException.ThrowIfNull(environment);
 
         var started = DateTimeOffset.UtcNow;
+        // A synchronization runs the scope's modules with the scope's batch size.
+        if (syncScope is not null) profile = SynchronizationEngine.ScopedProfile(profile, syncScope);
         // Dependency order matters because later modules read identifier mappings written by
         // earlier ones.
         var modules = ModuleDependencyGraph.Order(profile.Options.SelectedModules).ToList();
@@ -251,13 +254,14 @@ public sealed class MigrationRunner : IDisposable
                 // Incremental synchronizations continue from each module's
                 // last successful checkpoint.
                 var moduleContext = context;
+                SynchronizationCheckpoint? checkpoint = null;
                 // A per-module context is built only for since-last-successful syncs with a store;
                 // every other run shares one context.
                 if (syncScope is not null
                     && syncScope.DateStrategy == DateStrategy.SinceLastSuccessful
                     && checkpointStore is not null)
                 {
-                    var checkpoint = await checkpointStore.LoadAsync(
+                    checkpoint = await checkpointStore.LoadAsync(
                             environment.TenantId, syncScope.ConfigId, module, cancellationToken)
                         .ConfigureAwait(false);
                     moduleContext = environment.CreateContext(
@@ -265,6 +269,9 @@ public sealed class MigrationRunner : IDisposable
                 }
 
                 await RunModuleAsync(moduleContext, module, cancellationToken).ConfigureAwait(false);
+                // The checkpoint moves only after its module succeeded, and never on a dry run.
+                if (checkpoint is not null && !profile.Options.DryRun)
+                    await checkpointStore!.SaveAsync(checkpoint.Advance(_trackers[module].Snapshot(), started), cancellationToken).ConfigureAwait(false);
                 completedModules++;
                 // The sequence saved is the count of finished modules, e.g. 3 after the third. A
                 // failed save, even a cancelled one, is swallowed; the next loop check picks up

@@ -1,4 +1,5 @@
 using CalbeLor.LegacyMigrator.Core.Configuration;
+using CalbeLor.LegacyMigrator.Core.Engine;
 
 namespace CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
 
@@ -44,6 +45,14 @@ public sealed class SynchronizationCheckpoint
     public long RecordsInserted { get; set; }
     public long DuplicatesPrevented { get; set; }
     public long RecordsFailed { get; set; }
+
+    /// <summary>Records a successful run of this module that read the source up to <paramref name="watermark"/>.</summary>
+    public SynchronizationCheckpoint Advance(ModuleProgress done, DateTimeOffset watermark)
+    {
+        (LastSuccessfulUtc, WatermarkDate) = (DateTimeOffset.UtcNow, watermark);
+        (RecordsRetrieved, RecordsInserted, DuplicatesPrevented, RecordsFailed) = (done.Processed, done.Succeeded, done.DuplicatesPrevented, done.Failed);
+        return this;
+    }
 }
 
 /// <summary>What a synchronization would do, computed without writing.</summary>
