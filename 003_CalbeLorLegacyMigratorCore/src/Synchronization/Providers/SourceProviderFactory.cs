@@ -3,6 +3,8 @@ using CalbeLor.LegacyMigrator.Contracts;
 using CalbeLor.LegacyMigrator.Core.Adapters;
 using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Engine;
+using CalbeLor.LegacyMigrator.Core.Mapping;
+using CalbeLor.LegacyMigrator.Core.Schema;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Abstractions;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Infrastructure;
@@ -49,11 +51,15 @@ internal sealed class ThirdPartyApiSourceProvider : ISourceProvider
     public async Task<long> CountAsync(MigrationModule module, MigrationProfile profile, SyncScope scope, CancellationToken cancellationToken = default)
     {
         // The source reads only the profile, the scope and the checkpoint date from its context.
+        var environment = new MigrationEnvironment
+        {
+            SourceConnectionString = string.Empty, TargetConnectionString = string.Empty, TenantId = profile.Target.TenantId,
+            TargetSchema = new SchemaCatalog(new()), LegacySchema = new SchemaCatalog(new()), Lookups = LookupCache.Empty,
+        };
         var source = new ThirdPartyApiDocumentSource();
         try
         {
-            var context = SourceProviderFactory.Context(new MigrationEnvironment { TenantId = profile.Target.TenantId }, profile, scope);
-            return await source.CountAsync(module, context, cancellationToken).ConfigureAwait(false);
+            return await source.CountAsync(module, SourceProviderFactory.Context(environment, profile, scope), cancellationToken).ConfigureAwait(false);
         }
         finally
         {
