@@ -1,19 +1,31 @@
 using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Engine;
+using CalbeLor.LegacyMigrator.Core.Migrators;
 using CalbeLor.LegacyMigrator.Core.Pipeline;
 
 namespace CalbeLor.LegacyMigrator.Core.Profiles;
 
-// SKELETON (issue 4)
+/// <summary>The legacy e-invoicing database (SysDoc, SysDocPur, SysRcp, ItmTbl) migrated into a CalbeLor tenant.</summary>
 public sealed class ValviViaToCalbelorProfile : IMigrationSourceProfile
 {
+    private ValviViaToCalbelorProfile()
+    {
+    }
+
     public static ValviViaToCalbelorProfile Instance { get; } = new();
 
-    public string ProfileId => throw new NotImplementedException();
+    public string ProfileId => "ege-invoicing-to-calbelor";
 
-    public string DisplayName => throw new NotImplementedException();
+    public string DisplayName => "Legacy e-invoicing to CalbeLor";
 
-    public IModuleMigrator CreateMigrator(MigrationModule module) => throw new NotImplementedException();
+    public IModuleMigrator CreateMigrator(MigrationModule module) => module switch
+    {
+        MigrationModule.ItemCodes => throw new NotSupportedException("The Item codes migrator is not available yet."),
+        MigrationModule.SentInvoices => throw new NotSupportedException("The Sent invoices migrator is not available yet."),
+        MigrationModule.ReceivedInvoices => new ReceivedInvoiceMigrator(),
+        MigrationModule.Receipts => new ReceiptMigrator(),
+        _ => throw new ArgumentOutOfRangeException(nameof(module), module, null),
+    };
 
-    public IReadOnlyList<MigrationModule> DependsOn(MigrationModule module) => throw new NotImplementedException();
+    public IReadOnlyList<MigrationModule> DependsOn(MigrationModule module) => ModuleDependencyGraph.DefaultDependsOn(module);
 }
