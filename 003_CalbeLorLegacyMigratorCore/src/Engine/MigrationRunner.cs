@@ -20,8 +20,8 @@ namespace CalbeLor.LegacyMigrator.Core.Engine;
 /// One instance drives one run at a time; it is the object the UI holds
 /// onto between <c>Start</c> and <c>Stop</c>.
 /// <see cref="RunAsync"/> may be invoked again on the same instance once
-/// the previous run has finished. Module trackers are rebuilt at the start
-/// of every run; pausing and progress observers survive the restart.
+/// the previous run has finished. Module trackers and issues are rebuilt at
+/// the start of every run; pausing and progress observers survive the restart.
 /// Modules run one at a time in dependency order, because most of them
 /// depend on identifier mappings produced by the module before them.
 /// </remarks>
@@ -44,7 +44,7 @@ public sealed class MigrationRunner : IDisposable
     /// Beyond 100,000 issues the collector keeps counting but stops storing, which is why the
     /// result carries both the list and TotalCount.
     /// </summary>
-    private readonly IssueCollector _issues = new(maxRetained: 100_000);
+    private IssueCollector _issues = new(maxRetained: 100_000);
 
     private Guid _runId;
     private MigrationCheckpointStore? _checkpoints;
@@ -101,12 +101,15 @@ public sealed class MigrationRunner : IDisposable
         // earlier ones.
         var modules = ModuleDependencyGraph.Order(profile.Options.SelectedModules).ToList();
 
-        // Must precede the ledger and checkpoint writes below, which need these tables.
-        await MigrationSchemaBootstrap.EnsureAsync(environment.TargetConnectionString, cancellationToken)
-            .ConfigureAwait(false);
+        // Must precede the ledger and checkpoint writes below, which need these tables. A dry run
+        // writes none of them.
+        if (!profile.Options.DryRun)
+            await MigrationSchemaBootstrap.EnsureAsync(environment.TargetConnectionString, cancellationToken)
+                .ConfigureAwait(false);
 
         var ledger = new MigrationLedger(environment.TargetConnectionString);
-        _checkpoints = new MigrationCheckpointStore(environment.TargetConnectionString);
+        _checkpoints = profile.Options.DryRun ? null : new MigrationCheckpointStore(environment.TargetConnectionString);
+        _issues = new IssueCollector(maxRetained: 100_000);
 
         // Unselected modules are marked Skipped here so MarkUnfinished leaves them alone.
         _trackers.Clear();
@@ -121,7 +124,7 @@ public sealed class MigrationRunner : IDisposable
             _trackers[module] = tracker;
         }
 
-        _runId = await ledger.StartRunAsync(
+        _runId = profile.Options.DryRun ? Guid.NewGuid() : await ledger.StartRunAsync(
             environment.TenantId,
             profile.Source.Database,
             modules,
@@ -193,7 +196,7 @@ public sealed class MigrationRunner : IDisposable
 
         Exception? failure = null;
         bool cancelled = false;
-        var completedModules = 0;
+        MigrationModule? current = null;
 
         // Target key indexes and lock escalation are handled once per run
         // rather than on every batch.
@@ -264,18 +267,17 @@ public sealed class MigrationRunner : IDisposable
                         profile, _runId, _issues, statusRules, syncScope, checkpoint);
                 }
 
+                current = module;
                 await RunModuleAsync(moduleContext, module, cancellationToken).ConfigureAwait(false);
-                completedModules++;
-                // The sequence saved is the count of finished modules, e.g. 3 after the third. A
-                // failed save, even a cancelled one, is swallowed; the next loop check picks up
-                // the cancellation.
+                // The sequence saved is the module's last completed batch. A failed save, even a
+                // cancelled one, is swallowed; the next loop check picks up the cancellation.
                 await TrySaveCheckpointAsync(
-                    environment.TenantId, module, completedModules, MigrationPipelinePhase.Migrating, "Running",
+                    environment.TenantId, module, LastBatch(module), MigrationPipelinePhase.Migrating, "Running",
                     cancellationToken).ConfigureAwait(false);
             }
 
             await TrySaveCheckpointAsync(
-                environment.TenantId, modules.LastOrDefault(), completedModules,
+                environment.TenantId, current, LastBatch(current),
                 MigrationPipelinePhase.Completed, "Completed", cancellationToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
@@ -287,7 +289,7 @@ public sealed class MigrationRunner : IDisposable
             // Uses CancellationToken.None because the run token has already fired and would abort
             // this last write.
             await TrySaveCheckpointAsync(
-                environment.TenantId, default, completedModules,
+                environment.TenantId, current, LastBatch(current),
                 MigrationPipelinePhase.Cancelled, "Cancelled", CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex)
@@ -297,7 +299,7 @@ public sealed class MigrationRunner : IDisposable
             MarkUnfinished(ModuleState.Failed, ex.Message);
             Log.Error(ex, "Migration run {RunId} aborted.", _runId);
             await TrySaveCheckpointAsync(
-                environment.TenantId, default, completedModules,
+                environment.TenantId, current, LastBatch(current),
                 MigrationPipelinePhase.Failed, "Failed", CancellationToken.None).ConfigureAwait(false);
         }
 
@@ -342,7 +344,8 @@ public sealed class MigrationRunner : IDisposable
             .Select(t => t.Snapshot())
             .ToList();
 
-        await CompleteLedgerAsync(ledger, snapshots, cancelled, failure).ConfigureAwait(false);
+        if (!profile.Options.DryRun)
+            await CompleteLedgerAsync(ledger, snapshots, cancelled, failure).ConfigureAwait(false);
 
         // Final publish after the ledger write so observers get every module's terminal state.
         Publish();
@@ -398,6 +401,8 @@ public sealed class MigrationRunner : IDisposable
             Publish();
         }
     }
+
+    private int LastBatch(MigrationModule? module) => module is { } m ? _trackers[m].BatchesRecorded : 0;
 
     private static string ToolVersion =>
         typeof(MigrationRunner).Assembly.GetName().Version?.ToString() ?? "unknown";

@@ -19,6 +19,7 @@ public sealed class ModuleProgressTracker
     private long _failed;
     private long _skipped;
     private long _duplicatesPrevented;
+    private int _batches;
     private string _stage = string.Empty;
     private ModuleState _state;
 
@@ -62,10 +63,20 @@ public sealed class ModuleProgressTracker
             _failed += failed;
             _skipped += skipped;
             _duplicatesPrevented += duplicatesPrevented;
+            _batches++;
             // Processed is always the sum of the three outcomes; duplicates prevented are tallied
             // separately and never added to it. Arguments are not checked, so negative values
             // lower the counts.
             _processed += succeeded + failed + skipped;
+        }
+    }
+
+    /// <summary>Batches recorded so far; each <see cref="Record"/> call is one batch.</summary>
+    public int BatchesRecorded
+    {
+        get
+        {
+            using (_gate.EnterScope()) return _batches;
         }
     }
 

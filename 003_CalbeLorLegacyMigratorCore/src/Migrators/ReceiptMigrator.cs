@@ -411,7 +411,7 @@ public sealed class ReceiptMigrator : DocumentBatchMigrator<LegacyReceipt>
                 "SysRcp",
                 document.SysRcpId.ToString(CultureInfo.InvariantCulture),
                 "receiptNumber",
-                "DuplicateKey",
+                "MissingKey",
                 "The receipt has no receipt number, so it has no natural key to migrate under.",
                 IssueSeverity.Error));
             return null;

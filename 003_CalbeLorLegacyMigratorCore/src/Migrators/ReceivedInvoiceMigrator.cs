@@ -334,7 +334,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         {
             // internalId is not unique in this table, so without a UUID the document
             // cannot be identified or keyed.
-            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", document.InternalId, "uuid", "DuplicateKey",
+            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", document.InternalId, "uuid", "MissingKey",
                 "The received invoice has no UUID. Because internalId is not unique in this table, a UUID is required to identify the document.",
                 IssueSeverity.Error));
             return null;

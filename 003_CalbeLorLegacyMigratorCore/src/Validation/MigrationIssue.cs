@@ -85,6 +85,9 @@ public sealed record MigrationIssue(
         /// later records with any one already-seen key.</summary>
         public const string DuplicateKey = "DuplicateKey";
 
+        /// <summary>A document with no natural key to migrate under (for example, a blank receipt number or UUID).</summary>
+        public const string MissingKey = "MissingKey";
+
         /// <summary>A document with no usable lines (design.md §5.3) — rejected whole, never
         /// coerced, so the gate's line-count check cannot catch it within a valid pair.</summary>
         public const string NoLines = "NoLines";
