@@ -28,6 +28,10 @@ public sealed class BatchBuffers
     /// <summary>The row count of every table, to roll a rejected document back to.</summary>
     internal int[] Mark() => _ordered.Select(t => t.Rows.Rows.Count).ToArray();
 
+    /// <summary>The rows buffered since <paramref name="mark"/>, in table order.</summary>
+    internal IEnumerable<DataRow> RowsSince(int[] mark) =>
+        _ordered.SelectMany((t, i) => t.Rows.Rows.Cast<DataRow>().Skip(mark[i])).ToList();
+
     internal void RollbackTo(int[] mark)
     {
         for (var i = 0; i < mark.Length; i++) _ordered[i].Truncate(mark[i]);
