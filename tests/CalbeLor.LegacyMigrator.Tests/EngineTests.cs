@@ -29,7 +29,9 @@ public sealed class EngineTests : IDisposable
     {
         TableSchema[] tables =
         [
-            Table("SKitsConfigs.EGCodes", "ItemCode"), Table("EReceipts.Receipts", "Id", "ReceiptNumber", "StatusId"),
+            Table("SKitsConfigs.EGCodes", "Id", "ItemCode"), Table("SKitsConfigs.SystemCodes", "SysId", "EGCodeId"),
+            Table("EInvoices.Invoices", "Id", "Status"), Table("EInvoices.InvoiceTransactions", "Id", "EGCodeId"), Table("EInvoices.InvoiceTaxs"),
+            Table("EInvoices.InvoiceTransactionTaxs", "InvoiceTransactionId"), Table("EInvoices.InvoiceErrors", "K"), Table("EReceipts.Receipts", "Id", "ReceiptNumber", "StatusId"),
             Table("EReceipts.ReceiptTransactions", "ItemCode"), Table("EReceipts.ReceiptTaxs"), Table("EReceipts.ReceiptTransactionTaxs"),
             Table("EReceipts.ReceiptErrors"), Table("EReceivedInvoices.ReceivedInvoices", "Id", "Status"),
             Table("EReceivedInvoices.ReceivedInvoiceTransactions"), Table("EReceivedInvoices.ReceivedInvoiceTaxs"),
@@ -45,7 +47,7 @@ public sealed class EngineTests : IDisposable
         };
     }
 
-    private static MigrationRunContext Context(Action<MigrationOptions>? options = null, SyncScope? scope = null)
+    internal static MigrationRunContext Context(Action<MigrationOptions>? options = null, SyncScope? scope = null)
     {
         var profile = new MigrationProfile();
         profile.Mappings.Companies.Add(new OrgMappingEntry { LegacyId = 1, TargetId = Company });
@@ -68,7 +70,7 @@ public sealed class EngineTests : IDisposable
         Lines = itemCodes.Select((code, i) => new SysRcpLine { SysRcpTrnId = i + 1, ItemCode = code }).ToList(),
     };
 
-    private static List<DataRow> Rows(BatchBuffers buffers, string key) => buffers[key].Rows.Rows.Cast<DataRow>().ToList();
+    internal static List<DataRow> Rows(BatchBuffers buffers, string key) => buffers[key].Rows.Rows.Cast<DataRow>().ToList();
 
     [Theory]
     [InlineData(MissingItemCodePolicy.CreatePlaceholder, 1)]

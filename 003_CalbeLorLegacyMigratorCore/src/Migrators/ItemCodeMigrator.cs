@@ -167,7 +167,7 @@ public sealed class ItemCodeMigrator : DocumentBatchMigrator<LegacyItemCode>
         var itemCode = document.ItemCode.Trim();
         if (itemCode.Length == 0)
         {
-            context.Issues.Add(new MigrationIssue(Module, "ItmTbl", document.SysItemId, "itemCode", MigrationIssue.Rules.UnresolvedItemCode,
+            context.Issues.Add(new MigrationIssue(Module, "ItmTbl", document.SysItemId, "itemCode", MigrationIssue.Rules.MissingKey,
                 "The item has no item code, so it has no natural key to migrate under.", IssueSeverity.Error));
             return null;
         }

@@ -256,7 +256,7 @@ public sealed class SentInvoiceMigrator : DocumentBatchMigrator<LegacySentInvoic
         var uuid = header.Uuid;
         if (string.IsNullOrWhiteSpace(uuid))
         {
-            context.Issues.Add(new MigrationIssue(Module, "SysDoc", header.InternalId, "uuid", MigrationIssue.Rules.DuplicateKey,
+            context.Issues.Add(new MigrationIssue(Module, "SysDoc", header.InternalId, "uuid", MigrationIssue.Rules.MissingKey,
                 "The sent invoice has no UUID, so it has no natural key to migrate under.", IssueSeverity.Error));
             return null;
         }

@@ -20,8 +20,8 @@ public sealed class ValviViaToCalbelorProfile : IMigrationSourceProfile
 
     public IModuleMigrator CreateMigrator(MigrationModule module) => module switch
     {
-        MigrationModule.ItemCodes => throw new NotSupportedException("The Item codes migrator is not available yet."),
-        MigrationModule.SentInvoices => throw new NotSupportedException("The Sent invoices migrator is not available yet."),
+        MigrationModule.ItemCodes => new ItemCodeMigrator(),
+        MigrationModule.SentInvoices => new SentInvoiceMigrator(),
         MigrationModule.ReceivedInvoices => new ReceivedInvoiceMigrator(),
         MigrationModule.Receipts => new ReceiptMigrator(),
         _ => throw new ArgumentOutOfRangeException(nameof(module), module, null),
