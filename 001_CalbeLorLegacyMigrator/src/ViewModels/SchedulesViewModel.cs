@@ -869,7 +869,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
     private void NormalizeDailyTimeParts()
         => SetDailyTimeParts(SelectedDailyHour, SelectedDailyMinute);
 
-    /// <summary>Windows status of the CalbeLor.LegacyMigrator.Service background service that executes due schedules.</summary>
+    /// <summary>Windows status of the background service (CalbeLor.LegacyMigrator.Service, registered as <see cref="ServiceName"/>) that executes due schedules.</summary>
     private void RefreshServiceStatus()
     {
         try
@@ -883,14 +883,14 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
                 System.ServiceProcess.ServiceControllerStatus.Running =>
                     "Windows service is running — due schedules execute automatically in the background.",
                 System.ServiceProcess.ServiceControllerStatus.Stopped =>
-                    "Windows service is stopped — start CalbeLor.LegacyMigrator.Service to enable automatic runs.",
+                    $"Windows service is stopped — start the {ServiceName} service to enable automatic runs.",
                 _ => $"Windows service status: {controller.Status}"
             };
         }
         catch
         {
             IsServiceRunning = false;
-            ServiceStatus = "Windows service is not installed — publish and register CalbeLor.LegacyMigrator.Service.";
+            ServiceStatus = $"Windows service is not installed — publish CalbeLor.LegacyMigrator.Service and register it as {ServiceName}.";
         }
     }
 
