@@ -123,6 +123,7 @@ public sealed class SynchronizationAuditService(string? targetConnectionString) 
         }
 
         return await QueryAsync(
+            "IF OBJECT_ID('Migration.SyncJobs', 'U') IS NOT NULL\r\n" +
             $"SELECT TOP (@Limit) {JobColumns} FROM Migration.SyncJobs WHERE TenantId = @TenantId ORDER BY StartedUtc DESC;",
             p => { p.AddWithValue("@Limit", limit); p.AddWithValue("@TenantId", tenantId); },
             r => new SynchronizationJob
@@ -149,6 +150,7 @@ public sealed class SynchronizationAuditService(string? targetConnectionString) 
     {
         if (_connectionString is null) return [];
         return await QueryAsync(
+            "IF OBJECT_ID('Migration.SyncRecordAudits', 'U') IS NOT NULL\r\n" +
             "SELECT Entity, SourceIdentifier, Operation, Status, ErrorMessage, TimestampUtc FROM Migration.SyncRecordAudits WHERE JobId = @JobId ORDER BY Id;",
             p => p.AddWithValue("@JobId", jobId),
             r => new SyncRecordAudit(

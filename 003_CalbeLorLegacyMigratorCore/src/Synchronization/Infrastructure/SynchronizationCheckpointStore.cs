@@ -96,7 +96,8 @@ public sealed class SynchronizationCheckpointStore : ISynchronizationCheckpointS
         List<SynchronizationCheckpoint> list = [];
         await using SqlConnection connection = new(_connectionString);
         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
-        await using SqlCommand command = new($"SELECT {Columns} FROM Migration.SyncCheckpoints WHERE TenantId = @TenantId;", connection);
+        await using SqlCommand command = new(
+            "IF OBJECT_ID('Migration.SyncCheckpoints', 'U') IS NOT NULL\r\n" + $"SELECT {Columns} FROM Migration.SyncCheckpoints WHERE TenantId = @TenantId;", connection);
         command.Parameters.AddWithValue("@TenantId", tenantId);
         await using SqlDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
