@@ -89,11 +89,12 @@ public sealed class ReadinessTests : IDisposable
     }
 
     [Fact]
-    public void Ledger_overlap_turns_already_migrated_receipts_into_skips()
+    public void Ledger_overlap_turns_already_migrated_documents_into_skips()
     {
-        var receipts = new object[] { Receipt("R1"), Receipt("R2"), Receipt("R3") };
+        // A sent invoice carries its uuid on its header.
+        var documents = new object[] { Receipt("R1"), Receipt("R2"), Receipt("R3"), new LegacySentInvoice { Header = new() { Uuid = "U1" } } };
 
-        Assert.Equal((1L, 3L), DryRunEstimator.ApplyLedgerOverlap(3, 1, receipts, ["R1", "R3"]));
+        Assert.Equal((1L, 4L), DryRunEstimator.ApplyLedgerOverlap(4, 1, documents, ["R1", "R3", "U1"]));
     }
 
     private static LegacyReceipt Receipt(string number) => new() { Header = [], SysRcpId = 1, ReceiptNumber = number };

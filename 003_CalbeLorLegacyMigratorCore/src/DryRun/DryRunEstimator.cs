@@ -4,6 +4,7 @@ using CalbeLor.LegacyMigrator.Contracts;
 using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Engine;
 using CalbeLor.LegacyMigrator.Core.Host;
+using CalbeLor.LegacyMigrator.Core.Migrators;
 using CalbeLor.LegacyMigrator.Core.Pipeline;
 using CalbeLor.LegacyMigrator.Core.Synchronization;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
@@ -274,14 +275,19 @@ public static class DryRunEstimator
 
     /// <summary>
     /// Returns the first non-blank value among the listed property names, checked in that order, so
-    /// "SourceKey" wins over "Id". ReceiptNumber is the receipts' source key. It returns null for a
-    /// null document or when none of the properties holds text.
+    /// "SourceKey" wins over "Id". ReceiptNumber is the receipts' source key; a sent invoice's keys are
+    /// on its header. It returns null for a null document or when none of the properties holds text.
     /// </summary>
     internal static string? ExtractPreviewKey(object? document)
     {
         if (document is null)
         {
             return null;
+        }
+
+        if (document is LegacySentInvoice sent)
+        {
+            document = sent.Header;
         }
 
         foreach (var name in new[] { "SourceKey", "Uuid", "InternalId", "ReceiptNumber", "Id", "Code", "ItemCode" })
