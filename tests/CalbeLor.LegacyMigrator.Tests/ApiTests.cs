@@ -107,6 +107,22 @@ public sealed class ApiTests
   }
 
   [Fact]
+  public async Task A_scoped_run_uploads_the_third_party_documents_of_its_window()
+  {
+    _profile.Options.SelectedModules = [MigrationModule.Receipts];
+    var http = Http((url, _) => (HttpStatusCode.OK, url.Contains("/third-party/")
+      ? """{"records":[{"sourceKey":"R1","payload":{"receiptNumber":"R1"}}],"hasMore":false}"""
+      : """{"succeeded":1,"status":"Completed"}"""));
+    using var source = new ThirdPartyApiDocumentSource(new ThirdPartyApiSyncClient(http));
+    using var client = new ApiMigrationClientAdapter(http, source);
+
+    await client.RunAsync(_profile, Environment(), Guid.NewGuid(), null, default, new SyncScope { DateStrategy = DateStrategy.CurrentDay });
+
+    Assert.Contains("&from=", _requests[0].Url);
+    Assert.Equal("R1", JsonDocument.Parse(_requests[1].Body).RootElement.GetProperty("documents")[0].GetProperty("ReceiptNumber").GetString());
+  }
+
+  [Fact]
   public void Translator_maps_a_receipt_and_an_invoice_and_recovers_netted_fees()
   {
     var settings = new ThirdPartyApiSourceSettings { DefaultComId = 7 };

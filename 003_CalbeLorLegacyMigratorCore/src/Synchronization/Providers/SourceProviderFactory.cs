@@ -50,22 +50,23 @@ internal sealed class ThirdPartyApiSourceProvider : ISourceProvider
 
     public async Task<long> CountAsync(MigrationModule module, MigrationProfile profile, SyncScope scope, CancellationToken cancellationToken = default)
     {
-        // The source reads only the profile, the scope and the checkpoint date from its context.
-        var environment = new MigrationEnvironment
-        {
-            SourceConnectionString = string.Empty, TargetConnectionString = string.Empty, TenantId = profile.Target.TenantId,
-            TargetSchema = new SchemaCatalog(new()), LegacySchema = new SchemaCatalog(new()), Lookups = LookupCache.Empty,
-        };
         var source = new ThirdPartyApiDocumentSource();
         try
         {
-            return await source.CountAsync(module, SourceProviderFactory.Context(environment, profile, scope), cancellationToken).ConfigureAwait(false);
+            return await source.CountAsync(module, SourceProviderFactory.Context(Environment(profile), profile, scope), cancellationToken).ConfigureAwait(false);
         }
         finally
         {
             source.Dispose();
         }
     }
+
+    /// <summary>The source reads only the profile, the scope and the checkpoint date from its context: no database.</summary>
+    internal static MigrationEnvironment Environment(MigrationProfile profile) => new()
+    {
+        SourceConnectionString = string.Empty, TargetConnectionString = string.Empty, TenantId = profile.Target.TenantId,
+        TargetSchema = new SchemaCatalog(new()), LegacySchema = new SchemaCatalog(new()), Lookups = LookupCache.Empty,
+    };
 
     /// <summary>Fetches one record of today's sent invoices.</summary>
     public async Task TestConnectionAsync(MigrationProfile profile, CancellationToken cancellationToken = default)
@@ -103,7 +104,10 @@ public sealed class DatabaseDestinationProvider : IDestinationProvider
     }
 }
 
-/// <summary>Uploads through the Secure Migration API; checkpoints for incremental scopes are kept locally.</summary>
+/// <summary>
+/// Uploads the scope's documents, from the legacy database or the third-party source, through the Secure Migration
+/// API; checkpoints for incremental scopes are kept locally.
+/// </summary>
 public sealed class RestApiDestinationProvider : IDestinationProvider
 {
     public SyncDestinationKind Kind => SyncDestinationKind.RestApi;
@@ -117,8 +121,13 @@ public sealed class RestApiDestinationProvider : IDestinationProvider
 
     public async Task<SynchronizationJobResult> ExecuteAsync(MigrationProfile profile, SyncScope scope, SynchronizationJob job, Action<SynchronizationJob>? onProgress = null, CancellationToken cancellationToken = default)
     {
-        MigrationEnvironment environment = await MigrationEnvironment.LoadSourceForApiClientAsync(profile, cancellationToken).ConfigureAwait(false);
-        using var client = new ApiMigrationClientAdapter();
+        bool thirdParty = scope.SourceKind == SyncSourceKind.ThirdPartyApi;
+        MigrationEnvironment environment = thirdParty
+            ? ThirdPartyApiSourceProvider.Environment(profile)
+            : await MigrationEnvironment.LoadSourceForApiClientAsync(profile, cancellationToken).ConfigureAwait(false);
+        using var documents = thirdParty ? new ThirdPartyApiDocumentSource() : null;
+        using var client = new ApiMigrationClientAdapter(documents: documents);
+        var store = new SynchronizationCheckpointStore();
         Guid migrationId = (await client.CreateSessionAsync(profile, cancellationToken).ConfigureAwait(false)).MigrationId;
         IReadOnlyList<ModuleProgress> modules = [];
         var progress = new InlineProgress(snapshot =>
@@ -126,7 +135,7 @@ public sealed class RestApiDestinationProvider : IDestinationProvider
             modules = snapshot.Modules;
             DestinationProgress.Track(job, snapshot, profile, onProgress);
         });
-        MigrationSessionDto session = await client.RunAsync(profile, environment, migrationId, progress, cancellationToken).ConfigureAwait(false);
+        MigrationSessionDto session = await client.RunAsync(profile, environment, migrationId, progress, cancellationToken, scope, store).ConfigureAwait(false);
         switch (session.Status)
         {
             case MigrationSessionStatus.Cancelled: throw new OperationCanceledException(cancellationToken);
@@ -141,10 +150,9 @@ public sealed class RestApiDestinationProvider : IDestinationProvider
         job.RecordsProcessed = Math.Max(job.RecordsProcessed, job.RecordsInserted + job.RecordsSkipped + job.ValidationFailures);
         if (scope.DateStrategy == DateStrategy.SinceLastSuccessful && !profile.Options.DryRun)
         {
-            var store = new SynchronizationCheckpointStore();
             foreach (ModuleProgress done in modules.Where(m => m.State == ModuleState.Completed))
             {
-                SynchronizationCheckpoint checkpoint = await store.LoadAsync(job.TenantId, scope.ConfigId, done.Module, cancellationToken).ConfigureAwait(false);
+                SynchronizationCheckpoint checkpoint = await store.LoadAsync(environment.TenantId, scope.ConfigId, done.Module, cancellationToken).ConfigureAwait(false);
                 await store.SaveAsync(checkpoint.Advance(done, job.StartedUtc), cancellationToken).ConfigureAwait(false);
             }
         }
