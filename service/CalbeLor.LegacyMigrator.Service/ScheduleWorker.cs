@@ -58,7 +58,7 @@ public sealed class ScheduleWorker(ILogger<ScheduleWorker> logger, IConfiguratio
             {
                 MigrationProfile profile = await _profiles.LoadAsync(schedule.ProfileName, stoppingToken)
                     ?? throw new InvalidOperationException($"Profile '{schedule.ProfileName}' was not found.");
-                var result = await _engine.ExecuteAsync(profile, ToScope(schedule), stoppingToken);
+                var result = await _engine.ExecuteAsync(profile, schedule.ToScope(), stoppingToken);
                 status = result.Job.Status;
                 logger.Log(status == SynchronizationJobStatus.Failed ? LogLevel.Warning : LogLevel.Information,
                     "Schedule {Name}: {Summary}", schedule.Name, SyncErrorMessages.RunSummary(result));
@@ -78,18 +78,4 @@ public sealed class ScheduleWorker(ILogger<ScheduleWorker> logger, IConfiguratio
                 current.Name, current.LastRunStatus, current.NextRunUtc, current.ConsecutiveFailures);
         }
     }
-
-    private static SyncScope ToScope(SynchronizationSchedule schedule) => new()
-    {
-        ConfigId = schedule.ConfigId,
-        SourceKind = schedule.Source,
-        Destination = schedule.Destination,
-        DateStrategy = schedule.DateStrategy,
-        DateFrom = schedule.ScopeDateFrom,
-        DateTo = schedule.ScopeDateTo,
-        Duration = schedule.ScopeDuration,
-        EntityTypes = [.. schedule.EntityTypes],
-        BatchSize = schedule.BatchSize,
-        UpsertMode = schedule.UpsertMode,
-    };
 }

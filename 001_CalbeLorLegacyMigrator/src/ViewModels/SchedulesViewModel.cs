@@ -540,7 +540,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         RunNowCommand.NotifyCanExecuteChanged();
         try
         {
-            var scope = BuildScope(schedule);
+            var scope = schedule.ToScope();
             var result = await _engine.ExecuteAsync(_state.Profile, scope);
             // The run stamps and the next run are written onto the schedule object itself. For a
             // list item, that is the instance held in the list.
@@ -742,25 +742,6 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
                 InitialDelay = source.RetryPolicy.InitialDelay,
                 MaxDelay = source.RetryPolicy.MaxDelay
             }
-        };
-
-    /// <summary>
-    /// The scope carries only data selection and write settings. Frequency, active window and retry
-    /// policy stay with the schedule.
-    /// </summary>
-    private static SyncScope BuildScope(SynchronizationSchedule schedule)
-        => new()
-        {
-            ConfigId = schedule.ConfigId,
-            SourceKind = schedule.Source,
-            Destination = schedule.Destination,
-            DateStrategy = schedule.DateStrategy,
-            DateFrom = schedule.ScopeDateFrom,
-            DateTo = schedule.ScopeDateTo,
-            Duration = schedule.ScopeDuration,
-            EntityTypes = [.. schedule.EntityTypes],
-            BatchSize = schedule.BatchSize,
-            UpsertMode = schedule.UpsertMode
         };
 
     private void UpdateEditorSummary()

@@ -35,6 +35,24 @@ public sealed class SynchronizationSchedule
     public int ConsecutiveFailures { get; set; }
 
     /// <summary>
+    /// The scope carries only data selection and write settings. Frequency, active window and retry
+    /// policy stay with the schedule.
+    /// </summary>
+    public SyncScope ToScope() => new()
+    {
+        ConfigId = ConfigId,
+        SourceKind = Source,
+        Destination = Destination,
+        DateStrategy = DateStrategy,
+        DateFrom = ScopeDateFrom,
+        DateTo = ScopeDateTo,
+        Duration = ScopeDuration,
+        EntityTypes = [.. EntityTypes],
+        BatchSize = BatchSize,
+        UpsertMode = UpsertMode
+    };
+
+    /// <summary>
     /// Builds a one-line summary such as "SentInvoices, Receipts: MSSQL → database every 30 minutes
     /// (from the last successful checkpoint).".
     /// </summary>
