@@ -50,7 +50,7 @@ internal sealed record ModuleTables(
 {
     public static ModuleTables For(MigrationModule module) => module switch
     {
-        MigrationModule.ItemCodes => new("ItmTbl", null, [], null, null, "SKitsConfigs", "EGCodes", null),
+        MigrationModule.ItemCodes => new("ItmTbl", null, ["ComID"], null, null, "SKitsConfigs", "EGCodes", null),
         MigrationModule.SentInvoices => new("SysDoc", "uuid", ["ComID", "BrnID"], "SysDocTrn", "totalAmount", "EInvoices", "Invoices", "TotalAmount"),
         MigrationModule.ReceivedInvoices => new("SysDocPur", "uuid", ["ComID"], "SysDocPurTrn", "total", "EReceivedInvoices", "ReceivedInvoices", "Total"),
         MigrationModule.Receipts => new("SysRcp", "receiptNumber", ["ComID", "BrnID"], "SysRcpTrn", "totalAmount", "EReceipts", "Receipts", "TotalAmount"),
