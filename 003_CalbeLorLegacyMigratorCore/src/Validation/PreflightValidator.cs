@@ -62,8 +62,10 @@ public static class PreflightValidator
                     : new("Modules", PreflightStatus.Passed, string.Join(", ", modules)),
         };
 
-        // The target tables the selected modules write; every module resolves item codes against EGCodes.
+        // The target tables the selected modules write; every module resolves item codes against EGCodes, and the
+        // item codes module also writes SystemCodes.
         List<string> required = modules.Count == 0 ? [] : [.. TargetLockEscalation.TablesFor(modules), "SKitsConfigs.EGCodes"];
+        if (modules.Contains(MigrationModule.ItemCodes)) required.Add("SKitsConfigs.SystemCodes");
         var missingTarget = required.Where(t => environment.TargetSchema.Find(t.Split('.')[0], t.Split('.')[1]) is null).ToList();
         checks.Add(Check("Target schema", missingTarget, PreflightStatus.Blocked,
             $"Missing target table(s); run the application once against this tenant database: {string.Join(", ", missingTarget)}.",
