@@ -17,7 +17,7 @@ public sealed class MappingDocumentStore
     /// Loading uses the same options, so saved files must keep camelCase keys and enums written as
     /// names. Null properties are left out of the file.
     /// </summary>
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Logging;
 using CalbeLor.LegacyMigrator.Core.Mapping;
@@ -13,14 +12,6 @@ namespace CalbeLor.LegacyMigrator.Core.Packages;
 /// </summary>
 public static class MigrationPackageExporter
 {
-    internal static readonly JsonSerializerOptions JsonOptions = new()
-    {
-        WriteIndented = true,
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-        Converters = { new JsonStringEnumConverter() },
-    };
-
     /// <summary>The item-code catalogue is shared by every document, so only documents roll back, and only through the ledger.</summary>
     public static IReadOnlyDictionary<string, RollbackCapability> DefaultRollbackPolicies() =>
         Enum.GetValues<MigrationModule>().ToDictionary(
@@ -60,7 +51,7 @@ public static class MigrationPackageExporter
         path ??= MigrationLog.ReportPath("package", "json");
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         await using var stream = File.Create(path);
-        await JsonSerializer.SerializeAsync(stream, package, JsonOptions, cancellationToken).ConfigureAwait(false);
+        await JsonSerializer.SerializeAsync(stream, package, MappingDocumentStore.JsonOptions, cancellationToken).ConfigureAwait(false);
         return path;
     }
 }
@@ -70,7 +61,7 @@ public static class MigrationPackageImporter
     public static async Task<MigrationPackage> LoadAsync(string path, CancellationToken cancellationToken = default)
     {
         await using var stream = File.OpenRead(path);
-        return await JsonSerializer.DeserializeAsync<MigrationPackage>(stream, MigrationPackageExporter.JsonOptions, cancellationToken).ConfigureAwait(false)
+        return await JsonSerializer.DeserializeAsync<MigrationPackage>(stream, MappingDocumentStore.JsonOptions, cancellationToken).ConfigureAwait(false)
             ?? throw new InvalidDataException("The file holds no migration package.");
     }
 
