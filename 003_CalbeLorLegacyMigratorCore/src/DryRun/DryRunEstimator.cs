@@ -35,7 +35,7 @@ public static class DryRunEstimator
         var lineage = new TransformLineageSampler(maxSamples: 80);
         var runId = Guid.NewGuid();
         var mappings = StatusMappingRules.LoadOrDefault();
-        var context = environment.CreateContext(dryProfile, runId, issues, mappings);
+        var context = environment.ForDryRun().CreateContext(dryProfile, runId, issues, mappings);
         context.Lineage = lineage;
 
         long creates = 0, errors = 0, skips = 0, bytes = 0;

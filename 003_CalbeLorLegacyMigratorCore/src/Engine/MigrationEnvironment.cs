@@ -81,6 +81,16 @@ public sealed class MigrationEnvironment
         return (tenant.HasDedicatedDatabase ? tenant.ConnectionString : registry, tenant.Id);
     }
 
+    /// <summary>
+    /// This environment with its own item and system codes, for one dry run: the codes it stages were never
+    /// written, so a later run on this environment must not resolve to them.
+    /// </summary>
+    internal MigrationEnvironment ForDryRun() => new()
+    {
+        SourceConnectionString = SourceConnectionString, TargetConnectionString = TargetConnectionString, TenantId = TenantId,
+        TargetSchema = TargetSchema, LegacySchema = LegacySchema, Lookups = Lookups.WithOwnCodes(),
+    };
+
     public MigrationRunContext CreateContext(
         MigrationProfile profile, Guid runId, IssueCollector issues, StatusMappingRules statusRules,
         SyncScope? syncScope = null, SynchronizationCheckpoint? checkpoint = null) => new()

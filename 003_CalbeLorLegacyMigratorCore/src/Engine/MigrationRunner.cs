@@ -100,6 +100,8 @@ public sealed class MigrationRunner : IDisposable
         var started = DateTimeOffset.UtcNow;
         // A synchronization runs the scope's modules with the scope's batch size.
         if (syncScope is not null) profile = SynchronizationEngine.ScopedProfile(profile, syncScope);
+        // A dry run promotes the codes it stages into its own copy of the lookups, never the caller's.
+        if (profile.Options.DryRun) environment = environment.ForDryRun();
         // Dependency order matters because later modules read identifier mappings written by
         // earlier ones.
         var modules = ModuleDependencyGraph.Order(profile.Options.SelectedModules).ToList();

@@ -43,6 +43,9 @@ public sealed class CodeLookup
     public Guid? ResolveOrDefault(string? code)
         => TryResolve(code, out Guid id) ? id : DefaultId;
 
+    /// <summary>A separate lookup holding the same codes; codes registered on either stay out of the other.</summary>
+    internal CodeLookup Copy() => new(TableName, _byCode, DefaultId);
+
     public void Register(string code, Guid id)
     {
         if (string.IsNullOrWhiteSpace(code)) return;

@@ -447,6 +447,11 @@ public sealed class LookupCache
         return new CodeLookup($"SKitsConfigs.{table}", byCode, defaultId);
     }
 
+    /// <summary>This cache with its own item and system codes, so codes a dry run promotes stay out of this one.</summary>
+    internal LookupCache WithOwnCodes() => new(
+        ActivityTypes, CountryCodes, CurrencyCodes, UnitTypes, TaxTypes, TaxSubTypes, OrderDeliveryModes, PaymentMethods,
+        ItemCodes.Copy(), SystemCodes.Copy(), CompanyActivityTypes, ExistingBranchIds, CompanyDefaultBranches, ItemCodeAliases);
+
     /// <summary>An empty cache, for tests and for targets that have not yet been reference-seeded.</summary>
     public static LookupCache Empty { get; } = new(
         new CodeLookup("ActivityTypes", new Dictionary<string, Guid>(), null),
