@@ -96,7 +96,9 @@ public sealed class SynchronizationCheckpointStore : ISynchronizationCheckpointS
         List<SynchronizationCheckpoint> list = [];
         await using SqlConnection connection = new(_connectionString);
         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
-        await using SqlCommand command = new($"SELECT {Columns} FROM Migration.SyncCheckpoints WHERE TenantId = @TenantId;", connection);
+        // A dry run creates no tables, so a preview on a target never synchronized finds none.
+        await using SqlCommand command = new(
+            $"IF OBJECT_ID('Migration.SyncCheckpoints', 'U') IS NULL RETURN;\r\nSELECT {Columns} FROM Migration.SyncCheckpoints WHERE TenantId = @TenantId;", connection);
         command.Parameters.AddWithValue("@TenantId", tenantId);
         await using SqlDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
