@@ -50,10 +50,12 @@ public static class DryRunEstimator
         foreach (var module in ordered)
         {
             cancellationToken.ThrowIfCancellationRequested();
+            // Destination keys only, as in the runner's dry run: the ledger's probe clears a stale ledger, which is a
+            // write, and fails on a target no run has prepared yet.
             HashSet<string> alreadyMigrated = await LoadSkipKeysForModuleAsync(
                 environment,
                 module,
-                dryProfile.Options.SkipAlreadyMigrated,
+                includeLedgerKeys: false,
                 cancellationToken).ConfigureAwait(false);
 
             // Batches are capped at 200 documents even when the profile's BatchSize is larger. A
