@@ -123,6 +123,8 @@ public sealed class SynchronizationAuditService(string? targetConnectionString) 
         }
 
         return await QueryAsync(
+            // A target no synchronization has reached yet has no history table: no jobs.
+            "IF OBJECT_ID('Migration.SyncJobs', 'U') IS NULL RETURN;\r\n" +
             $"SELECT TOP (@Limit) {JobColumns} FROM Migration.SyncJobs WHERE TenantId = @TenantId ORDER BY StartedUtc DESC;",
             p => { p.AddWithValue("@Limit", limit); p.AddWithValue("@TenantId", tenantId); },
             r => new SynchronizationJob
