@@ -4,6 +4,7 @@ using CalbeLor.LegacyMigrator.Contracts;
 using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Engine;
 using CalbeLor.LegacyMigrator.Core.Host;
+using CalbeLor.LegacyMigrator.Core.Migrators;
 using CalbeLor.LegacyMigrator.Core.Pipeline;
 using CalbeLor.LegacyMigrator.Core.Synchronization;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
@@ -34,7 +35,7 @@ public static class DryRunEstimator
         var lineage = new TransformLineageSampler(maxSamples: 80);
         var runId = Guid.NewGuid();
         var mappings = StatusMappingRules.LoadOrDefault();
-        var context = environment.CreateContext(dryProfile, runId, issues, mappings);
+        var context = environment.ForDryRun().CreateContext(dryProfile, runId, issues, mappings);
         context.Lineage = lineage;
 
         long creates = 0, errors = 0, skips = 0, bytes = 0;
@@ -49,10 +50,12 @@ public static class DryRunEstimator
         foreach (var module in ordered)
         {
             cancellationToken.ThrowIfCancellationRequested();
+            // Destination keys only, as in the runner's dry run: the ledger's probe clears a stale ledger, which is a
+            // write, and fails on a target no run has prepared yet.
             HashSet<string> alreadyMigrated = await LoadSkipKeysForModuleAsync(
                 environment,
                 module,
-                dryProfile.Options.SkipAlreadyMigrated,
+                includeLedgerKeys: false,
                 cancellationToken).ConfigureAwait(false);
 
             // Batches are capped at 200 documents even when the profile's BatchSize is larger. A
@@ -274,14 +277,19 @@ public static class DryRunEstimator
 
     /// <summary>
     /// Returns the first non-blank value among the listed property names, checked in that order, so
-    /// "SourceKey" wins over "Id". ReceiptNumber is the receipts' source key. It returns null for a
-    /// null document or when none of the properties holds text.
+    /// "SourceKey" wins over "Id". ReceiptNumber is the receipts' source key; a sent invoice's keys are
+    /// on its header. It returns null for a null document or when none of the properties holds text.
     /// </summary>
     internal static string? ExtractPreviewKey(object? document)
     {
         if (document is null)
         {
             return null;
+        }
+
+        if (document is LegacySentInvoice sent)
+        {
+            document = sent.Header;
         }
 
         foreach (var name in new[] { "SourceKey", "Uuid", "InternalId", "ReceiptNumber", "Id", "Code", "ItemCode" })
