@@ -24,7 +24,7 @@ public sealed class SyncJobListItem
         // The "N" format gives 32 hex digits with no hyphens. The first 8 serve as a short display
         // id.
         JobId = job.JobId.ToString("N")[..8];
-        Source = "MSSQL";
+        Source = job.Scope.SourceKind == SyncSourceKind.ThirdPartyApi ? "Third-Party API" : "MSSQL";
         Destination = job.Scope.Destination == SyncDestinationKind.RestApi ? "REST API" : "Database";
         Started = job.StartedUtc.ToLocalTime().ToString("g");
         StartedRelative = RelativeTimeFormatter.FormatAgo(job.StartedUtc);
