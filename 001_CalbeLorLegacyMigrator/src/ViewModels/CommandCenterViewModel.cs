@@ -775,8 +775,8 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             var samples = await _analytics.GetThroughputAsync(SelectedHistoricalRun.Id);
             Replace(ThroughputPoints, samples.Select(s => new ThroughputPoint(s.CapturedAtUtc, s.RecordsPerSecond, s.ProcessedCumulative)).ToList());
             // This refresh runs with the historical samples already in ThroughputPoints, so the
-            // aggregator sees that run's curve.
-            await RefreshDashboardAsync();
+            // aggregator sees that run's curve. It does not reload RecentRuns, which would drop the selection.
+            RefreshDashboard();
         }
         catch (Exception ex)
         {
