@@ -190,6 +190,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
     {
         IsPreparing = true;
         CanStart = false;
+        Badge = string.Empty;
         PreflightChecks.Clear();
         OnPropertyChanged(nameof(MigrationChannelSummary));
         Status = _state.Profile.Api.UseSecureApi
@@ -285,8 +286,8 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 return;
             }
 
-            // CanStart was cleared at the start and readiness may have set Blocked; only a badge
-            // still not Blocked turns Start back on.
+            // CanStart and Badge were cleared at the start and readiness may have set Blocked; only
+            // a badge still not Blocked turns Start back on.
             if (Badge != "Blocked")
             {
                 CanStart = true;
