@@ -37,7 +37,8 @@ public sealed class EngineTests : IDisposable
             Table("EReceivedInvoices.ReceivedInvoiceTransactions"), Table("EReceivedInvoices.ReceivedInvoiceTaxs"),
             Table("EReceivedInvoices.ReceivedInvoiceTransactionTaxs", "ReceivedInvoiceTransactionId"), Table("EReceivedInvoices.ReceivedInvoiceErrorss"),
         ];
-        var lookups = LookupCache.CreateForTests(new HashSet<Guid> { Branch }, new Dictionary<Guid, Guid> { [Company] = Branch });
+        // Own item and system codes: the test cache's one shared lookup would resolve a SysId as an item code.
+        var lookups = LookupCache.CreateForTests(new HashSet<Guid> { Branch }, new Dictionary<Guid, Guid> { [Company] = Branch }).WithOwnCodes();
         foreach (var lookup in new[] { lookups.ActivityTypes, lookups.CountryCodes, lookups.CurrencyCodes, lookups.OrderDeliveryModes, lookups.PaymentMethods })
             lookup.Register("A", Guid.NewGuid());
         return new()

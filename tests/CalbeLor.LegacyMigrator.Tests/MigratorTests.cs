@@ -43,6 +43,24 @@ public sealed class MigratorTests
     }
 
     [Fact]
+    public void A_system_code_promoted_in_one_batch_resolves_by_its_sys_id_in_the_next()
+    {
+        var context = Context(o => o.MissingItemCode = MissingItemCodePolicy.QuarantineDocument);
+        var items = (IDocumentBatchHooks)new ItemCodeMigrator();
+        Assert.Equal(1, items.TransformBatch(context, [Item()], items.CreateBuffersFor(context)).Succeeded);
+
+        var invoices = (IDocumentBatchHooks)new SentInvoiceMigrator();
+        var buffers = invoices.CreateBuffersFor(context);
+        var invoice = new LegacySentInvoice
+        {
+            Header = new() { Uuid = "U1", InternalId = "I1", ComId = 1, DateTimeIssued = 20240115103000m },
+            Lines = [new SysDocLine { InternalCode = "1", ItemCode = "r-9" }],
+        };
+        Assert.Equal(1, invoices.TransformBatch(context, [invoice], buffers).Succeeded);
+        Assert.Equal(context.IdFor("SKitsConfigs.EGCodes", "EG-1").ToString(), Assert.Single(Rows(buffers, "lines"))["EGCodeId"]);
+    }
+
+    [Fact]
     public void A_sent_invoice_buffers_header_lines_taxes_and_errors_and_a_blank_uuid_is_a_missing_key()
     {
         var context = Context();

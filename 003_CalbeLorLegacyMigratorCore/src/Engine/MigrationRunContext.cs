@@ -61,19 +61,26 @@ public sealed class MigrationRunContext
     /// <summary>System codes discovered during this run, awaiting promotion.</summary>
     public PendingCodeRegistry PendingSystemCodes { get; } = new();
 
+    /// <summary>SysId -> the EG code and item code of a system code staged in this run, promoted as an alias with it.</summary>
+    public Dictionary<string, (Guid EgCodeId, string ItemCode)> PendingSystemCodeAliases { get; } = new(StringComparer.OrdinalIgnoreCase);
+
     /// <summary>Drops buffered pending codes.</summary>
     public void ClearPendingCodes()
     {
         // Discards the buffered codes without promoting them into Lookups.
         PendingItemCodes.Clear();
         PendingSystemCodes.Clear();
+        PendingSystemCodeAliases.Clear();
     }
 
     /// <summary>Folds this run's pending codes into the shared lookup cache.</summary>
     public void PromotePendingCodes()
     {
-        // Pending registries are not cleared here; call ClearPendingCodes separately if they
-        // should be emptied.
+        // A staged SysId also resolves as an alias of its EG code from now on; one whose system code was
+        // rolled back is no longer pending and is dropped.
+        foreach (var (sysId, (egCodeId, itemCode)) in PendingSystemCodeAliases)
+            if (PendingSystemCodes.TryGet(sysId, out _)) Lookups.ItemCodeAliases.Register(sysId, egCodeId, itemCode);
+        PendingSystemCodeAliases.Clear();
         PendingItemCodes.PromoteInto(Lookups.ItemCodes);
         PendingSystemCodes.PromoteInto(Lookups.SystemCodes);
     }

@@ -10,9 +10,9 @@ namespace CalbeLor.LegacyMigrator.Core.Mapping;
 public sealed class EgCodeAliasLookup
 {
     /// <summary>
-    /// A shared instance with no aliases; TryResolve on it always returns false.
+    /// A new instance with no aliases, so aliases registered on one empty lookup stay out of every other.
     /// </summary>
-    public static EgCodeAliasLookup Empty { get; } = new(
+    public static EgCodeAliasLookup Empty => new(
         Array.Empty<(string Alias, Guid EgCodeId, string ItemCode)>(),
         Array.Empty<(string Alias, Guid EgCodeId, string ItemCode)>());
 
@@ -38,6 +38,15 @@ public sealed class EgCodeAliasLookup
             _ = _byAlias.TryAdd(alias, (egCodeId, itemCode));
         }
     }
+
+    /// <summary>Makes a system code written during the run resolve by its SysId; it replaces any entry of that key.</summary>
+    public void Register(string sysId, Guid egCodeId, string itemCode)
+    {
+        if (!string.IsNullOrWhiteSpace(sysId) && !string.IsNullOrWhiteSpace(itemCode)) _byAlias[sysId.Trim()] = (egCodeId, itemCode.Trim());
+    }
+
+    /// <summary>A separate lookup holding the same aliases; aliases registered on either stay out of the other.</summary>
+    internal EgCodeAliasLookup Copy() => new(_byAlias.Select(a => (a.Key, a.Value.EgCodeId, a.Value.ItemCode)), []);
 
     /// <summary>The number of resolvable aliases.</summary>
     public int Count => _byAlias.Count;

@@ -36,7 +36,7 @@ public sealed class LookupCache
         IReadOnlyDictionary<Guid, Guid> companyDefaultBranches,
         EgCodeAliasLookup? itemCodeAliases = null)
     {
-        // A null alias lookup becomes the shared empty one, so callers never need a null check.
+        // A null alias lookup becomes an empty one, so callers never need a null check.
         ItemCodeAliases = itemCodeAliases ?? EgCodeAliasLookup.Empty;
         CompanyActivityTypes = companyActivityTypes;
         ActivityTypes = activityTypes;
@@ -447,10 +447,10 @@ public sealed class LookupCache
         return new CodeLookup($"SKitsConfigs.{table}", byCode, defaultId);
     }
 
-    /// <summary>This cache with its own item and system codes, so codes a dry run promotes stay out of this one.</summary>
+    /// <summary>This cache with its own item codes, system codes and aliases, so codes a dry run promotes stay out of this one.</summary>
     internal LookupCache WithOwnCodes() => new(
         ActivityTypes, CountryCodes, CurrencyCodes, UnitTypes, TaxTypes, TaxSubTypes, OrderDeliveryModes, PaymentMethods,
-        ItemCodes.Copy(), SystemCodes.Copy(), CompanyActivityTypes, ExistingBranchIds, CompanyDefaultBranches, ItemCodeAliases);
+        ItemCodes.Copy(), SystemCodes.Copy(), CompanyActivityTypes, ExistingBranchIds, CompanyDefaultBranches, ItemCodeAliases.Copy());
 
     /// <summary>An empty cache, for tests and for targets that have not yet been reference-seeded.</summary>
     public static LookupCache Empty { get; } = new(

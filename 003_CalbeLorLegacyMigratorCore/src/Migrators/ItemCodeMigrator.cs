@@ -231,6 +231,7 @@ public sealed class ItemCodeMigrator : DocumentBatchMigrator<LegacyItemCode>
             systemCodes.StampAudit(context.TenantId, context.MigrationUserId, stamp);
             systemCodes.FinishRow();
             context.PendingSystemCodes.Add(item.SysId, systemCodeId);
+            context.PendingSystemCodeAliases[item.SysId] = (egCodeId, itemCode);
         }
 
         return egCodeId;
