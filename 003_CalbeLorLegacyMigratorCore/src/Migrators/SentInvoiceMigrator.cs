@@ -12,7 +12,7 @@ namespace CalbeLor.LegacyMigrator.Core.Migrators;
 
 /// <summary>
 /// Migrates SysDoc headers with their lines, header taxes, line taxes and errors into the EInvoices tables.
-/// Pages are keyed by uuid, which is also each document's source key; the children are attached by internalID.
+/// Pages are keyed by uuid, which is also each document's source key; the children are attached by the header's internalID.
 /// </summary>
 /// <remarks>
 /// The module keeps no resume cursor (<see cref="MigrationLedger.SupportsResumeCursor"/>): a re-run reads from
@@ -165,8 +165,8 @@ public sealed class SentInvoiceMigrator : DocumentBatchMigrator<LegacySentInvoic
     }
 
     /// <summary>
-    /// One query per child table, bounded by the headers of the page's uuid range; rows whose internalID names
-    /// no header of this page are dropped.
+    /// One query per child table, bounded by the headers of the page's uuid range; rows whose key names no header
+    /// of this page are dropped.
     /// </summary>
     private static async Task LoadChildrenAsync(
         SqlConnection connection,
@@ -212,9 +212,10 @@ public sealed class SentInvoiceMigrator : DocumentBatchMigrator<LegacySentInvoic
             foreach (var owner in owners) owner.Lines.Add(line);
         }
 
-        foreach (var row in await ReadAsync("SysDocTax", "internalID", string.Empty).ConfigureAwait(false))
+        // Header taxes name their header's internal id in internalCode.
+        foreach (var row in await ReadAsync("SysDocTax", "internalCode", string.Empty).ConfigureAwait(false))
         {
-            var key = S(row, "internalID");
+            var key = S(row, "internalCode");
             if (!byInternalId.TryGetValue(key, out var owners)) continue;
             var tax = new LegacyHeaderTax(key, S(row, "taxType"), D(row, "amount"), S(row, "Desc_en"), S(row, "Desc_ar"));
             foreach (var owner in owners) owner.Taxes.Add(tax);
