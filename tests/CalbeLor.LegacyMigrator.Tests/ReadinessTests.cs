@@ -113,6 +113,19 @@ public sealed class ReadinessTests : IDisposable
     }
 
     [Fact]
+    public void A_sent_invoice_lineage_reads_the_fields_of_its_header()
+    {
+        var table = new System.Data.DataTable("Invoices") { Columns = { "Uuid", "TotalAmount" } };
+        table.Rows.Add("U1", "12.50");
+        var sampler = new TransformLineageSampler(2);
+
+        sampler.Record("SentInvoices", "U1", new LegacySentInvoice { Header = new() { Uuid = "U1", TotalAmount = 12.500m } }, [table.Rows[0]]);
+
+        Assert.Equal([new TransformLineageEntry("SentInvoices", "U1", "Invoices.Uuid", "U1", "U1"),
+            new TransformLineageEntry("SentInvoices", "U1", "Invoices.TotalAmount", "12.500", "12.50")], sampler.Snapshot());
+    }
+
+    [Fact]
     public async Task Report_files_hold_the_issues_the_summary_and_the_reconciliation()
     {
         var issue = new MigrationIssue(MigrationModule.Receipts, "SysRcp", "R1", null, "NoLines", "has \"no\" lines, rejected", IssueSeverity.Error);

@@ -261,7 +261,7 @@ public static class DryRunEstimator
                 key,
                 result.Failed > 0 && result.Succeeded == 0 ? "fail" : "create-or-skip",
                 $"{result.Succeeded} ok, {result.Failed} failed, {result.Skipped} skipped in batch",
-                lineage.Snapshot().TakeLast(6).ToList()));
+                lineage.Snapshot().Where(e => e.Module == module.ToString()).TakeLast(6).ToList()));
         }
 
         // Ledger overlap is applied after processing, so documents already migrated still go

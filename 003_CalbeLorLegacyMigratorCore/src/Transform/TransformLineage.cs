@@ -15,11 +15,15 @@ public sealed class TransformLineageSampler(int maxSamples)
 
     /// <summary>
     /// Records the target values buffered for one document that have a source value of the same
-    /// name (a header column or a property of the document), as "Table.Column" with both values.
+    /// name (a header column, a property of a header object, or a property of the document), as
+    /// "Table.Column" with both values.
     /// </summary>
     public void Record(string module, string sourceKey, object document, IEnumerable<DataRow> rows)
     {
-        var header = document.GetType().GetProperty("Header")?.GetValue(document) as IDictionary;
+        var value = document.GetType().GetProperty("Header")?.GetValue(document);
+        var header = value as IDictionary;
+        // A header object rather than a column dictionary (a sent invoice's) is read by its properties.
+        if (value is not null && header is null) document = value;
         foreach (var row in rows)
         {
             foreach (DataColumn column in row.Table.Columns)
