@@ -1,4 +1,5 @@
 using System.Data;
+using System.Runtime.CompilerServices;
 using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Engine;
 using CalbeLor.LegacyMigrator.Core.Host;
@@ -210,7 +211,49 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(0, runner.Issues.TotalCount);
     }
 
-    private sealed class Probe : DocumentBatchMigrator<object>
+    [Fact]
+    public async Task A_run_reads_up_to_the_pipeline_depth_ahead_and_transforms_every_document_once_in_order()
+    {
+        var migrator = new ReadAhead(9);
+
+        await migrator.RunAsync(Context(o => (o.DryRun, o.BatchSize, o.PipelineDepth) = (true, ReadAhead.Size, ReadAhead.Depth)),
+            new ModuleProgressTracker(migrator.Module), PauseToken.None, default);
+
+        Assert.Equal(Enumerable.Range(0, 9), migrator.Transformed);
+        Assert.Equal(ReadAhead.Depth, migrator.MostBatchesAhead);
+    }
+
+    /// <summary>Numbered documents; each transform gives the source time to get as far ahead as it may, then counts how far it got.</summary>
+    private sealed class ReadAhead(int count) : Probe
+    {
+        public const int Size = 2, Depth = 2;
+        private int _extracted;
+        public List<int> Transformed { get; } = [];
+        public int MostBatchesAhead { get; private set; }
+        // No target key table and (from Probe) no keys, so a dry run of it needs no database.
+        public override MigrationModule Module => (MigrationModule)(-1);
+
+        protected override async IAsyncEnumerable<object> ExtractAsync(MigrationRunContext context, [EnumeratorCancellation] CancellationToken cancellationToken)
+        {
+            for (var i = 0; i < count; i++)
+            {
+                await Task.Yield();
+                Interlocked.Increment(ref _extracted);
+                yield return i;
+            }
+        }
+
+        protected override Guid? Transform(MigrationRunContext context, object document, BatchBuffers buffers)
+        {
+            var batch = (int)document / Size;
+            SpinWait.SpinUntil(() => Volatile.Read(ref _extracted) >= Math.Min(count, (batch + 1 + Depth) * Size), TimeSpan.FromSeconds(1));
+            MostBatchesAhead = Math.Max(MostBatchesAhead, (Volatile.Read(ref _extracted) - 1) / Size - batch);
+            Transformed.Add((int)document);
+            return Guid.NewGuid();
+        }
+    }
+
+    private class Probe : DocumentBatchMigrator<object>
     {
         public override MigrationModule Module => Receipts;
         public static string Scope(MigrationRunContext context) => ScopeDateWhereClause(context);
