@@ -56,6 +56,8 @@ public sealed class ApiTests
   {
     _profile.Options.SelectedModules = [MigrationModule.ItemCodes];
     _profile.Options.BatchSize = 2;
+    // One post at a time, so a snapshot between the two batches is certain.
+    _profile.Options.UploadConcurrency = 1;
     var progress = new Sink();
     using var client = new ApiMigrationClientAdapter(Http((url, body) =>
     {
@@ -87,6 +89,39 @@ public sealed class ApiTests
     using var client = new ApiMigrationClientAdapter(Http((_, _) => (HttpStatusCode.InternalServerError, "")), new Documents(["a"]));
     await Assert.ThrowsAsync<HttpRequestException>(() => client.RunAsync(_profile, Environment(), Guid.NewGuid(), progress));
     Assert.Equal(ModuleState.Failed, progress.Items[^1].Modules.Single(m => m.Module == MigrationModule.Receipts).State);
+  }
+
+  [Fact]
+  public async Task Run_keeps_up_to_the_upload_concurrency_of_one_modules_posts_in_flight()
+  {
+    _profile.Options.SelectedModules = [MigrationModule.ItemCodes, MigrationModule.Receipts];
+    (_profile.Options.BatchSize, _profile.Options.UploadConcurrency) = (2, 3);
+    var progress = new Sink();
+    List<string> inFlight = [], posted = [];
+    var most = 0;
+    using var client = new ApiMigrationClientAdapter(new HttpClient(new Handler(async request =>
+    {
+      if (request.Content is null) return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("""{"status":"Completed"}""") };
+      var body = JsonDocument.Parse(await request.Content.ReadAsStringAsync()).RootElement;
+      var module = body.GetProperty("module").GetString()!;
+      var documents = body.GetProperty("documents").EnumerateArray().Select(d => module + d.GetString()).ToList();
+      lock (inFlight)
+      {
+        Assert.All(inFlight, m => Assert.Equal(module, m));
+        inFlight.Add(module);
+        posted.AddRange(documents);
+        most = Math.Max(most, inFlight.Count);
+      }
+      await Task.Delay(50);
+      lock (inFlight) inFlight.Remove(module);
+      return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent($$"""{"succeeded":{{documents.Count}}}""") };
+    })), new Documents(["a", "b", "c", "d", "e", "f", "g"]));
+
+    await client.RunAsync(_profile, Environment(), Guid.NewGuid(), progress);
+
+    Assert.Equal(3, most);
+    Assert.Equal(from m in new[] { "ItemCodes", "Receipts" } from d in "abcdefg" select m + d, posted.Order());
+    Assert.Equal([(ModuleState.Completed, 7L), (ModuleState.Completed, 7L)], progress.Items[^1].Modules.Where(m => m.Total > 0).Select(m => (m.State, m.Processed)));
   }
 
   [Fact]
