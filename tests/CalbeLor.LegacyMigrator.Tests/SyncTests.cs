@@ -113,6 +113,15 @@ public sealed class SyncTests : IDisposable
         Assert.Equal(level, (await new SyncHealthService().EvaluateAsync("t1")).Level);
     }
 
+    [Fact]
+    public async Task The_database_destination_refuses_a_third_party_scope()
+    {
+        var result = await new SynchronizationEngine().ExecuteAsync(new MigrationProfile(),
+            new SyncScope { SourceKind = SyncSourceKind.ThirdPartyApi, Destination = SyncDestinationKind.Database, EntityTypes = [MigrationModule.Receipts] });
+        Assert.Equal(Failed, result.Job.Status);
+        Assert.Contains("third-party source synchronizes only through the REST API destination", result.Job.ErrorMessage);
+    }
+
     private sealed class Destination(Func<MigrationProfile, Task> run) : IDestinationProvider
     {
         public SyncDestinationKind Kind => SyncDestinationKind.Database;

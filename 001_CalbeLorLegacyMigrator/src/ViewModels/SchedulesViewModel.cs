@@ -320,8 +320,11 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
     {
         // Last-successful-sync is not kept for a Third-Party API source, so switching to that
         // source moves the strategy to CurrentDay. The other strategies are left as they are.
+        // A third-party source synchronizes through the REST API destination, so it selects that.
         if (value?.Value == SyncSourceKind.ThirdPartyApi && SelectedDateStrategy?.Value == DateStrategy.SinceLastSuccessful)
             SelectedDateStrategy = DateStrategies.First(d => d.Value == DateStrategy.CurrentDay);
+        if (value?.Value == SyncSourceKind.ThirdPartyApi)
+            SelectedDestination = Destinations.First(d => d.Value == SyncDestinationKind.RestApi);
         UpdateEditorSummary();
     }
     partial void OnSelectedDestinationChanged(ScheduleOptionItem<SyncDestinationKind>? value) => UpdateEditorSummary();

@@ -134,8 +134,9 @@ public sealed partial class SynchronizeViewModel : PageViewModel, IPageNavigatio
         _state.Profile.ThirdPartyApi.SourceKind = value == SyncSourceChoice.ThirdPartyApi
             ? SyncSourceKind.ThirdPartyApi
             : default;
-        // Choosing the third-party source turns on the secure API and the cloud proxy; going back
-        // to MSSQL turns the secure API off again when this page was the one that turned it on.
+        // Choosing the third-party source turns on the secure API and the cloud proxy and selects the
+        // REST API destination; going back to MSSQL turns the secure API off again when this page
+        // was the one that turned it on.
         // ValidateThirdPartySource rejects a third-party run when the secure API is off.
         // SinceLastSync is also swapped for CurrentDay here, so the third-party source never
         // starts out with an incremental scope.
@@ -144,6 +145,7 @@ public sealed partial class SynchronizeViewModel : PageViewModel, IPageNavigatio
             _secureApiOnForThirdParty |= !_state.Profile.Api.UseSecureApi;
             _state.Profile.Api.UseSecureApi = true;
             _state.Profile.ThirdPartyApi.UseCloudProxy = true;
+            DestinationChoice = SyncDestinationChoice.RestApi;
             if (ScopeChoice == SyncScopeChoice.SinceLastSync)
                 ScopeChoice = SyncScopeChoice.CurrentDay;
         }

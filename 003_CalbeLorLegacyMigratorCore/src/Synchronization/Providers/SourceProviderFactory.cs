@@ -91,6 +91,8 @@ public sealed class DatabaseDestinationProvider : IDestinationProvider
 
     public async Task<SynchronizationJobResult> ExecuteAsync(MigrationProfile profile, SyncScope scope, SynchronizationJob job, Action<SynchronizationJob>? onProgress = null, CancellationToken cancellationToken = default)
     {
+        if (scope.SourceKind == SyncSourceKind.ThirdPartyApi)
+            throw new NotSupportedException("A third-party source synchronizes only through the REST API destination; choose the REST API destination.");
         MigrationEnvironment environment = await MigrationEnvironment.LoadAsync(profile, cancellationToken).ConfigureAwait(false);
         job.TenantId = environment.TenantId;
         using var adapter = new DbToDbMigrationAdapter();
