@@ -122,6 +122,14 @@ public sealed class SyncTests : IDisposable
         Assert.Contains("third-party source synchronizes only through the REST API destination", result.Job.ErrorMessage);
     }
 
+    [Fact]
+    public void A_schedule_whose_window_has_not_begun_is_next_due_at_its_first_slot_inside_it()
+    {
+        var schedule = new SynchronizationSchedule { ActiveFrom = Now.AddDays(3), Frequency = new() { Type = ScheduleFrequencyType.Daily, DailyTime = new TimeOnly(2, 0) } };
+        ScheduleManager.RecordRun(schedule, Completed, Now);
+        Assert.Equal(schedule.Frequency.ComputeUpcomingRuns(Now, 1, schedule.ActiveFrom).Single(), schedule.NextRunUtc);
+    }
+
     private sealed class Destination(Func<MigrationProfile, Task> run) : IDestinationProvider
     {
         public SyncDestinationKind Kind => SyncDestinationKind.Database;

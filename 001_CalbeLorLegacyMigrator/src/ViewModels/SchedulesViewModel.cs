@@ -421,11 +421,11 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
                 // An enabled schedule is rescheduled from now so a changed frequency takes effect
                 // at once. A disabled one keeps its stored next run.
                 schedule.NextRunUtc = schedule.Enabled
-                    ? schedule.Frequency.ComputeNextRun(DateTimeOffset.UtcNow)
+                    ? schedule.Frequency.ComputeNextRun(DateTimeOffset.UtcNow, schedule.ActiveFrom)
                     : existing.NextRunUtc;
             }
             else if (schedule.NextRunUtc is null)
-                schedule.NextRunUtc = schedule.Frequency.ComputeNextRun(DateTimeOffset.UtcNow);
+                schedule.NextRunUtc = schedule.Frequency.ComputeNextRun(DateTimeOffset.UtcNow, schedule.ActiveFrom);
 
             await _manager.SaveAsync(schedule);
             await RefreshAsync();
@@ -449,7 +449,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         // now, while pausing keeps the old next run.
         item.Schedule.Enabled = !item.Schedule.Enabled;
         if (item.Schedule.Enabled)
-            item.Schedule.NextRunUtc = item.Schedule.Frequency.ComputeNextRun(DateTimeOffset.UtcNow);
+            item.Schedule.NextRunUtc = item.Schedule.Frequency.ComputeNextRun(DateTimeOffset.UtcNow, item.Schedule.ActiveFrom);
         if (await TrySaveAsync(item.Schedule))
             await RefreshAsync();
     }
@@ -505,7 +505,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         var clone = CloneSchedule(item.Schedule);
         clone.Name = $"{item.Name} (copy)";
         // The copy is rescheduled from now instead of keeping the source's NextRunUtc.
-        clone.NextRunUtc = clone.Frequency.ComputeNextRun(DateTimeOffset.UtcNow);
+        clone.NextRunUtc = clone.Frequency.ComputeNextRun(DateTimeOffset.UtcNow, clone.ActiveFrom);
         if (!await TrySaveAsync(clone))
             return;
         await RefreshAsync();
@@ -549,7 +549,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
             // list item, that is the instance held in the list.
             schedule.LastRunUtc = DateTimeOffset.UtcNow;
             schedule.LastRunStatus = result.Job.Status.ToString();
-            schedule.NextRunUtc = schedule.Frequency.ComputeNextRun(DateTimeOffset.UtcNow);
+            schedule.NextRunUtc = schedule.Frequency.ComputeNextRun(DateTimeOffset.UtcNow, schedule.ActiveFrom);
             // The run result is persisted only for a schedule that has an Id in storage. Because
             // of the guard above, one of these is always set here.
             if (item is not null || EditingId is not null)
@@ -704,7 +704,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         // Only new schedules get a computed NextRunUtc here. Edits are resolved against the stored
         // copy in SaveScheduleAsync.
         if (EditingId is null)
-            schedule.NextRunUtc = schedule.Frequency.ComputeNextRun(DateTimeOffset.UtcNow);
+            schedule.NextRunUtc = schedule.Frequency.ComputeNextRun(DateTimeOffset.UtcNow, schedule.ActiveFrom);
         return schedule;
     }
 

@@ -26,8 +26,10 @@ public sealed class ScheduleFrequency
         };
     }
 
-    public DateTimeOffset ComputeNextRun(DateTimeOffset fromUtc) =>
-        Type switch
+    /// <summary>The next run after <paramref name="fromUtc"/>; before the active window begins, its first slot
+    /// inside the window (<paramref name="activeFrom"/>), as <see cref="ComputeUpcomingRuns"/> gives.</summary>
+    public DateTimeOffset ComputeNextRun(DateTimeOffset fromUtc, DateTimeOffset? activeFrom = null) =>
+        activeFrom is { } start && ComputeNextRun(fromUtc) < start ? ComputeNextRun(start) : Type switch
         {
             ScheduleFrequencyType.EveryMinutes => fromUtc.AddMinutes(Math.Max(1, Interval)),
             ScheduleFrequencyType.EveryHours => fromUtc.AddHours(Math.Max(1, Interval)),

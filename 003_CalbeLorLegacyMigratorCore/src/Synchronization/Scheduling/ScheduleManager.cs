@@ -40,7 +40,7 @@ public sealed class ScheduleManager : IScheduleManager
     {
         schedule.LastRunUtc = nowUtc;
         schedule.LastRunStatus = status.ToString();
-        DateTimeOffset next = schedule.Frequency.ComputeNextRun(nowUtc);
+        DateTimeOffset next = schedule.Frequency.ComputeNextRun(nowUtc, schedule.ActiveFrom);
         schedule.NextRunUtc = next;
         if (status != SynchronizationJobStatus.Failed)
         {
