@@ -130,6 +130,18 @@ public sealed class SyncTests : IDisposable
         Assert.Equal(schedule.Frequency.ComputeUpcomingRuns(Now, 1, schedule.ActiveFrom).Single(), schedule.NextRunUtc);
     }
 
+    [Fact]
+    public async Task Validate_only_jobs_are_not_the_last_success_nor_end_a_failure_streak()
+    {
+        var audit = new SynchronizationAuditService(null);
+        await audit.SaveJobAsync(new SynchronizationJob { TenantId = "t1", Status = Failed, StartedUtc = DateTimeOffset.UtcNow.AddHours(-2) });
+        await audit.SaveJobAsync(new SynchronizationJob { TenantId = "t1", Status = Completed, CompletedUtc = DateTimeOffset.UtcNow, Scope = new() { ValidateOnly = true } });
+        await audit.SaveJobAsync(new SynchronizationJob { TenantId = "t1", Status = Completed, CompletedUtc = DateTimeOffset.UtcNow, Scope = new() { UpsertMode = UpsertMode.ValidateOnly } });
+
+        var report = await new SyncHealthService().EvaluateAsync("t1");
+        Assert.Equal((null, 1), (report.LastSuccessfulSync, report.PendingErrors));
+    }
+
     private sealed class Destination(Func<MigrationProfile, Task> run) : IDestinationProvider
     {
         public SyncDestinationKind Kind => SyncDestinationKind.Database;

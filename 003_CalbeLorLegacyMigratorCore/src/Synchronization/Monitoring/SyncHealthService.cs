@@ -18,12 +18,14 @@ public sealed class SyncHealthService : ISyncHealthService
         var jobs = await new SynchronizationAuditService(null).ListJobsAsync(tenantId, 50, cancellationToken).ConfigureAwait(false);
         var schedules = (await new ScheduleManager().ListAsync(cancellationToken).ConfigureAwait(false)).Where(s => s.Enabled).ToList();
 
+        // A validate-only job writes nothing, so it is no synchronization.
+        bool Synchronized(SynchronizationJob j) => j.Status is SynchronizationJobStatus.Completed or SynchronizationJobStatus.PartiallyCompleted
+            && !j.Scope.ValidateOnly && j.Scope.UpsertMode != UpsertMode.ValidateOnly;
         DateTimeOffset? lastSuccess = checkpoints.Select(c => c.LastSuccessfulUtc)
-            .Concat(jobs.Where(j => j.Status is SynchronizationJobStatus.Completed or SynchronizationJobStatus.PartiallyCompleted)
-                .Select(j => j.CompletedUtc))
+            .Concat(jobs.Where(Synchronized).Select(j => j.CompletedUtc))
             .Max();
         // Jobs are newest first: the failures counted are those since the last good job.
-        int pendingErrors = jobs.TakeWhile(j => j.Status is not (SynchronizationJobStatus.Completed or SynchronizationJobStatus.PartiallyCompleted))
+        int pendingErrors = jobs.TakeWhile(j => !Synchronized(j))
             .Count(j => j.Status == SynchronizationJobStatus.Failed);
         DateTimeOffset? nextRun = schedules.Min(s => s.NextRunUtc);
         int retryQueue = schedules.Count(s => s.ConsecutiveFailures > 0);
