@@ -84,9 +84,11 @@ api.MapPost("/sessions/{id:guid}/verify", (Guid id) => Find(id, s => new
     lines = s.Posted.Select(p => new { module = p.Key, metric = "Documents", sourceValue = p.Value, targetValue = p.Value }),
     outcome = $"Verified {s.Posted.Values.Sum()} document(s) on the stand-in gateway",
 }));
-api.MapGet("/third-party/{configurationId:guid}/{module}", (string module, int page, int pageSize, string? continuationToken) =>
+api.MapGet("/third-party/{configurationId:guid}/{module}", (string module, int page, int pageSize, string? continuationToken, DateTimeOffset? from, DateTimeOffset? to) =>
 {
-    var all = documents[module]?.AsArray() ?? [];
+    // The date window is on each payload's issue date (a receipt may carry it in its header); a record without one passes.
+    var all = (documents[module]?.AsArray() ?? []).Where(d => (DateTimeOffset?)(d!["payload"]?["dateTimeIssued"] ?? d["payload"]?["header"]?["dateTimeIssued"]) is not { } issued
+        || (from is null || issued >= from) && (to is null || issued <= to)).ToList();
     var offset = int.TryParse(continuationToken, out var o) ? o : (page - 1) * pageSize;
     var records = all.Skip(offset).Take(Math.Max(pageSize, 1)).Select(d => d!.DeepClone()).ToArray();
     var next = offset + records.Length;
