@@ -113,6 +113,35 @@ public sealed class SyncTests : IDisposable
         Assert.Equal(level, (await new SyncHealthService().EvaluateAsync("t1")).Level);
     }
 
+    [Fact]
+    public async Task The_database_destination_refuses_a_third_party_scope()
+    {
+        var result = await new SynchronizationEngine().ExecuteAsync(new MigrationProfile(),
+            new SyncScope { SourceKind = SyncSourceKind.ThirdPartyApi, Destination = SyncDestinationKind.Database, EntityTypes = [MigrationModule.Receipts] });
+        Assert.Equal(Failed, result.Job.Status);
+        Assert.Contains("third-party source synchronizes only through the REST API destination", result.Job.ErrorMessage);
+    }
+
+    [Fact]
+    public void A_schedule_whose_window_has_not_begun_is_next_due_at_its_first_slot_inside_it()
+    {
+        var schedule = new SynchronizationSchedule { ActiveFrom = Now.AddDays(3), Frequency = new() { Type = ScheduleFrequencyType.Daily, DailyTime = new TimeOnly(2, 0) } };
+        ScheduleManager.RecordRun(schedule, Completed, Now);
+        Assert.Equal(schedule.Frequency.ComputeUpcomingRuns(Now, 1, schedule.ActiveFrom).Single(), schedule.NextRunUtc);
+    }
+
+    [Fact]
+    public async Task Validate_only_jobs_are_not_the_last_success_nor_end_a_failure_streak()
+    {
+        var audit = new SynchronizationAuditService(null);
+        await audit.SaveJobAsync(new SynchronizationJob { TenantId = "t1", Status = Failed, StartedUtc = DateTimeOffset.UtcNow.AddHours(-2) });
+        await audit.SaveJobAsync(new SynchronizationJob { TenantId = "t1", Status = Completed, CompletedUtc = DateTimeOffset.UtcNow, Scope = new() { ValidateOnly = true } });
+        await audit.SaveJobAsync(new SynchronizationJob { TenantId = "t1", Status = Completed, CompletedUtc = DateTimeOffset.UtcNow, Scope = new() { UpsertMode = UpsertMode.ValidateOnly } });
+
+        var report = await new SyncHealthService().EvaluateAsync("t1");
+        Assert.Equal((null, 1), (report.LastSuccessfulSync, report.PendingErrors));
+    }
+
     private sealed class Destination(Func<MigrationProfile, Task> run) : IDestinationProvider
     {
         public SyncDestinationKind Kind => SyncDestinationKind.Database;
