@@ -66,7 +66,14 @@ public sealed class UserUiSettings
 
         ThemePreference = legacyLight ? ThemePreference.Light : ThemePreference.Dark;
         UseLightTheme = null;
-        // Writing at once makes the conversion happen only once per file.
-        Save();
+        // Writing at once makes the conversion happen only once per file. A failed write keeps the
+        // converted preference for this session, and the next Load converts the file again.
+        try
+        {
+            Save();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+        }
     }
 }

@@ -218,8 +218,10 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 // The tenant id the server reports overwrites the profile's, so later calls and
                 // the production dialog use the server's value.
                 _state.Profile.Target.TenantId = handshake.TenantId;
-                var session = await client.CreateSessionAsync(_state.Profile, cancellationToken).ConfigureAwait(true);
-                var report = await client.PreflightAsync(_state.Profile, session.MigrationId, environment, cancellationToken)
+                // A session set by an earlier preflight or a resumed checkpoint is kept, so the
+                // resumed session is the one the run continues.
+                var session = _apiSessionId ?? (await client.CreateSessionAsync(_state.Profile, cancellationToken).ConfigureAwait(true)).MigrationId;
+                var report = await client.PreflightAsync(_state.Profile, session, environment, cancellationToken)
                     .ConfigureAwait(true);
                 foreach (var check in report.Checks)
                 {
@@ -240,12 +242,12 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 RefreshPreflightAggregates();
                 CanStart = report.CanProceed;
                 Status = report.CanProceed
-                    ? $"API preflight passed. Estimated {report.EstimatedRecordCount:N0} record(s). Session {session.MigrationId:D}."
+                    ? $"API preflight passed. Estimated {report.EstimatedRecordCount:N0} record(s). Session {session:D}."
                     : $"API preflight blocked with {report.BlockingIssues.Count} issue(s).";
                 Badge = report.CanProceed ? "Ready" : "Blocked";
                 // The session is kept for a later dry-run estimate or Start; without it those
                 // create a new session.
-                _apiSessionId = session.MigrationId;
+                _apiSessionId = session;
                 await LoadRecentRunsAsync(cancellationToken).ConfigureAwait(true);
                 // Readiness can still block a run the server allowed, because ApplyReadinessAsync
                 // clears CanStart when its score cannot execute.
@@ -575,9 +577,9 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 _runner.Dispose();
                 _runner = null;
             }
-            // _cancellation is not null here because it is set before the try and only this
-            // finally clears it; IsRunning blocks a second start from replacing it first.
-            _cancellation.Dispose();
+            // _cancellation is null here only when Dispose has already cancelled and released it;
+            // IsRunning blocks a second start from replacing it first.
+            _cancellation?.Dispose();
             _cancellation = null;
             IsRunning = false;
             IsPaused = false;

@@ -24,6 +24,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
 
     private readonly AppState _state;
     private readonly ScheduleManager _manager = new();
+    private int _refreshGeneration;
     private readonly SynchronizationEngine _engine = new();
 
     public ObservableCollection<ScheduleListItem> Schedules { get; } = [];
@@ -177,11 +178,16 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
     private async Task RefreshAsync()
     {
         // The list is cleared before the await, so it stays empty while the manager loads.
+        var generation = ++_refreshGeneration;
         Schedules.Clear();
         IReadOnlyList<SynchronizationSchedule> schedules;
         try
         {
             schedules = await _manager.ListAsync();
+            // A newer refresh has cleared the list since this one started, and its rows replace
+            // these.
+            if (generation != _refreshGeneration)
+                return;
         }
         catch (Exception ex)
         {
@@ -545,6 +551,10 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         {
             var scope = schedule.ToScope();
             var result = await _engine.ExecuteAsync(_state.Profile, scope);
+            // An editor run stamps the stored schedule, so its unsaved editor settings are not
+            // saved with the result.
+            if (item is null && await _manager.GetAsync(EditingId!.Value) is { } stored)
+                schedule = stored;
             // The run stamps and the next run are written onto the schedule object itself. For a
             // list item, that is the instance held in the list.
             schedule.LastRunUtc = DateTimeOffset.UtcNow;

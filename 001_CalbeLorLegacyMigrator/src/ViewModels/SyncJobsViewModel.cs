@@ -28,9 +28,10 @@ public sealed class SyncJobListItem
         Destination = job.Scope.Destination == SyncDestinationKind.RestApi ? "REST API" : "Database";
         Started = job.StartedUtc.ToLocalTime().ToString("g");
         StartedRelative = RelativeTimeFormatter.FormatAgo(job.StartedUtc);
-        // "—" is shown while the job has no completion time.
+        // "—" is shown while the job has no completion time. Hours run past 24, so a job of a day
+        // or more shows its whole length.
         Duration = job.CompletedUtc.HasValue
-            ? (job.CompletedUtc.Value - job.StartedUtc).ToString(@"hh\:mm\:ss")
+            ? $@"{(int)(job.CompletedUtc.Value - job.StartedUtc).TotalHours:00}:{job.CompletedUtc.Value - job.StartedUtc:mm\:ss}"
             : "—";
         Status = job.Status.ToString();
         Processed = job.RecordsProcessed.ToString("N0");
@@ -108,6 +109,8 @@ public sealed partial class SyncJobsViewModel : PageViewModel, IPageNavigationAw
 {
     private readonly AppState _state;
     private List<SyncJobListItem> _allJobs = new();
+    private int _refreshGeneration;
+    private int _auditGeneration;
 
     [ObservableProperty] private string _status = "Synchronization job history.";
     [ObservableProperty] private bool _hasJobs;
@@ -144,6 +147,7 @@ public sealed partial class SyncJobsViewModel : PageViewModel, IPageNavigationAw
     {
         // Both lists are cleared first, so a failed load leaves the screen empty rather than
         // showing stale rows.
+        var generation = ++_refreshGeneration;
         _allJobs.Clear();
         Jobs.Clear();
 
@@ -187,6 +191,10 @@ public sealed partial class SyncJobsViewModel : PageViewModel, IPageNavigationAw
                 // reconciliation reports a change.
                 if (SyncJobMaintenance.TryReconcileStale(job))
                     await audit.SaveJobAsync(job).ConfigureAwait(true);
+                // A newer refresh has cleared the lists since this one started, and its rows
+                // replace these.
+                if (generation != _refreshGeneration)
+                    return;
                 _allJobs.Add(new SyncJobListItem(job));
             }
 
@@ -255,6 +263,7 @@ public sealed partial class SyncJobsViewModel : PageViewModel, IPageNavigationAw
 
     private async Task LoadAuditsAsync(SyncJobListItem? item)
     {
+        var generation = ++_auditGeneration;
         SelectedAudits.Clear();
         HasSelectedAudits = false;
         if (item is null)
@@ -281,6 +290,9 @@ public sealed partial class SyncJobsViewModel : PageViewModel, IPageNavigationAw
 
             var audit = new SynchronizationAuditService(targetConnection);
             var audits = await audit.ListRecordAuditsAsync(item.Job.JobId).ConfigureAwait(true);
+            // Another job was selected meanwhile; its load shows its own rows.
+            if (generation != _auditGeneration)
+                return;
             foreach (var a in audits)
                 SelectedAudits.Add(new SyncRecordAuditItem(a));
 
