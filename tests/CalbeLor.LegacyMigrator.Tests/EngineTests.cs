@@ -213,6 +213,19 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void A_paused_module_adds_no_elapsed_time_until_it_resumes()
+    {
+        var tracker = new ModuleProgressTracker(Receipts);
+        tracker.SetState(ModuleState.Running);
+        tracker.SetState(ModuleState.Paused);
+        var paused = tracker.Snapshot().Elapsed;
+
+        Thread.Sleep(50);
+
+        Assert.Equal(paused, tracker.Snapshot().Elapsed);
+    }
+
+    [Fact]
     public async Task A_run_reads_up_to_the_pipeline_depth_ahead_and_transforms_every_document_once_in_order()
     {
         var migrator = new ReadAhead(9);

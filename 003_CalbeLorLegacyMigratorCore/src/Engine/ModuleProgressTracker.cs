@@ -44,11 +44,11 @@ public sealed class ModuleProgressTracker
             if (state is ModuleState.Preparing or ModuleState.Running)
             {
                 // Elapsed accumulates across Preparing and Running; a stopped stopwatch resumes
-                // from its earlier value rather than resetting. States not listed here leave it
-                // untouched.
+                // from its earlier value rather than resetting, so paused time is not counted.
+                // States not listed here leave it untouched.
                 if (!_stopwatch.IsRunning) _stopwatch.Start();
             }
-            else if (state is ModuleState.Completed or ModuleState.Failed or ModuleState.Cancelled)
+            else if (state is ModuleState.Paused or ModuleState.Completed or ModuleState.Failed or ModuleState.Cancelled)
             {
                 _stopwatch.Stop();
             }
