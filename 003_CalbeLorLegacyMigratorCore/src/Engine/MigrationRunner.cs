@@ -150,106 +150,108 @@ public sealed class MigrationRunner : IDisposable
         var statusRules = StatusMappingRules.LoadOrDefault();
         var context = environment.CreateContext(profile, _runId, _issues, statusRules, syncScope);
 
-        if (profile.Options.CreateSourceIndexes && !profile.Options.DryRun)
-        {
-            try
-            {
-                // Failures here only log a warning; the exception filter still lets cancellation
-                // escape RunAsync.
-                var missing = await SourceIndexAdvisor.FindMissingAsync(
-                        environment.SourceConnectionString, modules, cancellationToken)
-                    .ConfigureAwait(false);
-
-                if (missing.Count > 0)
-                {
-                    Log.Warning(
-                        "Legacy database is missing {Count} index(es) the extractors rely on; building them first: {Indexes}",
-                        missing.Count,
-                        string.Join(", ", missing.Select(i => $"{i.Table}({i.Column})")));
-                    await SourceIndexAdvisor.CreateAsync(
-                            environment.SourceConnectionString, missing, null, cancellationToken)
-                        .ConfigureAwait(false);
-                }
-            }
-            catch (Exception ex) when (ex is not OperationCanceledException)
-            {
-                Log.Warning(ex, "Could not check the legacy database for extractor indexes; continuing without them.");
-            }
-        }
-
-        // Stored cursors apply only to full runs that write; scoped synchronizations and dry runs
-        // start from the beginning. Cursors for unselected modules are ignored.
-        if (syncScope is null && profile.Options.ResumeFromLastPosition && !profile.Options.DryRun)
-        {
-            var cursors = await ledger.LoadCursorsAsync(cancellationToken).ConfigureAwait(false);
-            foreach (var (module, cursor) in cursors)
-            {
-                if (!modules.Contains(module)) continue;
-
-                context.SetResumeCursor(module, cursor);
-                Log.Information("{Module}: resuming after source position {Cursor}.", module, cursor);
-            }
-        }
-
-        Log.Information(
-            "Migration run {RunId} started against tenant {TenantId} with modules {Modules}. Dry run: {DryRun}. Profile: {Profile}.",
-            _runId,
-            environment.TenantId,
-            string.Join(", ", modules),
-            profile.Options.DryRun,
-            _sourceProfile.ProfileId);
-
         Exception? failure = null;
         bool cancelled = false;
         MigrationModule? current = null;
-
-        // Target key indexes and lock escalation are handled once per run
-        // rather than on every batch.
         var escalationDisabled = false;
-        // A dry run changes nothing on the target: no indexes, no lock settings, no statistics.
-        if (!profile.Options.DryRun)
-        {
-            try
-            {
-                var missingIndexes = await DestinationKeyIndexes.FindMissingAsync(
-                        environment.TargetConnectionString, modules, cancellationToken)
-                    .ConfigureAwait(false);
 
-                if (missingIndexes.Count > 0)
-                {
-                    Log.Warning(
-                        "Target is missing {Count} natural-key index(es) the skip probe relies on; building them first: {Tables}",
-                        missingIndexes.Count,
-                        string.Join(", ", missingIndexes.Select(m => $"{m.Table}({m.KeyColumn})")));
-
-                    await DestinationKeyIndexes.CreateAsync(
-                            environment.TargetConnectionString, missingIndexes, cancellationToken)
-                        .ConfigureAwait(false);
-                }
-            }
-            catch (SqlException ex)
-            {
-                // Only SqlException is absorbed; cancellation and other errors leave RunAsync.
-                Log.Warning(ex, "Could not build target natural-key indexes; skip probes will scan.");
-            }
-
-            try
-            {
-                await TargetLockEscalation.DisableAsync(
-                        environment.TargetConnectionString, modules, cancellationToken)
-                    .ConfigureAwait(false);
-                // Set only after a successful disable, so the restore below never runs on tables
-                // whose escalation was not changed.
-                escalationDisabled = true;
-            }
-            catch (SqlException ex)
-            {
-                Log.Warning(ex, "Could not disable lock escalation on the target tables; other writers may wait on large batches.");
-            }
-        }
-
+        // Everything after the ledger run started runs inside the try, so a cancellation or failure
+        // while indexes are checked or cursors load still completes the run in the ledger.
         try
         {
+            if (profile.Options.CreateSourceIndexes && !profile.Options.DryRun)
+            {
+                try
+                {
+                    // Failures here only log a warning; the exception filter still lets cancellation
+                    // reach the run's cancellation handler below.
+                    var missing = await SourceIndexAdvisor.FindMissingAsync(
+                            environment.SourceConnectionString, modules, cancellationToken)
+                        .ConfigureAwait(false);
+
+                    if (missing.Count > 0)
+                    {
+                        Log.Warning(
+                            "Legacy database is missing {Count} index(es) the extractors rely on; building them first: {Indexes}",
+                            missing.Count,
+                            string.Join(", ", missing.Select(i => $"{i.Table}({i.Column})")));
+                        await SourceIndexAdvisor.CreateAsync(
+                                environment.SourceConnectionString, missing, null, cancellationToken)
+                            .ConfigureAwait(false);
+                    }
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    Log.Warning(ex, "Could not check the legacy database for extractor indexes; continuing without them.");
+                }
+            }
+
+            // Stored cursors apply only to full runs that write; scoped synchronizations and dry runs
+            // start from the beginning. Cursors for unselected modules are ignored.
+            if (syncScope is null && profile.Options.ResumeFromLastPosition && !profile.Options.DryRun)
+            {
+                var cursors = await ledger.LoadCursorsAsync(cancellationToken).ConfigureAwait(false);
+                foreach (var (module, cursor) in cursors)
+                {
+                    if (!modules.Contains(module)) continue;
+
+                    context.SetResumeCursor(module, cursor);
+                    Log.Information("{Module}: resuming after source position {Cursor}.", module, cursor);
+                }
+            }
+
+            Log.Information(
+                "Migration run {RunId} started against tenant {TenantId} with modules {Modules}. Dry run: {DryRun}. Profile: {Profile}.",
+                _runId,
+                environment.TenantId,
+                string.Join(", ", modules),
+                profile.Options.DryRun,
+                _sourceProfile.ProfileId);
+
+            // Target key indexes and lock escalation are handled once per run
+            // rather than on every batch.
+            // A dry run changes nothing on the target: no indexes, no lock settings, no statistics.
+            if (!profile.Options.DryRun)
+            {
+                try
+                {
+                    var missingIndexes = await DestinationKeyIndexes.FindMissingAsync(
+                            environment.TargetConnectionString, modules, cancellationToken)
+                        .ConfigureAwait(false);
+
+                    if (missingIndexes.Count > 0)
+                    {
+                        Log.Warning(
+                            "Target is missing {Count} natural-key index(es) the skip probe relies on; building them first: {Tables}",
+                            missingIndexes.Count,
+                            string.Join(", ", missingIndexes.Select(m => $"{m.Table}({m.KeyColumn})")));
+
+                        await DestinationKeyIndexes.CreateAsync(
+                                environment.TargetConnectionString, missingIndexes, cancellationToken)
+                            .ConfigureAwait(false);
+                    }
+                }
+                catch (SqlException ex)
+                {
+                    // Only SqlException is absorbed; cancellation and other errors end the run below.
+                    Log.Warning(ex, "Could not build target natural-key indexes; skip probes will scan.");
+                }
+
+                try
+                {
+                    await TargetLockEscalation.DisableAsync(
+                            environment.TargetConnectionString, modules, cancellationToken)
+                        .ConfigureAwait(false);
+                    // Set only after a successful disable, so the restore below never runs on tables
+                    // whose escalation was not changed.
+                    escalationDisabled = true;
+                }
+                catch (SqlException ex)
+                {
+                    Log.Warning(ex, "Could not disable lock escalation on the target tables; other writers may wait on large batches.");
+                }
+            }
+
             foreach (var module in modules)
             {
                 // Checked between modules so a cancel requested after a module finishes is caught
