@@ -38,9 +38,10 @@ public sealed class MigrationRunner : IDisposable
     private readonly PauseTokenSource _pause = new();
     /// <summary>
     /// Rebuilt at the start of every run with one entry per enum value, so snapshots always list
-    /// every module.
+    /// every module. Replaced rather than cleared, so a Pause or Resume publishing meanwhile reads
+    /// a whole dictionary.
     /// </summary>
-    private readonly Dictionary<MigrationModule, ModuleProgressTracker> _trackers = new();
+    private Dictionary<MigrationModule, ModuleProgressTracker> _trackers = new();
     /// <summary>
     /// Beyond 100,000 issues the collector keeps counting but stops storing, which is why the
     /// result carries both the list and TotalCount.
@@ -117,7 +118,7 @@ public sealed class MigrationRunner : IDisposable
         _issues = new IssueCollector(maxRetained: 100_000);
 
         // Unselected modules are marked Skipped here so MarkUnfinished leaves them alone.
-        _trackers.Clear();
+        var trackers = new Dictionary<MigrationModule, ModuleProgressTracker>();
         foreach (var module in Enum.GetValues<MigrationModule>())
         {
             var tracker = new ModuleProgressTracker(module);
@@ -126,8 +127,10 @@ public sealed class MigrationRunner : IDisposable
                 tracker.SetState(ModuleState.Skipped, "Not selected");
             }
 
-            _trackers[module] = tracker;
+            trackers[module] = tracker;
         }
+
+        _trackers = trackers;
 
         _runId = profile.Options.DryRun ? Guid.NewGuid() : await ledger.StartRunAsync(
             environment.TenantId,
