@@ -147,10 +147,10 @@ public static class SourceIndexAdvisor
             try
             {
                 // Matches by name on the same table, so a repeat run skips an index this tool
-                // already made.
+                // already made; only a create returns a row.
                 var sql =
-                    "IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = @Name AND object_id = OBJECT_ID(@Object)) " +
-                    index.CreateSql;
+                    "IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = @Name AND object_id = OBJECT_ID(@Object)) BEGIN " +
+                    index.CreateSql + " SELECT 1; END";
 
                 // A timeout of 0 means no limit.
                 await using var command = new Microsoft.Data.SqlClient.SqlCommand(sql, connection)
@@ -162,7 +162,7 @@ public static class SourceIndexAdvisor
                 // same table that CreateSql targets.
                 command.Parameters.Add("@Object", System.Data.SqlDbType.NVarChar, 300).Value =
                     "[dbo].[" + index.Table.Replace("]", "]]") + "]";
-                await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+                if (await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false) is null) continue;
                 created++;
                 Serilog.Log.Information(
                     "Created {Index} on the legacy database in {Elapsed:mm\\:ss}; {Module} extraction now seeks instead of scanning.",

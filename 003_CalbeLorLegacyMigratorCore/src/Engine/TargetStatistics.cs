@@ -29,13 +29,13 @@ public static class TargetStatistics
             // No command timeout.
             command.CommandTimeout = 0;
 
-            // Tables that do not exist in the target are skipped.
-            command.CommandText = $"IF OBJECT_ID(N'[{parts[0]}].[{parts[1]}]', N'U') IS NOT NULL UPDATE STATISTICS [{parts[0]}].[{parts[1]}];";
+            // Tables that do not exist in the target are skipped and return no row, so they are not
+            // counted.
+            command.CommandText = $"IF OBJECT_ID(N'[{parts[0]}].[{parts[1]}]', N'U') IS NOT NULL BEGIN UPDATE STATISTICS [{parts[0]}].[{parts[1]}]; SELECT 1; END";
 
             // UPDATE STATISTICS on a large table that was just loaded can run long, and a timeout
             // of 0 lets it run to completion.
-            await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
-            refreshed++;
+            if (await command.ExecuteScalarAsync(ct).ConfigureAwait(false) is not null) refreshed++;
         }
 
         return refreshed;
