@@ -88,6 +88,21 @@ public class CoreTests
     }
 
     [Fact]
+    public async Task A_connection_string_with_an_unknown_keyword_fails_each_test_instead_of_throwing()
+    {
+        const string typo = "Sevrer=db;Database=Legacy";
+
+        ConnectionTestResult[] results = await Task.WhenAll(ConnectionTester.TestSourceAsync(typo), ConnectionTester.TestTargetAsync(typo), ConnectionTester.TestRegistryAsync(typo));
+
+        Assert.All(results, r => Assert.Contains("sevrer", r.Message, StringComparison.OrdinalIgnoreCase));
+        Assert.DoesNotContain(results, r => r.Success);
+    }
+
+    [Fact]
+    public void Default_connection_settings_validate_the_server_certificate() =>
+        Assert.False(new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(new SqlConnectionSettings { Server = "db", Database = "d" }.BuildConnectionString()).TrustServerCertificate);
+
+    [Fact]
     public async Task Resolving_an_unset_target_is_refused()
     {
         var profile = new MigrationProfile();

@@ -30,8 +30,8 @@ public sealed class SqlConnectionSettings
     /// <summary>Encrypt with TLS. Defaults to true: the SQL login and all migrated data must not travel in clear text.</summary>
     public bool Encrypt { get; set; } = true;
 
-    /// <summary>Trust a server certificate that has no CA chain (common for on-prem SQL Server). When false, a valid chain and a matching hostname are required.</summary>
-    public bool TrustServerCertificate { get; set; } = true;
+    /// <summary>Trust a server certificate that has no CA chain (common for on-prem SQL Server). Defaults to false: a valid chain and a matching hostname are required.</summary>
+    public bool TrustServerCertificate { get; set; }
 
     /// <summary>Connection timeout in seconds.</summary>
     public int ConnectTimeoutSeconds { get; set; } = 30;

@@ -55,11 +55,11 @@ public static class ConnectionTester
         {
             stopwatch.Stop();
             // SQL failures get the connection string passed along so the message can describe the
-            // target; InvalidOperationException, as from a malformed or unusable connection, is
-            // reported without it.
+            // target; InvalidOperationException from an unusable connection, and ArgumentException
+            // from a malformed string or unknown keyword, are reported without it.
             return ConnectionTestResult.FromError(ex, connectionString, stopwatch.Elapsed);
         }
-        catch (InvalidOperationException ex)
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         {
             stopwatch.Stop();
             return ConnectionTestResult.FromError(ex, stopwatch.Elapsed);
@@ -95,7 +95,7 @@ public static class ConnectionTester
             stopwatch.Stop();
             return ConnectionTestResult.FromError(ex, connectionString, stopwatch.Elapsed);
         }
-        catch (InvalidOperationException ex)
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         {
             stopwatch.Stop();
             return ConnectionTestResult.FromError(ex, stopwatch.Elapsed);
@@ -136,7 +136,7 @@ public static class ConnectionTester
             // from an unreachable server.
             return failure with { Message = $"Could not read Tenant.Tenants: {failure.Message}" };
         }
-        catch (InvalidOperationException ex)
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         {
             stopwatch.Stop();
             return ConnectionTestResult.FromError(ex, stopwatch.Elapsed);
