@@ -73,6 +73,29 @@ public sealed class ReadinessTests : IDisposable
         Assert.Equal(RecommendationSeverity.Critical, MigrationAssistant.Build(null, profile, null).First().Severity);
     }
 
+    [Fact]
+    public void Duplicate_source_keys_and_a_dry_run_rehearsal_on_production_do_not_block_the_run()
+    {
+        var settings = new MigrationProfile { Options = { DryRun = true }, Target = { IsProductionTarget = true } };
+        var profile = new DataProfileReport([new DataProfileFinding("DuplicateSourceKey", "2 keys repeat", ProfileFindingSeverity.Warning, 2)], 98);
+
+        var recommendations = MigrationAssistant.Build(null, profile, null, Core.Pipeline.MigrationPipelinePhase.Ready, settings);
+
+        Assert.Equal([("DryRunLeftOnBeforeMigrating", false), ("DuplicateSourceKey", false)],
+            recommendations.Where(r => r.Severity == RecommendationSeverity.Warning).Select(r => (r.Code, r.RequiresApproval)));
+    }
+
+    [Fact]
+    public async Task A_saved_mapping_document_finds_its_field_and_code_keys_in_any_case()
+    {
+        var store = new MappingDocumentStore(_root);
+        await store.SaveAsync(new MappingDocument { FieldTransformOverrides = { ["Invoices.Total"] = "Decimal" }, CodeTranslations = { ["Status"] = new() { ["1"] = "Valid" } } }, "m");
+
+        var loaded = await store.LoadAsync("m");
+
+        Assert.Equal(("Decimal", "Valid"), (loaded!.FieldTransformOverrides["invoices.total"], loaded.CodeTranslations["STATUS"]["1"]));
+    }
+
     [Theory]
     [InlineData(100, 40, 102_400, MigrationBottleneck.TargetWrite)]
     [InlineData(10, 40, 102_400, MigrationBottleneck.Transform)]

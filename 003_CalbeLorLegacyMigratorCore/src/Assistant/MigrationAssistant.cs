@@ -98,7 +98,7 @@ public static class MigrationAssistant
         if (dataProfile is not null)
         {
             // Info-level findings are ignored; only Warning and above become recommendations, and
-            // every one of them is marked blocking.
+            // all but duplicate source keys, which need no action to run, are marked blocking.
             foreach (var finding in dataProfile.Findings.Where(f => f.Severity >= ProfileFindingSeverity.Warning))
             {
                 // Unknown finding codes fall through to the default arm, which keeps the finding
@@ -119,7 +119,7 @@ public static class MigrationAssistant
                         finding.Message,
                         "No action required to run: one row per key migrates. Review the DuplicateKey "
                         + "warnings in the run report to confirm the kept submissions.",
-                        RequiresApproval: true),
+                        RequiresApproval: false),
                     "EmptyItemCode" => new MigrationRecommendation(
                         finding.Code,
                         RecommendationSeverity.Warning,
@@ -198,7 +198,7 @@ public static class MigrationAssistant
                     "Dry run is still enabled",
                     "Dry run is on while targeting production. Start will not write.",
                     "Leave Dry run on for a rehearsal, then clear it on Options before the real production run.",
-                    RequiresApproval: true));
+                    RequiresApproval: false));
             }
 
             // hasResumableCheckpoint comes from the caller; this rule only checks that skipping

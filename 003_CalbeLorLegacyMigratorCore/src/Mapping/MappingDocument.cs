@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Transform;
 
@@ -28,10 +29,13 @@ public sealed class MappingDocument
     public OrgMappingSet Organisations { get; set; } = new();
 
     /// <summary>`Dictionary&lt;sourceColumn, Dictionary&lt;sourceCode, targetCode&gt;&gt;`.</summary>
+    /// <remarks>Populated rather than replaced on load, so a loaded document keeps the case-insensitive comparer.</remarks>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, Dictionary<string, string>> CodeTranslations { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Per-field overrides of the column mapper's inferred transform. Key is the <c>TargetColumnKey</c> as it
     /// appears in <c>SKitsConfigs.FieldMap</c> (<c>Table.Column</c>); value is a <c>TransformKind</c> name.</summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> FieldTransformOverrides { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using CalbeLor.LegacyMigrator.Core.Configuration;
@@ -102,6 +103,9 @@ public sealed class MappingDocumentStore
             .Select(Path.GetFileName)
             .Where(f => !string.IsNullOrWhiteSpace(f))
             .Cast<string>()
+            // Only a stamp may follow the prefix, so "a_b_..." versions of a document named "a_b" are not listed for "a".
+            .Where(f => DateTime.TryParseExact(Path.GetFileNameWithoutExtension(f)[prefix.Length..], "yyyyMMdd_HHmmss_fff",
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
             .OrderByDescending(f => f, StringComparer.OrdinalIgnoreCase)
             .Take(MappingHistoryLimit);
 
