@@ -35,7 +35,7 @@ public sealed class EngineTests : IDisposable
             Table("EInvoices.InvoiceTransactionTaxs", "InvoiceTransactionId"), Table("EInvoices.InvoiceErrors", "K"), Table("EReceipts.Receipts", "Id", "ReceiptNumber", "StatusId"),
             Table("EReceipts.ReceiptTransactions", "ItemCode"), Table("EReceipts.ReceiptTaxs"), Table("EReceipts.ReceiptTransactionTaxs"),
             Table("EReceipts.ReceiptErrors"), Table("EReceivedInvoices.ReceivedInvoices", "Id", "Status"),
-            Table("EReceivedInvoices.ReceivedInvoiceTransactions"), Table("EReceivedInvoices.ReceivedInvoiceTaxs"),
+            Table("EReceivedInvoices.ReceivedInvoiceTransactions", "Id"), Table("EReceivedInvoices.ReceivedInvoiceTaxs"),
             Table("EReceivedInvoices.ReceivedInvoiceTransactionTaxs", "ReceivedInvoiceTransactionId"), Table("EReceivedInvoices.ReceivedInvoiceErrorss"),
         ];
         // Own item and system codes: the test cache's one shared lookup would resolve a SysId as an item code.

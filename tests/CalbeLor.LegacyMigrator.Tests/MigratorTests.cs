@@ -89,6 +89,24 @@ public sealed class MigratorTests
     }
 
     [Fact]
+    public void Received_invoices_sharing_an_internal_id_give_every_attached_line_its_own_id()
+    {
+        var context = Context();
+        var hooks = (IDocumentBatchHooks)new ReceivedInvoiceMigrator();
+        var buffers = hooks.CreateBuffersFor(context);
+        // Both headers share I1, so each carries the lines of both: codes 1, 2, 1, 2.
+        var invoices = new[] { "U1", "U2" }.Select(uuid => new LegacyReceivedInvoice
+        {
+            Header = new(StringComparer.OrdinalIgnoreCase) { ["ComID"] = 1, ["dateTimeIssued"] = "2024-01-15T10:30:00Z" },
+            Uuid = uuid, InternalId = "I1",
+            Lines = new[] { "1", "2", "1", "2" }.Select(code => new SysDocLine { InternalCode = code }).ToList(),
+        });
+
+        Assert.Equal(2, hooks.TransformBatch(context, invoices, buffers).Succeeded);
+        Assert.Equal(8, Rows(buffers, "lines").Select(r => r["Id"]).Distinct().Count());
+    }
+
+    [Fact]
     public void A_default_run_takes_all_four_modules_item_codes_first()
     {
         var order = ModuleDependencyGraph.Order(new MigrationOptions().SelectedModules);

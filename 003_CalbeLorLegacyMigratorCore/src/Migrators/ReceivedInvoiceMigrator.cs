@@ -497,11 +497,14 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         // Lookups by line code ignore case, so a tax's code matches its line regardless of letter
         // case.
         var lineIds = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+        var occurrences = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var line in document.Lines)
         {
-            // The key is uuid plus line code, e.g. "U1|3". Two lines with the same InternalCode
-            // give the same key, and lineIds keeps the later one.
-            var entityKey = uuid + '|' + line.InternalCode;
+            // The key is uuid plus line code, e.g. "U1|3". A code repeated on the invoice (the
+            // lines of every header sharing its internalId are attached) adds its occurrence, e.g.
+            // "U1|3|2", so each row keeps its own Id; lineIds keeps the later one.
+            var occurrence = occurrences[line.InternalCode] = occurrences.GetValueOrDefault(line.InternalCode) + 1;
+            var entityKey = uuid + '|' + line.InternalCode + (occurrence > 1 ? "|" + occurrence : string.Empty);
             var lineId = context.IdFor(LineEntity, entityKey);
             lineIds[line.InternalCode] = lineId;
             buffer.BeginRow("SysDocPurTrn", entityKey);
