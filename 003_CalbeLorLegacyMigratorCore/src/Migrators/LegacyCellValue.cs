@@ -57,12 +57,12 @@ internal static class LegacyCellValue
 
         if (value is JsonElement json)
         {
-            // A number outside the decimal range fails TryGetDecimal and falls back through
-            // double.
+            // A number outside the decimal range fails TryGetDecimal and becomes 0m, like a
+            // string that does not parse.
             return json.ValueKind switch
             {
                 JsonValueKind.Undefined or JsonValueKind.Null => 0m,
-                JsonValueKind.Number => json.TryGetDecimal(out decimal d) ? d : (decimal)json.GetDouble(),
+                JsonValueKind.Number => json.TryGetDecimal(out decimal d) ? d : 0m,
                 JsonValueKind.String => decimal.TryParse(json.GetString(), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal d) ? d : 0m,
                 JsonValueKind.True => 1m,
                 JsonValueKind.False => 0m,

@@ -50,10 +50,8 @@ public sealed class ScheduleFrequency
         var localNow = ToLocalScheduleInstant(fromInstant);
         var runTime = DailyTime ?? new TimeOnly(2, 0);
         var todayAtTime = new DateTime(localNow.Year, localNow.Month, localNow.Day, 0, 0, 0, DateTimeKind.Unspecified);
-        // Reuses the current local offset, so across a DST change the candidate can be off by the
-        // shift.
-        var candidate = new DateTimeOffset(todayAtTime.Add(runTime.ToTimeSpan()), localNow.Offset);
-        return candidate > localNow ? candidate : candidate.AddDays(1);
+        var candidate = AtLocalOffset(todayAtTime.Add(runTime.ToTimeSpan()));
+        return candidate > localNow ? candidate : AtLocalOffset(todayAtTime.AddDays(1).Add(runTime.ToTimeSpan()));
     }
 
     private DateTimeOffset ComputeNextWeekly(DateTimeOffset fromInstant)
@@ -75,7 +73,7 @@ public sealed class ScheduleFrequency
                 continue;
             }
 
-            var candidate = new DateTimeOffset(candidateDate.Add(runTime.ToTimeSpan()), localNow.Offset);
+            var candidate = AtLocalOffset(candidateDate.Add(runTime.ToTimeSpan()));
             if (candidate > localNow)
             {
                 return candidate;
@@ -86,6 +84,12 @@ public sealed class ScheduleFrequency
         // now.
         return localNow.AddDays(7);
     }
+
+    /// <summary>
+    /// Pins a local wall-clock time to the offset in force on that date, so a slot across a DST
+    /// change keeps its time of day.
+    /// </summary>
+    private static DateTimeOffset AtLocalOffset(DateTime local) => new(local, TimeZoneInfo.Local.GetUtcOffset(local));
 
     /// <summary>
     /// Converts to the machine's local offset at that instant, so results depend on the host time
