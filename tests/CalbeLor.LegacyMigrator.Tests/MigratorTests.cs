@@ -89,7 +89,7 @@ public sealed class MigratorTests
     }
 
     [Fact]
-    public void Received_invoices_sharing_an_internal_id_give_every_attached_line_its_own_id()
+    public void Invoices_sharing_an_internal_id_give_every_attached_line_its_own_id()
     {
         var context = Context();
         var hooks = (IDocumentBatchHooks)new ReceivedInvoiceMigrator();
@@ -104,6 +104,16 @@ public sealed class MigratorTests
 
         Assert.Equal(2, hooks.TransformBatch(context, invoices, buffers).Succeeded);
         Assert.Equal(8, Rows(buffers, "lines").Select(r => r["Id"]).Distinct().Count());
+
+        var sent = (IDocumentBatchHooks)new SentInvoiceMigrator();
+        var sentBuffers = sent.CreateBuffersFor(context);
+        var sentInvoices = new[] { "U1", "U2" }.Select(uuid => new LegacySentInvoice
+        {
+            Header = new() { Uuid = uuid, InternalId = "I1", ComId = 1, DateTimeIssued = 20240115103000m },
+            Lines = new[] { "1", "2", "1", "2" }.Select(code => new SysDocLine { InternalCode = code, ItemCode = "X1" }).ToList(),
+        });
+        Assert.Equal(2, sent.TransformBatch(context, sentInvoices, sentBuffers).Succeeded);
+        Assert.Equal(8, Rows(sentBuffers, "lines").Select(r => r["Id"]).Distinct().Count());
     }
 
     [Fact]

@@ -370,12 +370,16 @@ public sealed class SentInvoiceMigrator : DocumentBatchMigrator<LegacySentInvoic
         var buffer = buffers["lines"];
         var codes = buffers["egCodes"];
         var lineIds = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+        var occurrences = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var line in lines)
         {
             var egCodeId = ItemCodeResolver.Resolve(context, Module, "SysDocTrn", header.Uuid, line.ItemCode, companyId, codes, line.Description, out var itemCode);
             if (egCodeId is null) return null;
 
-            var entityKey = header.Uuid + '|' + line.InternalCode;
+            // A code repeated on the invoice (the lines of every header sharing its internalID are
+            // attached) adds its occurrence, e.g. "U1|3|2", so each row keeps its own Id.
+            var occurrence = occurrences[line.InternalCode] = occurrences.GetValueOrDefault(line.InternalCode) + 1;
+            var entityKey = header.Uuid + '|' + line.InternalCode + (occurrence > 1 ? "|" + occurrence : string.Empty);
             var lineId = context.IdFor(LineEntity, entityKey);
             lineIds[line.InternalCode] = lineId;
             buffer.BeginRow("SysDocTrn", entityKey);
