@@ -158,8 +158,8 @@ public sealed class MigrationRunner : IDisposable
         MigrationModule? current = null;
         var escalationDisabled = false;
 
-        // Everything after the ledger run started runs inside the try, so a cancellation or failure
-        // while indexes are checked or cursors load still completes the run in the ledger.
+        // The index checks, cursor loading and target settings run inside the try, so a
+        // cancellation or failure while they run still completes the run in the ledger.
         try
         {
             if (profile.Options.CreateSourceIndexes && !profile.Options.DryRun)
