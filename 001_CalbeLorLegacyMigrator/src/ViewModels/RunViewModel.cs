@@ -403,6 +403,9 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             Status = "Run preflight first so the environment is loaded.";
             return;
         }
+        // The estimate switches the shared profile to dry run, so it does not start during a run.
+        if (IsRunning)
+            return;
 
         IsPreparing = true;
         DryRunEstimateSummary = string.Empty;
@@ -483,7 +486,8 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
     private async Task StartAsync()
     {
         var environment = _state.Environment;
-        if (environment is null || IsRunning)
+        // A preflight or estimate in progress can hold the profile's Dry run option switched on.
+        if (environment is null || IsRunning || IsPreparing)
             return;
 
         // Production is judged by the API target environment on the API channel and by the target
@@ -884,11 +888,11 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
     {
         if (item is null)
             return;
-        // Deletion uses a store built without a target connection, and the item leaves the list
-        // only after the delete returns.
+        // Deletion uses the loaded environment's target connection, so a checkpoint listed from the
+        // target is removed there too; the item leaves the list only after the delete returns.
         try
         {
-            await new MigrationCheckpointStore().DeleteAsync(item.Checkpoint.RunId).ConfigureAwait(true);
+            await new MigrationCheckpointStore(_state.Environment?.TargetConnectionString).DeleteAsync(item.Checkpoint.RunId).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

@@ -551,18 +551,17 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         {
             var scope = schedule.ToScope();
             var result = await _engine.ExecuteAsync(_state.Profile, scope);
-            // An editor run stamps the stored schedule, so its unsaved editor settings are not
-            // saved with the result.
-            if (item is null && await _manager.GetAsync(EditingId!.Value) is { } stored)
-                schedule = stored;
-            // The run stamps and the next run are written onto the schedule object itself. For a
-            // list item, that is the instance held in the list.
+            // The stamps go onto the schedule as stored now, found by the Id that ran, so the
+            // editor's unsaved settings stay unsaved, another schedule opened meanwhile is not
+            // stamped, and one deleted meanwhile is not written back.
+            var stored = await _manager.GetAsync(schedule.Id);
+            schedule = stored ?? schedule;
+            // The run stamps and the next run are written onto the schedule object itself.
             schedule.LastRunUtc = DateTimeOffset.UtcNow;
             schedule.LastRunStatus = result.Job.Status.ToString();
             schedule.NextRunUtc = schedule.Frequency.ComputeNextRun(DateTimeOffset.UtcNow, schedule.ActiveFrom);
-            // The run result is persisted only for a schedule that has an Id in storage. Because
-            // of the guard above, one of these is always set here.
-            if (item is not null || EditingId is not null)
+            // The run result is persisted only for a schedule that is still in storage.
+            if (stored is not null)
                 await _manager.SaveAsync(schedule);
             await RefreshAsync();
             Status = SyncErrorMessages.ManualRunSummary(result);
