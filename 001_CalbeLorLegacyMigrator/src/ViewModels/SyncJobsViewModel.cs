@@ -30,8 +30,8 @@ public sealed class SyncJobListItem
         StartedRelative = RelativeTimeFormatter.FormatAgo(job.StartedUtc);
         // "—" is shown while the job has no completion time. Hours run past 24, so a job of a day
         // or more shows its whole length.
-        Duration = job.CompletedUtc.HasValue
-            ? $@"{(int)(job.CompletedUtc.Value - job.StartedUtc).TotalHours:00}:{job.CompletedUtc.Value - job.StartedUtc:mm\:ss}"
+        Duration = job.CompletedUtc - job.StartedUtc is { } elapsed
+            ? $@"{(int)elapsed.TotalHours:00}:{elapsed:mm\:ss}"
             : "—";
         Status = job.Status.ToString();
         Processed = job.RecordsProcessed.ToString("N0");
