@@ -159,8 +159,8 @@ public sealed class UpdateCenter : INotifyPropertyChanged, IDisposable
   public bool HasReleaseNotes => _available?.ReleaseNotesUri is not null;
 
   /// <summary>When the catalog was last read successfully, in local time and the current culture.</summary>
-  public string LastCheckedText => _preferences.LastCheckedUtc is { } checked_
-    ? "Last checked " + checked_.ToLocalTime().ToString("g", CultureInfo.CurrentCulture)
+  public string LastCheckedText => _preferences.LastCheckedUtc is { } lastChecked
+    ? "Last checked " + lastChecked.ToLocalTime().ToString("g", CultureInfo.CurrentCulture)
     : "Not checked yet";
 
   /// <summary>
