@@ -537,7 +537,7 @@ public sealed class UpdateCenter : INotifyPropertyChanged, IDisposable
 
     if (!string.IsNullOrWhiteSpace(_host.InstallNote))
     {
-      lines.Add(_host.InstallNote!);
+      lines.Add(_host.InstallNote);
       lines.Add(string.Empty);
     }
 
