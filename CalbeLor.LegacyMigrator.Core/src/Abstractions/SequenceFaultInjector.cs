@@ -19,11 +19,11 @@ public sealed class SequenceFaultInjector : IMigrationFaultInjector
     /// <summary>
     /// Both module and sequence must match exactly, so only one batch of one module ever fails.
     /// </summary>
-    public bool ShouldFailBatch(MigrationModule moduleArg, int sequence) =>
-        moduleArg == _module && sequence == _failSequence;
+    public bool ShouldFailBatch(MigrationModule module, int sequence) =>
+        module == _module && sequence == _failSequence;
 
     /// <summary>
     /// Always false: this double never skips a document.
     /// </summary>
-    public bool ShouldSkipDocument(MigrationModule moduleArg, string sourceKey) => false;
+    public bool ShouldSkipDocument(MigrationModule module, string sourceKey) => false;
 }
