@@ -16,6 +16,6 @@ public sealed class UiLogSink : ILogEventSink
     {
         string message = logEvent.RenderMessage();
         if (logEvent.Exception is not null) message += " " + logEvent.Exception.Message;
-        Written?.Invoke(this, new LogEntry(logEvent.Timestamp, (LogLevel)(int)logEvent.Level, message));
+        Written?.Invoke(this, new LogEntry(logEvent.Timestamp, (LogLevel)logEvent.Level, message));
     }
 }
