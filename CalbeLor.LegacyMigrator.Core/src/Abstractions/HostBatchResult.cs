@@ -15,6 +15,6 @@ public sealed record HostBatchResult(
     /// No default here, so this stays null unless the producer sets it, unlike
     /// AwaitingSubmissionIds below.
     /// </summary>
-    public IReadOnlyDictionary<string, int> PhaseMillis { get; init; }
+    public IReadOnlyDictionary<string, int>? PhaseMillis { get; init; }
     public IReadOnlyList<Guid> AwaitingSubmissionIds { get; init; } = [];
 }
