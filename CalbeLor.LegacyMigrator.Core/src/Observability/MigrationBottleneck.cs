@@ -2,8 +2,8 @@ namespace CalbeLor.LegacyMigrator.Core.Observability;
 
 /// <summary>
 /// A single diagnosis tacked onto a progress snapshot when throughput collapses.
-/// Exposed to the Assistant (v8.3.7) which may log or throttle automatically but
-/// remains a pure signal layer here.
+/// Read by the Assistant, which may recommend a change of settings; nothing here
+/// acts on it.
 /// </summary>
 public enum MigrationBottleneck
 {
