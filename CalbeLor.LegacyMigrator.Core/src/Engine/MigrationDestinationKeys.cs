@@ -24,6 +24,6 @@ public static class MigrationDestinationKeys
 
     public static string NormalizeSourceKey(MigrationModule module, string key) => key?.Trim() ?? string.Empty;
 
-    public static (string, string)? HeaderTableFor(MigrationModule module) =>
+    public static (string Schema, string Table)? HeaderTableFor(MigrationModule module) =>
         ForModule(module) is { } lookup ? (lookup.Schema, lookup.Table) : null;
 }

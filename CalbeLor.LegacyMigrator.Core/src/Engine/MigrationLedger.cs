@@ -445,11 +445,11 @@ public sealed class MigrationLedger
 
         if (includeLedgerKeys)
         {
-            (string, string)? header = MigrationDestinationKeys.HeaderTableFor(module);
+            (string Schema, string Table)? header = MigrationDestinationKeys.HeaderTableFor(module);
             IEnumerable<string> ledger = await LoadSkipKeysAsync(
                 module,
-                headerSchema: header?.Item1,
-                headerTable: header?.Item2,
+                headerSchema: header?.Schema,
+                headerTable: header?.Table,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             foreach (string key in ledger)
             {
@@ -549,11 +549,11 @@ public sealed class MigrationLedger
             // header table clears the module's ledger and cursor instead.
             if (includeLedgerKeys && candidateKeys.Count > 0)
             {
-                (string, string)? header = MigrationDestinationKeys.HeaderTableFor(module);
+                (string Schema, string Table)? header = MigrationDestinationKeys.HeaderTableFor(module);
                 // A module with no header table keeps its ledger keys unconditionally; only a
                 // known header table that is missing or has zero rows triggers the clear below.
                 bool headerHasRows = header is null
-                    || await HeaderHasRowsAsync(connection, header.Value.Item1, header.Value.Item2, cancellationToken).ConfigureAwait(false);
+                    || await HeaderHasRowsAsync(connection, header.Value.Schema, header.Value.Table, cancellationToken).ConfigureAwait(false);
 
                 // An emptied header table means the ledger describes rows that no longer exist, so
                 // the Migrated rows go and no ledger keys are added to this batch's skip set.
@@ -601,12 +601,12 @@ public sealed class MigrationLedger
 
         if (candidateIds.Count > 0)
         {
-            (string, string)? header = MigrationDestinationKeys.HeaderTableFor(module);
+            (string Schema, string Table)? header = MigrationDestinationKeys.HeaderTableFor(module);
             if (header is not null)
             {
                 // Ids are probed only against the header table, through its Id column.
-                string headerSchema = header.Value.Item1;
-                string headerTable = header.Value.Item2;
+                string headerSchema = header.Value.Schema;
+                string headerTable = header.Value.Table;
                 // Guids are passed in "D" form, the hyphenated 36-character text, and declared as
                 // uniqueidentifier so SQL Server converts them back.
                 SqlValueSet idSet = SqlValueSet.Create(
