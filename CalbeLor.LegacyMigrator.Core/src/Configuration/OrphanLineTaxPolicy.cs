@@ -1,8 +1,8 @@
 namespace CalbeLor.LegacyMigrator.Core.Configuration;
 
 /// <summary>
-/// §9.14 resolution for Sent taxes whose TaxDocumentLineAutoIncID matches no
-/// DocumentLines row. Default Quarantine (§9.16 aligned): every tax row
+/// Resolution for Sent taxes whose TaxDocumentLineAutoIncID matches no
+/// DocumentLines row. Default Quarantine: every tax row
 /// is auditable; AttachWhenSingleLine is the opt-in relaxation only for headers
 /// that always carry exactly one line whose join key was lost.
 /// </summary>

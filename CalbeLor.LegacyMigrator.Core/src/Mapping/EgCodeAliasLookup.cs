@@ -1,7 +1,7 @@
 namespace CalbeLor.LegacyMigrator.Core.Mapping;
 
 /// <summary>Resolves a matched item's code to its EG Code identity, by either key a legacy record can carry: a
-/// <c>SystemCodes.SysId</c> (H4 §1.34.16) or an <c>EGCodes.GroupId</c> (H4 §1.34.14). Load is in
+/// <c>SystemCodes.SysId</c> or an <c>EGCodes.GroupId</c>. Load is in
 /// <see cref="LookupCache"/>; this class owns the alias resolution.</summary>
 /// <remarks>Only an <b>unambiguous</b> alias is resolvable - one key naming exactly one item within its source -
 /// because a legacy record carries no item identity: a <c>GroupId</c> shared by two items resolves to nothing rather

@@ -108,7 +108,7 @@ public sealed class LookupCache
     /// <summary>
     /// <c>SKitsConfigs.SystemCodes</c> - the <c>sysId</c> alias table H4's matching service keys identity on.
     /// Distinct from <see cref="ItemCodes"/> (which is keyed on the surrogate <c>Id</c>): the legacy invoicing table
-    /// carries the alias, not the GUID. Discovered 2026-07-20 (H4 §1.34.16).
+    /// carries the alias, not the GUID.
     /// </summary>
     public CodeLookup SystemCodes { get; }
 
@@ -258,9 +258,9 @@ public sealed class LookupCache
         var paymentMethod = await LoadOneAsync(conn, schema, "PaymentMethods", "Code", cancellationToken).ConfigureAwait(false);
         // EGCodes is keyed on ItemCode (HS code, PLU, CPV...): a block's CodeId points here. Only an item is projected
         // from the legacy DB - EGBlocks has a single CategoryId shared by HT/LP/CT, which the source Codes table keys
-        // together as a category. Re-keyed from category+item on 2026-07-20 (H4 §1.34.14).
+        // together as a category.
         var itemCodes = await LoadOneAsync(conn, schema, "EGCodes", "ItemCode", cancellationToken).ConfigureAwait(false);
-        // SystemCodes is keyed on SysId - the alias H4's HTCode service matches on (H4 §1.34.16). Without it every
+        // SystemCodes is keyed on SysId - the alias H4's HTCode service matches on. Without it every
         // field the export says to match on resolves nothing, and the writer falls back to ItemCodes.
         var systemCodes = await LoadOneAsync(conn, schema, "SystemCodes", "SysId", cancellationToken).ConfigureAwait(false);
         // All loads run one after another on a single connection, which is closed once the cache

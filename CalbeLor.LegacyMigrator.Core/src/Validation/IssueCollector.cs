@@ -2,7 +2,7 @@ namespace CalbeLor.LegacyMigrator.Core.Validation;
 
 /// <summary>
 /// Collects <see cref="MigrationIssue"/>s raised while building and writing records
-/// (design.md §4.9). Thread-safe: per-invoice watermark spans run concurrently (§5.3), so
+/// and is thread-safe: per-invoice watermark spans run concurrently, so
 /// many threads may add issues while the run is in flight.
 /// </summary>
 /// <remarks>
@@ -22,7 +22,7 @@ public sealed class IssueCollector
     /// Initialises a new <see cref="IssueCollector"/>.
     /// </summary>
     /// <param name="maxRetained">Upper bound on full issues retained; totals keep counting
-    /// past it (design.md §6). Defaults to 100,000 per data-quality.md §8.</param>
+    /// past it. Defaults to 100,000.</param>
     public IssueCollector(int maxRetained = 100_000) => this._maxRetained = maxRetained;
 
     /// <summary>Total number of issues added, across all severities — counted even past
@@ -91,9 +91,9 @@ public sealed class IssueCollector
     }
 
     /// <summary>
-    /// Counts of retained issues grouped by rule, count-descending (design.md §6). Grouping
+    /// Counts of retained issues grouped by rule, count-descending. Grouping
     /// uses <see cref="StringComparer.Ordinal"/> so the result is culture-independent and
-    /// byte-identical across runs (design.md §5.4) — culture comparison's collation tables
+    /// byte-identical across runs — culture comparison's collation tables
     /// are not guaranteed stable across .NET versions and platforms.
     /// </summary>
     /// <returns>(Rule, Count) pairs, count-descending. Empty when no issues are retained.</returns>

@@ -4,7 +4,7 @@ using CalbeLor.LegacyMigrator.Core.Configuration;
 
 /// <summary>
 /// One validation or resolution finding raised while building or writing a record. Issues are
-/// the tool's own rejects and warnings (data-quality.md) — distinct from CIW insert errors,
+/// the tool's own rejects and warnings — distinct from CIW insert errors,
 /// which only exist in the Legacy database. Pure and immutable; no I/O.
 /// </summary>
 /// <param name="Module">The module the issue belongs to (<see cref="MigrationModule.Shared"/>
@@ -27,77 +27,74 @@ public sealed record MigrationIssue(
     IssueSeverity Severity)
 {
     /// <summary>
-    /// The stable rule constants. Each rule names a locked convention from data-quality.md —
+    /// The stable rule constants. Each rule names a locked convention —
     /// what happened, not how it is then handled. These are the report's grouping axis, so
-    /// they must not change between runs (design.md §5.4, §7).
+    /// they must not change between runs.
     /// </summary>
     public static class Rules
     {
-        /// <summary>A legacy date that could not be parsed (data-quality.md §4).</summary>
+        /// <summary>A legacy date that could not be parsed.</summary>
         public const string UnparseableDate = "UnparseableDate";
 
-        /// <summary>A value longer than its CIW column (data-quality.md §2, §10).</summary>
+        /// <summary>A value longer than its CIW column.</summary>
         public const string Truncated = "Truncated";
 
-        /// <summary>A foreign key that resolves to no CIW row (data-quality.md §3).</summary>
+        /// <summary>A foreign key that resolves to no CIW row.</summary>
         public const string UnresolvedLookup = "UnresolvedLookup";
 
-        /// <summary>An item code in no Item master, after sanitisation (data-quality.md §5).</summary>
+        /// <summary>An item code in no Item master, after sanitisation.</summary>
         public const string UnresolvedItemCode = "UnresolvedItemCode";
 
-        /// <summary>A line still carrying the legacy service placeholder after sanitisation
-        /// (data-quality.md §5, §7.2C).</summary>
+        /// <summary>A line still carrying the legacy service placeholder after sanitisation.</summary>
         public const string PlaceholderItemCode = "PlaceholderItemCode";
 
-        /// <summary>Line tax rows whose parent document was rejected — the FK pre-flight
-        /// (data-quality.md §10 rule 8).</summary>
+        /// <summary>Line tax rows whose parent document was rejected — the FK pre-flight.</summary>
         public const string OrphanLineTax = "OrphanLineTax";
 
-        /// <summary>Error rows whose parent document was rejected at a rejection point
-        /// (data-quality.md §10 rule 8). A logical reference, not an enforced FK — distinct
+        /// <summary>Error rows whose parent document was rejected at a rejection point.
+        /// A logical reference, not an enforced FK — distinct
         /// from <see cref="OrphanLineTax"/>.</summary>
         public const string OrphanErrorRow = "OrphanErrorRow";
 
         /// <summary>A child row that found no exact-key match and matched the parent's rows on
-        /// a different field (data-quality.md §10 rule 6).</summary>
+        /// a different field.</summary>
         public const string FallbackJoin = "FallbackJoin";
 
-        /// <summary>A source organisation with no mapping entry (design.md §4.8,
-        /// data-quality.md §6).</summary>
+        /// <summary>A source organisation with no mapping entry.</summary>
         public const string UnmappedOrganisation = "UnmappedOrganisation";
 
-        /// <summary>A source row belonging to an organisation mapped Exclude (design.md §4.8).</summary>
+        /// <summary>A source row belonging to an organisation mapped Exclude.</summary>
         public const string ExcludedOrganisation = "ExcludedOrganisation";
 
         /// <summary>An entity payload exceeding 4000 bytes — the CIW code that could never
-        /// reach the legacy system (data-quality.md §9).</summary>
+        /// reach the legacy system.</summary>
         public const string PayloadTooLarge = "PayloadTooLarge";
 
         /// <summary>A mapping entry that is invalid, or whose org is both mapped and listed for
         /// the three-way check.</summary>
         public const string InvalidOrganisationMapping = "InvalidOrganisationMapping";
 
-        /// <summary>A verify reconciliation mismatch (data-quality.md §12), raised by the
+        /// <summary>A verify reconciliation mismatch, raised by the
         /// separate verify command — never by extract or load.</summary>
         public const string TotalsMismatch = "TotalsMismatch";
 
-        /// <summary>A duplicate business/idempotency key (design.md §5.3) — the second and
+        /// <summary>A duplicate business/idempotency key — the second and
         /// later records with any one already-seen key.</summary>
         public const string DuplicateKey = "DuplicateKey";
 
         /// <summary>A document with no natural key to migrate under (for example, a blank receipt number or UUID).</summary>
         public const string MissingKey = "MissingKey";
 
-        /// <summary>A document with no usable lines (design.md §5.3) — rejected whole, never
+        /// <summary>A document with no usable lines — rejected whole, never
         /// coerced, so the gate's line-count check cannot catch it within a valid pair.</summary>
         public const string NoLines = "NoLines";
 
-        /// <summary>A record that failed to write after all retries (design.md §5.5) — an
+        /// <summary>A record that failed to write after all retries — an
         /// exception, not a reject, so the span is rolled back and the batch continues.</summary>
         public const string WriteFailed = "WriteFailed";
 
         /// <summary>A record whose stable key already exists in the destination table
-        /// (design.md §5.6) — the load step's idempotency check, not an extract-side reject.</summary>
+        /// — the load step's idempotency check, not an extract-side reject.</summary>
         public const string AlreadyInDestination = "AlreadyInDestination";
     }
 }

@@ -1,7 +1,7 @@
 namespace CalbeLor.LegacyMigrator.Core.Validation;
 
 /// <summary>
-/// One named pre-flight comparison result from <c>PreflightInspector</c> (design.md §4.14) —
+/// One named pre-flight comparison result from <c>PreflightInspector</c> —
 /// pure data, no policy or exit-code meaning. The source-connected pre-flight step
 /// (<c>PreflightRunner</c>) conservatively escalates any
 /// <see cref="PreflightStatus.Mismatch"/> to a run-aborting <c>InvariantException</c>
@@ -12,7 +12,7 @@ namespace CalbeLor.LegacyMigrator.Core.Validation;
 /// deterministic ordering key for equal-status ties.</param>
 /// <param name="Status">How the observed value compared to the expectation.</param>
 /// <param name="Message">Human-readable summary — must not contain credential material,
-/// connection strings, or full SQL text (design.md §4.12, §5.5).</param>
+/// connection strings, or full SQL text.</param>
 /// <param name="Details">Optional extra diagnostic lines, for example bounded mismatch
 /// samples. Empty when not needed; <c>PreflightRunner</c>'s value-mismatch detail is capped
 /// at 10 entries.</param>
