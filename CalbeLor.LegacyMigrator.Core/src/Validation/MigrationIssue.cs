@@ -7,11 +7,9 @@ using CalbeLor.LegacyMigrator.Core.Configuration;
 /// the tool's own rejects and warnings — distinct from CIW insert errors,
 /// which only exist in the Legacy database. Pure and immutable; no I/O.
 /// </summary>
-/// <param name="Module">The module the issue belongs to (<see cref="MigrationModule.Shared"/>
-/// for cross-module issues such as an unmapped organisation).</param>
+/// <param name="Module">The module the issue belongs to.</param>
 /// <param name="SourceTable">The legacy table holding the offending row.</param>
-/// <param name="SourceKey">The stable key of the offending row (see the Key generic on
-/// <see cref="SourceRow{TKey}"/>).</param>
+/// <param name="SourceKey">The stable key of the offending row.</param>
 /// <param name="Field">The field the issue concerns; null when it is record-level.</param>
 /// <param name="Rule">A short stable constant naming the rule, from
 /// <see cref="Rules"/> — used to group the report.</param>
