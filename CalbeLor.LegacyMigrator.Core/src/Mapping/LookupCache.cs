@@ -135,7 +135,7 @@ public sealed class LookupCache
         // One empty lookup serves every table, so all report the name "test" in UnseededTables.
         var empty = new CodeLookup("test",
             new Dictionary<string, Guid>(),
-            (Guid?)null);
+            null);
 
         // No alias lookup is passed, so ItemCodeAliases falls back to the empty instance.
         return new LookupCache(

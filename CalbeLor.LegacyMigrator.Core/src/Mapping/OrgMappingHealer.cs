@@ -103,9 +103,9 @@ public static class OrgMappingHealer
             // to companies.
             var posScope = preferredBranchIds.Count > 0
                 ? pointsOfSale.Where(x => x.ParentId.HasValue && preferredBranchIds.Contains(x.ParentId.Value)).ToList()
-                : pointsOfSale as IReadOnlyList<TargetOrgRow> ?? pointsOfSale.ToList();
+                : pointsOfSale;
             if (posScope.Count == 0)
-                posScope = pointsOfSale as IReadOnlyList<TargetOrgRow> ?? pointsOfSale.ToList();
+                posScope = pointsOfSale;
 
             var resolved = Match(p, posScope) ?? (posOneToOne && posScope.Count == 1 ? posScope[0] : null);
             if (resolved is null)
