@@ -142,16 +142,16 @@ public static class MigrationAssistant
         {
             // Entries that are mapped or skipped count as settled. For example, 2 unsettled
             // companies plus 1 unsettled POS gives a count of 3.
-            var unresolved = CountUnresolved(settings.Mappings.Companies) +
-                             CountUnresolved(settings.Mappings.Branches) +
-                             CountUnresolved(settings.Mappings.PointsOfSale);
-            if (unresolved > 0)
+            var unsettled = CountUnsettled(settings.Mappings.Companies) +
+                            CountUnsettled(settings.Mappings.Branches) +
+                            CountUnsettled(settings.Mappings.PointsOfSale);
+            if (unsettled > 0)
             {
                 items.Add(new MigrationRecommendation(
                     "UnmappedOrganisations",
                     RecommendationSeverity.Critical,
                     "Organisation mappings incomplete",
-                    $"{unresolved} company/branch/POS row(s) are neither mapped to a target nor excluded.",
+                    $"{unsettled} company/branch/POS row(s) are neither mapped to a target nor excluded.",
                     "Finish Mapping: pick a target for every legacy organisation, or tick Skip for the ones this tenant does not own.",
                     RequiresApproval: true));
             }
@@ -301,5 +301,5 @@ public static class MigrationAssistant
     /// <summary>
     /// Counts entries whose IsSettled is false.
     /// </summary>
-    private static int CountUnresolved(IEnumerable<OrgMappingEntry> entries) => entries.Count(e => !e.IsSettled);
+    private static int CountUnsettled(IEnumerable<OrgMappingEntry> entries) => entries.Count(e => !e.IsSettled);
 }
