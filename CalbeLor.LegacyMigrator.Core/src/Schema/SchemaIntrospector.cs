@@ -49,7 +49,7 @@ ORDER BY s.name, t.name, c.column_id;
         // Schema names are sent as one comma-joined parameter and split by STRING_SPLIT on the
         // server. A name containing ',' would split into two, and an empty collection sends "",
         // which matches no schema. The 4000 limit caps the joined length.
-        _ = command.Parameters.Add("@schemas", SqlDbType.NVarChar, 4000).Value = string.Join(',', schemas);
+        command.Parameters.Add("@schemas", SqlDbType.NVarChar, 4000).Value = string.Join(',', schemas);
         // The grouping and the result use case-insensitive keys. Two tables whose "schema.table"
         // differs only in case would merge into one entry.
         Dictionary<string, List<ColumnSchema>> grouped = new Dictionary<string, List<ColumnSchema>>(StringComparer.OrdinalIgnoreCase);
