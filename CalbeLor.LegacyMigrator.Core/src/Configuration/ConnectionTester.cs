@@ -1,3 +1,4 @@
+using CalbeLor.LegacyMigrator.Core.Security;
 using Microsoft.Data.SqlClient;
 
 namespace CalbeLor.LegacyMigrator.Core.Configuration;
@@ -45,7 +46,7 @@ public static class ConnectionTester
             stopwatch.Stop();
             return missing.Length == 0
                 ? new ConnectionTestResult(true,
-                    $"Connected to {CalbeLor.LegacyMigrator.Core.Security.ConnectionStringRedactor.Describe(connectionString)}. All {RequiredLegacyTables.Length} signature tables present.",
+                    $"Connected to {ConnectionStringRedactor.Describe(connectionString)}. All {RequiredLegacyTables.Length} signature tables present.",
                     connection.ServerVersion, stopwatch.Elapsed)
                 : new ConnectionTestResult(false,
                     $"Connected, but this does not look like a legacy ValviVia database. Missing tables: {string.Join(", ", missing)}.",
@@ -84,7 +85,7 @@ public static class ConnectionTester
             stopwatch.Stop();
             return missing.Length == 0
                 ? new ConnectionTestResult(true,
-                    $"Connected to {CalbeLor.LegacyMigrator.Core.Security.ConnectionStringRedactor.Describe(connectionString)}. All target schemas present.",
+                    $"Connected to {ConnectionStringRedactor.Describe(connectionString)}. All target schemas present.",
                     connection.ServerVersion, stopwatch.Elapsed)
                 : new ConnectionTestResult(false,
                     $"Connected, but this does not look like an CalbeLor tenant database. Missing schemas: {string.Join(", ", missing)}. Run the application once against this tenant so EF migrations create them.",
