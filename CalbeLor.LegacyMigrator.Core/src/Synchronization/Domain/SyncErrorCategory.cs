@@ -1,9 +1,9 @@
 namespace CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
 
+/// <summary>
+/// Categories group failures for reporting and decide which ones are worth retrying.
+/// </summary>
 public enum SyncErrorCategory
 {
-    /// <summary>
-    /// Categories group failures for reporting and decide which ones are worth retrying.
-    /// </summary>
     Validation, Duplicate, Database, Api, Network, Authentication, Authorization, Transformation, BusinessRule, System
 }

@@ -1,9 +1,9 @@
 namespace CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
 
+/// <summary>
+/// Only Inserted and Updated mean the record was written.
+/// </summary>
 public enum SyncRecordOperation
 {
-    /// <summary>
-    /// Only Inserted and Updated mean the record was written.
-    /// </summary>
     Inserted, Updated, Skipped, DuplicatePrevented, ValidationFailed, Rejected, Failed
 }

@@ -1,11 +1,9 @@
 namespace CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
 
 /// <summary>Lifecycle status for a synchronization job (mirrors contract sync.retrieval.completed statuses).</summary>
+/// <remarks>Completed, Failed, PartiallyCompleted and Cancelled are end states; RetryPending runs again.</remarks>
 public enum SynchronizationJobStatus
 {
-    /// <summary>
-    /// Completed, Failed, PartiallyCompleted and Cancelled are end states; RetryPending runs again.
-    /// </summary>
     Scheduled,
     Queued,
     Running,

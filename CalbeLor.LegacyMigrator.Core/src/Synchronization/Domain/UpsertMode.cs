@@ -1,9 +1,9 @@
 namespace CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
 
+/// <summary>
+/// ValidateOnly checks records without writing any of them.
+/// </summary>
 public enum UpsertMode
 {
-    /// <summary>
-    /// ValidateOnly checks records without writing any of them.
-    /// </summary>
     Skip, Update, Upsert, ValidateOnly
 }
