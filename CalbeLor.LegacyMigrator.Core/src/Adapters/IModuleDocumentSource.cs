@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Engine;
 
@@ -21,5 +20,5 @@ public interface IModuleDocumentSource
     IAsyncEnumerable<object> ExtractAsync(
         MigrationModule module,
         MigrationRunContext context,
-        [EnumeratorCancellation] CancellationToken cancellationToken);
+        CancellationToken cancellationToken);
 }
