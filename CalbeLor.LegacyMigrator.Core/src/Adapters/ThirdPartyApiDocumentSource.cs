@@ -9,7 +9,7 @@ namespace CalbeLor.LegacyMigrator.Core.Adapters;
 
 /// <summary>
 /// Module document source that reads rows from a third-party REST API and translates them into the
-/// module's target-row shape. Composes the existing transport
+/// module's legacy record shape. Composes the transport
 /// (<see cref="ThirdPartyApiSyncClient"/>) with the per-module schema translation
 /// (<see cref="ThirdPartyDocumentTranslator"/>).
 /// </summary>

@@ -11,7 +11,7 @@ namespace CalbeLor.LegacyMigrator.Core.ThirdPartyApi;
 /// </remarks>
 public static class ThirdPartyLineFees
 {
-    /// <summary>Float tolerance under which an amount is treated as zero or as equal.</summary>
+    /// <summary>Tolerance under which an amount is treated as zero or as equal.</summary>
     private static readonly decimal Tolerance = 0.01m;
 
     /// <summary>

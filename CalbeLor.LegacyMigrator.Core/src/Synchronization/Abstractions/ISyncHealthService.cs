@@ -2,7 +2,7 @@ using CalbeLor.LegacyMigrator.Core.Synchronization.Infrastructure;
 
 namespace CalbeLor.LegacyMigrator.Core.Synchronization.Abstractions;
 
-/// <summary>Aggregates synchronization health signals for admin UI and SyncHealthScreen navigation.</summary>
+/// <summary>Aggregates synchronization health signals for the Command Center.</summary>
 public interface ISyncHealthService
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
 
-/// <summary>Lifecycle status for a synchronization job (mirrors contract sync.retrieval.completed statuses).</summary>
+/// <summary>Lifecycle status for a synchronization job.</summary>
 /// <remarks>Completed, Failed, PartiallyCompleted and Cancelled are end states; RetryPending runs again.</remarks>
 public enum SynchronizationJobStatus
 {
