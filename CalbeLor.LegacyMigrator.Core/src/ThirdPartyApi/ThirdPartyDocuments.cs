@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace CalbeLor.LegacyMigrator.Core.ThirdPartyApi;
@@ -134,7 +135,7 @@ public sealed class ThirdPartyInvoiceDocument
     /// exist.
     /// </summary>
     [JsonExtensionData]
-    public Dictionary<string, System.Text.Json.JsonElement>? ExtensionData { get; set; }
+    public Dictionary<string, JsonElement>? ExtensionData { get; set; }
 }
 
 public sealed class ThirdPartyReceiptDocument
@@ -227,7 +228,7 @@ public sealed class ThirdPartyReceiptDocument
     /// dropped; null when every property matched.
     /// </summary>
     [JsonExtensionData]
-    public Dictionary<string, System.Text.Json.JsonElement>? ExtensionData { get; set; }
+    public Dictionary<string, JsonElement>? ExtensionData { get; set; }
 }
 
 public sealed class ThirdPartyItemDocument
@@ -264,5 +265,5 @@ public sealed class ThirdPartyItemDocument
     /// migration.
     /// </summary>
     [JsonExtensionData]
-    public Dictionary<string, System.Text.Json.JsonElement>? ExtensionData { get; set; }
+    public Dictionary<string, JsonElement>? ExtensionData { get; set; }
 }
