@@ -138,13 +138,6 @@ public sealed class DonutChart : Canvas
         // Theme resources take precedence; the fixed colours apply only when a key is not found.
         if (TryFindResource(key) is Brush b)
             return b;
-        return key switch
-        {
-            "SuccessBrush" => new SolidColorBrush(Color.FromRgb(52, 211, 153)),
-            "DangerBrush" => new SolidColorBrush(Color.FromRgb(251, 113, 133)),
-            "WarningBrush" => new SolidColorBrush(Color.FromRgb(251, 191, 36)),
-            "AccentBrush" => new SolidColorBrush(Color.FromRgb(91, 143, 255)),
-            _ => new SolidColorBrush(Color.FromRgb(100, 120, 146)),
-        };
+        return new SolidColorBrush(MigrationChartFactory.ResolveThemeColor(key));
     }
 }
