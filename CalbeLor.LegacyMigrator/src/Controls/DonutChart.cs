@@ -79,8 +79,8 @@ public sealed class DonutChart : Canvas
 
         // Radii follow the shorter side, so the ring always fits; e.g. 200x100 gives outer 42 and
         // inner about 24.4.
-        var cx = Math.Min(ActualWidth, ActualHeight);
-        var outer = cx * 0.42;
+        var side = Math.Min(ActualWidth, ActualHeight);
+        var outer = side * 0.42;
         var inner = outer * 0.58;
         var center = new Point(ActualWidth / 2, ActualHeight / 2);
 
