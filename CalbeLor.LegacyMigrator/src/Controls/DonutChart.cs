@@ -113,14 +113,14 @@ public sealed class DonutChart : Canvas
         var innerStart = PointOnCircle(cx, cy, inner, startDeg);
         // Sweeps above 180 degrees need the large-arc flag, otherwise WPF takes the shorter path
         // between the two points.
-        var large = sweepDeg > 180 ? 1 : 0;
+        var large = sweepDeg > 180;
 
         var geo = new PathGeometry();
         var fig = new PathFigure { StartPoint = start, IsClosed = true };
-        fig.Segments.Add(new ArcSegment(end, new Size(outer, outer), 0, large == 1, SweepDirection.Clockwise, true));
+        fig.Segments.Add(new ArcSegment(end, new Size(outer, outer), 0, large, SweepDirection.Clockwise, true));
         fig.Segments.Add(new LineSegment(innerEnd, true));
         // The inner arc runs back counterclockwise, which closes the band into a ring segment.
-        fig.Segments.Add(new ArcSegment(innerStart, new Size(inner, inner), 0, large == 1, SweepDirection.Counterclockwise, true));
+        fig.Segments.Add(new ArcSegment(innerStart, new Size(inner, inner), 0, large, SweepDirection.Counterclockwise, true));
         geo.Figures.Add(fig);
 
         return new Path { Data = geo };

@@ -146,7 +146,7 @@ public partial class HealthScoreGauge : UserControl
         var end = PointOn(cx, cy, radius, startDeg + sweepDeg);
         // Beyond 180° the arc segment needs the large-arc flag, or WPF picks the short way between
         // the same two endpoints.
-        var largeArc = sweepDeg > 180 ? 1 : 0;
+        var largeArc = sweepDeg > 180;
 
         var figure = new PathFigure
         {
@@ -157,7 +157,7 @@ public partial class HealthScoreGauge : UserControl
             end,
             new Size(radius, radius),
             0,
-            largeArc == 1,
+            largeArc,
             SweepDirection.Clockwise,
             isStroked: true));
 
