@@ -160,7 +160,6 @@ public sealed class StackedModuleBarChart : Canvas
         if (TryFindResource(key) is Brush b) return b;
         // When no resource matches, MigrationChartFactory.ResolveThemeColor supplies the colour
         // for that key.
-        var c = MigrationChartFactory.ResolveThemeColor(key);
-        return new SolidColorBrush(c);
+        return new SolidColorBrush(MigrationChartFactory.ResolveThemeColor(key));
     }
 }
