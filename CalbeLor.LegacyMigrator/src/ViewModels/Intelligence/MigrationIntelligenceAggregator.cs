@@ -48,12 +48,12 @@ public static class MigrationIntelligenceAggregator
             : Scaled(errorTallies.GroupBy(t => t.Category).Select(g => new ChartSlice(g.Key, g.Sum(t => t.Count), "DangerBrush")).ToList());
 
         var profile = state.Profile;
-        var target = profile.Api.UseSecureApi ? "Secure Migration API" : $"Tenant {Blank(profile.Target.TenantId)}";
+        var target = profile.Api.UseSecureApi ? "Secure Migration API" : $"Tenant {OrNotSet(profile.Target.TenantId)}";
 
         return new DashboardSnapshot(
             hasLiveRun,
             hasLiveRun ? live.Status : state.PipelinePhase.ToString(),
-            $"{Blank(profile.Source.Server)} / {Blank(profile.Source.Database)} → {target}",
+            $"{OrNotSet(profile.Source.Server)} / {OrNotSet(profile.Source.Database)} → {target}",
             live.StartedAtUtc,
             elapsed,
             string.IsNullOrWhiteSpace(live.CurrentStage) ? "—" : live.CurrentStage,
@@ -91,7 +91,7 @@ public static class MigrationIntelligenceAggregator
         return duration.TotalMinutes >= 1 ? $"{duration.Minutes}m {duration.Seconds:00}s" : $"{duration.Seconds}s";
     }
 
-    private static string Blank(string value) => string.IsNullOrWhiteSpace(value) ? "(not set)" : value;
+    private static string OrNotSet(string value) => string.IsNullOrWhiteSpace(value) ? "(not set)" : value;
 
     private static long? TargetCount(LiveRunSnapshot live, Core.Configuration.MigrationModule module)
     {
