@@ -17,7 +17,7 @@ public partial class ProductionConfirmDialog : Window
         PhraseDisplay.Text = requiredPhrase;
         MessageText.Text =
             $"You are about to write data into the PRODUCTION CalbeLor environment for tenant '{tenantId}'.\n\n"
-            + $"This cannot be undone from the migrator. Confirm only if you intend to migrate live data.";
+            + "This cannot be undone from the migrator. Confirm only if you intend to migrate live data.";
 
         if (dryRunActive)
         {
