@@ -79,8 +79,8 @@ public sealed class DonutChart : Canvas
 
         // Radii follow the shorter side, so the ring always fits; e.g. 200x100 gives outer 42 and
         // inner about 24.4.
-        var cx = Math.Min(ActualWidth, ActualHeight);
-        var outer = cx * 0.42;
+        var side = Math.Min(ActualWidth, ActualHeight);
+        var outer = side * 0.42;
         var inner = outer * 0.58;
         var center = new Point(ActualWidth / 2, ActualHeight / 2);
 
@@ -113,14 +113,14 @@ public sealed class DonutChart : Canvas
         var innerStart = PointOnCircle(cx, cy, inner, startDeg);
         // Sweeps above 180 degrees need the large-arc flag, otherwise WPF takes the shorter path
         // between the two points.
-        var large = sweepDeg > 180 ? 1 : 0;
+        var large = sweepDeg > 180;
 
         var geo = new PathGeometry();
         var fig = new PathFigure { StartPoint = start, IsClosed = true };
-        fig.Segments.Add(new ArcSegment(end, new Size(outer, outer), 0, large == 1, SweepDirection.Clockwise, true));
+        fig.Segments.Add(new ArcSegment(end, new Size(outer, outer), 0, large, SweepDirection.Clockwise, true));
         fig.Segments.Add(new LineSegment(innerEnd, true));
         // The inner arc runs back counterclockwise, which closes the band into a ring segment.
-        fig.Segments.Add(new ArcSegment(innerStart, new Size(inner, inner), 0, large == 1, SweepDirection.Counterclockwise, true));
+        fig.Segments.Add(new ArcSegment(innerStart, new Size(inner, inner), 0, large, SweepDirection.Counterclockwise, true));
         geo.Figures.Add(fig);
 
         return new Path { Data = geo };
@@ -138,13 +138,6 @@ public sealed class DonutChart : Canvas
         // Theme resources take precedence; the fixed colours apply only when a key is not found.
         if (TryFindResource(key) is Brush b)
             return b;
-        return key switch
-        {
-            "SuccessBrush" => new SolidColorBrush(Color.FromRgb(52, 211, 153)),
-            "DangerBrush" => new SolidColorBrush(Color.FromRgb(251, 113, 133)),
-            "WarningBrush" => new SolidColorBrush(Color.FromRgb(251, 191, 36)),
-            "AccentBrush" => new SolidColorBrush(Color.FromRgb(91, 143, 255)),
-            _ => new SolidColorBrush(Color.FromRgb(100, 120, 146)),
-        };
+        return new SolidColorBrush(MigrationChartFactory.ResolveThemeColor(key));
     }
 }
