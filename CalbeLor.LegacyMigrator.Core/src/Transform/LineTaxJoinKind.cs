@@ -1,9 +1,8 @@
 namespace CalbeLor.LegacyMigrator.Core.Transform;
 
 /// <summary>
-/// How a tax row resolved to its invoice line (CODE_MIGRATOR_PROJECT §9.14).
-/// Recorded on every audit row so the eventual COMPANY grain decision has
-/// measurable unresolved rates, not silently dropped taxes.
+/// How a tax row resolved to its invoice line. Every kind but <see cref="Exact"/> is
+/// recorded as an issue, so no tax is dropped silently.
 /// </summary>
 public enum LineTaxJoinKind
 {
