@@ -2,9 +2,7 @@ namespace CalbeLor.LegacyMigrator.Core.Transform;
 
 /// <summary>
 /// Which column/value the caller supplied as date evidence for one document.
-/// Recorded in <see cref="EInvoiceLineDateResolution.Source"/> only; the
-/// configured selection policy (see <see cref="SentInvoiceDateOptions"/>) decides
-/// which surviving candidate wins, not call order.
+/// Recorded in <see cref="DecodedDate.Source"/>.
 /// </summary>
 public enum DateSource
 {

@@ -3,8 +3,7 @@ namespace CalbeLor.LegacyMigrator.Core.Transform;
 /// <summary>
 /// Per-document context a transform may need -- the current source row, the
 /// site code, the run's profile key, and any join index prebuilt for the batch
-/// (for example the Sent tax index). Well-known keys are the <c>Context*</c>
-/// constants on <see cref="MigrationTransformations"/>.
+/// (for example the Sent tax index).
 /// </summary>
 public interface IFieldTransform
 {
