@@ -6,7 +6,7 @@ namespace CalbeLor.LegacyMigrator.Core.Migrators
         /// Raw header columns keyed by column name. The accessors below return an empty string, 0,
         /// false or null when a key is absent, so a missing column reads the same as a NULL cell.
         /// </summary>
-        public required Dictionary<string, object> Header { get; init; }
+        public required Dictionary<string, object?> Header { get; init; }
 
         public required string Uuid { get; init; }
 
