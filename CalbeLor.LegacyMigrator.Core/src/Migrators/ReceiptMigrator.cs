@@ -411,7 +411,7 @@ public sealed class ReceiptMigrator : DocumentBatchMigrator<LegacyReceipt>
                 "SysRcp",
                 document.SysRcpId.ToString(CultureInfo.InvariantCulture),
                 "receiptNumber",
-                "MissingKey",
+                MigrationIssue.Rules.MissingKey,
                 "The receipt has no receipt number, so it has no natural key to migrate under.",
                 IssueSeverity.Error));
             return null;
@@ -428,7 +428,7 @@ public sealed class ReceiptMigrator : DocumentBatchMigrator<LegacyReceipt>
         if (companyId is null || branchId is null || pointOfSaleId is null)
         {
             context.Issues.Add(new MigrationIssue(
-                Module, "SysRcp", receiptNumber, null, "UnmappedOrganisation",
+                Module, "SysRcp", receiptNumber, null, MigrationIssue.Rules.UnmappedOrganisation,
                 $"These legacy organisation ids are not mapped to a target organisation: {DescribeUnmapped(document, companyId, branchId, pointOfSaleId)}.",
                 IssueSeverity.Error));
             return null;
@@ -440,7 +440,7 @@ public sealed class ReceiptMigrator : DocumentBatchMigrator<LegacyReceipt>
         if (liveBranch is null)
         {
             context.Issues.Add(new MigrationIssue(
-                Module, "SysRcp", receiptNumber, "BrnID", "InvalidOrganisationMapping",
+                Module, "SysRcp", receiptNumber, "BrnID", MigrationIssue.Rules.InvalidOrganisationMapping,
                 $"Mapped company {companyId.Value:D} / branch {branchId.Value:D} are not in this tenant database " +
                 "and no unique company/branch fallback is available. Remap organisations against the same " +
                 "environment you are migrating into (Production vs Testing/Dev).",
@@ -456,7 +456,7 @@ public sealed class ReceiptMigrator : DocumentBatchMigrator<LegacyReceipt>
         if (liveCompanyId != companyId.Value || liveBranchId != branchId.Value)
         {
             context.Issues.Add(new MigrationIssue(
-                Module, "SysRcp", receiptNumber, "BrnID", "InvalidOrganisationMapping",
+                Module, "SysRcp", receiptNumber, "BrnID", MigrationIssue.Rules.InvalidOrganisationMapping,
                 $"Mapped organisation GUIDs were missing in this tenant; used live company {liveCompanyId:D} / " +
                 $"branch {liveBranchId:D}.",
                 IssueSeverity.Warning));
@@ -469,7 +469,7 @@ public sealed class ReceiptMigrator : DocumentBatchMigrator<LegacyReceipt>
         if (!issued.HasValue)
         {
             context.Issues.Add(new MigrationIssue(
-                Module, "SysRcp", receiptNumber, "dateTimeIssued", "UnparseableDate",
+                Module, "SysRcp", receiptNumber, "dateTimeIssued", MigrationIssue.Rules.UnparseableDate,
                 "Neither the numeric date nor the stored ETA payload yielded a usable issue date.", IssueSeverity.Error));
             return null;
         }
@@ -591,7 +591,7 @@ public sealed class ReceiptMigrator : DocumentBatchMigrator<LegacyReceipt>
         if (missing.Count > 0)
         {
             context.Issues.Add(new MigrationIssue(
-                Module, "SysRcp", key, null, "UnresolvedLookup",
+                Module, "SysRcp", key, null, MigrationIssue.Rules.UnresolvedLookup,
                 "The target requires these as non-nullable foreign keys, but neither the legacy value nor a default row resolves: " +
                 string.Join("; ", missing) + ".",
                 IssueSeverity.Error));
@@ -815,7 +815,7 @@ public sealed class ReceiptMigrator : DocumentBatchMigrator<LegacyReceipt>
             if (taxTypeId is null)
             {
                 context.Issues.Add(new MigrationIssue(
-                    Module, "SysRcpTax", receiptNumber, "taxType", "UnresolvedLookup",
+                    Module, "SysRcpTax", receiptNumber, "taxType", MigrationIssue.Rules.UnresolvedLookup,
                     $"Tax type '{tax.TaxType}' does not resolve and ReceiptTaxs.TaxTypeId is not nullable, so this tax row was dropped.",
                     IssueSeverity.Warning));
                 continue;
@@ -863,7 +863,7 @@ public sealed class ReceiptMigrator : DocumentBatchMigrator<LegacyReceipt>
             if (tax.SysRcpTrnId is null || !lineIds.TryGetValue(tax.SysRcpTrnId.Value, out var lineId))
             {
                 context.Issues.Add(new MigrationIssue(
-                    Module, "SysRcpTrnTax", receiptNumber, "SysRcpTrnID", "OrphanLineTax",
+                    Module, "SysRcpTrnTax", receiptNumber, "SysRcpTrnID", MigrationIssue.Rules.OrphanLineTax,
                     $"Tax row points at line {tax.SysRcpTrnId?.ToString(CultureInfo.InvariantCulture) ?? "(null)"}, which is not one of this receipt's lines. The tax row was dropped.",
                     IssueSeverity.Warning));
                 continue;
@@ -876,7 +876,7 @@ public sealed class ReceiptMigrator : DocumentBatchMigrator<LegacyReceipt>
             if (taxTypeId is null || taxSubTypeId is null)
             {
                 context.Issues.Add(new MigrationIssue(
-                    Module, "SysRcpTrnTax", receiptNumber, taxTypeId is null ? "taxType" : "subType", "UnresolvedLookup",
+                    Module, "SysRcpTrnTax", receiptNumber, taxTypeId is null ? "taxType" : "subType", MigrationIssue.Rules.UnresolvedLookup,
                     $"Tax type '{tax.TaxType}' / sub-type '{tax.SubType}' does not resolve to a seeded row, and the target columns are not nullable, so this tax row was dropped.",
                     IssueSeverity.Warning));
                 continue;

@@ -334,7 +334,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         {
             // internalId is not unique in this table, so without a UUID the document
             // cannot be identified or keyed.
-            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", document.InternalId, "uuid", "MissingKey",
+            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", document.InternalId, "uuid", MigrationIssue.Rules.MissingKey,
                 "The received invoice has no UUID. Because internalId is not unique in this table, a UUID is required to identify the document.",
                 IssueSeverity.Error));
             return null;
@@ -345,7 +345,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         var companyId = context.Organisations.Company(document.IntOrNull("ComID"));
         if (companyId is null)
         {
-            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", uuid, "ComID", "UnmappedOrganisation",
+            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", uuid, "ComID", MigrationIssue.Rules.UnmappedOrganisation,
                 $"Legacy company {document.IntOrNull("ComID")} is not mapped to a target company.",
                 IssueSeverity.Error));
             return null;
@@ -362,7 +362,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         }
         if (!issuedDecoded.HasValue)
         {
-            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", uuid, "dateTimeIssued", "UnparseableDate",
+            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", uuid, "dateTimeIssued", MigrationIssue.Rules.UnparseableDate,
                 $"Could not parse the issue date '{document.Str("dateTimeIssued")}' from the text column or the stored payload.",
                 IssueSeverity.Error));
             return null;
@@ -584,7 +584,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
             if (join.Kind != LineTaxJoinKind.Exact)
             {
                 context.Issues.Add(new MigrationIssue(Module, "SysDocPurTrnTax", uuid, "internalCode",
-                    "OrphanLineTax", LineTaxJoiner.Describe(join, tax.LineCode, lineIds.Count), IssueSeverity.Warning));
+                    MigrationIssue.Rules.OrphanLineTax, LineTaxJoiner.Describe(join, tax.LineCode, lineIds.Count), IssueSeverity.Warning));
                 // A non-matched join always records a warning. The row is still written when the
                 // joiner reports IsMatched under the configured OrphanLineTax option, and is
                 // dropped otherwise. A dropped tax does not consume an ordinal.
