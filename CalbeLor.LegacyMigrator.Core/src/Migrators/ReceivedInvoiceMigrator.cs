@@ -37,9 +37,9 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         var scopeWhere = ScopeDateWhereClause(context)
                          + OrgExclusionSqlFilter.BuildWhereClause(MigrationModule.ReceivedInvoices, context.Organisations, null)
                          + ResumeCursorWhereClause(context, "SysDocPurID", true);
-        var counted = Synchronization.Infrastructure.SyncScopeSqlFilter.BuildCountSql(
+        var sql = Synchronization.Infrastructure.SyncScopeSqlFilter.BuildCountSql(
             MigrationModule.ReceivedInvoices, scopeWhere);
-        await using var command = new SqlCommand(counted, connection);
+        await using var command = new SqlCommand(sql, connection);
         var value = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
         return Convert.ToInt64(value, CultureInfo.InvariantCulture);
     }
