@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Engine;
 using CalbeLor.LegacyMigrator.Core.Load;
+using CalbeLor.LegacyMigrator.Core.Synchronization.Infrastructure;
 using CalbeLor.LegacyMigrator.Core.Transform;
 using CalbeLor.LegacyMigrator.Core.Validation;
 using Microsoft.Data.SqlClient;
@@ -37,7 +38,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         var scopeWhere = ScopeDateWhereClause(context)
                          + OrgExclusionSqlFilter.BuildWhereClause(MigrationModule.ReceivedInvoices, context.Organisations, null)
                          + ResumeCursorWhereClause(context, "SysDocPurID", true);
-        var sql = Synchronization.Infrastructure.SyncScopeSqlFilter.BuildCountSql(
+        var sql = SyncScopeSqlFilter.BuildCountSql(
             MigrationModule.ReceivedInvoices, scopeWhere);
         await using var command = new SqlCommand(sql, connection);
         var value = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
