@@ -36,7 +36,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         // The count applies the same scope and organisation filters as the header query, plus the
         // resume cursor, so it covers only rows still to be read.
         var scopeWhere = ScopeDateWhereClause(context)
-                         + OrgExclusionSqlFilter.BuildWhereClause(MigrationModule.ReceivedInvoices, context.Organisations, null)
+                         + OrgExclusionSqlFilter.BuildWhereClause(MigrationModule.ReceivedInvoices, context.Organisations)
                          + ResumeCursorWhereClause(context, "SysDocPurID", true);
         var sql = SyncScopeSqlFilter.BuildCountSql(
             MigrationModule.ReceivedInvoices, scopeWhere);
@@ -60,7 +60,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
             : null;
 
     protected override bool IsInExcludedOrganisation(MigrationRunContext context, LegacyReceivedInvoice document) =>
-        context.Organisations.IsExcluded(document.IntOrNull("ComID"), document.IntOrNull("BrnID"), null);
+        context.Organisations.IsExcluded(document.IntOrNull("ComID"), document.IntOrNull("BrnID"));
 
     protected override string SourceTableOf(LegacyReceivedInvoice document) => "SysDocPur";
 
@@ -136,7 +136,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         CancellationToken cancellationToken)
     {
         var scopeWhere = ScopeDateWhereClause(context);
-        var orgWhere = OrgExclusionSqlFilter.BuildWhereClause(MigrationModule.ReceivedInvoices, context.Organisations, null);
+        var orgWhere = OrgExclusionSqlFilter.BuildWhereClause(MigrationModule.ReceivedInvoices, context.Organisations);
         var sql = $"""
             SELECT TOP (@take) *
             FROM   dbo.SysDocPur
