@@ -592,14 +592,13 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
                 if (!join.IsMatched) continue;
             }
 
-            var lineId = join.LineId;
             ordinal++;
             // The key combines line, type, subtype and the count of written taxes. For example,
             // "U1|3|T1|V009|2" is the second written line tax of U1.
             var entityKey = $"{uuid}|{tax.LineCode}|{tax.TaxType}|{tax.SubType}|{ordinal}";
             buffer.BeginRow("SysDocPurTrnTax", entityKey);
             buffer.SetGuid("Id", context.IdFor(LineTaxEntity, entityKey));
-            buffer.SetGuid("ReceivedInvoiceTransactionId", lineId);
+            buffer.SetGuid("ReceivedInvoiceTransactionId", join.LineId);
             buffer.SetGuid("ReceivedInvoiceId", invoiceId);
             buffer.SetString("InternalId", document.InternalId);
             buffer.SetString("InternalIdnumberLines", tax.LineCode);
