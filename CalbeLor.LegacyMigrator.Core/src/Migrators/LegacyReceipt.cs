@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace CalbeLor.LegacyMigrator.Core.Migrators;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using Microsoft.Data.SqlClient;
 using CalbeLor.LegacyMigrator.Core.Configuration;
