@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using CalbeLor.LegacyMigrator.Core.Configuration;
 using CalbeLor.LegacyMigrator.Core.Engine;
 using CalbeLor.LegacyMigrator.Core.Load;
+using CalbeLor.LegacyMigrator.Core.Synchronization.Infrastructure;
 using CalbeLor.LegacyMigrator.Core.Transform;
 using CalbeLor.LegacyMigrator.Core.Validation;
 using Microsoft.Data.SqlClient;
@@ -35,11 +36,11 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         // The count applies the same scope and organisation filters as the header query, plus the
         // resume cursor, so it covers only rows still to be read.
         var scopeWhere = ScopeDateWhereClause(context)
-                         + OrgExclusionSqlFilter.BuildWhereClause(MigrationModule.ReceivedInvoices, context.Organisations, null)
+                         + OrgExclusionSqlFilter.BuildWhereClause(MigrationModule.ReceivedInvoices, context.Organisations)
                          + ResumeCursorWhereClause(context, "SysDocPurID", true);
-        var counted = Synchronization.Infrastructure.SyncScopeSqlFilter.BuildCountSql(
+        var sql = SyncScopeSqlFilter.BuildCountSql(
             MigrationModule.ReceivedInvoices, scopeWhere);
-        await using var command = new SqlCommand(counted, connection);
+        await using var command = new SqlCommand(sql, connection);
         var value = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
         return Convert.ToInt64(value, CultureInfo.InvariantCulture);
     }
@@ -59,7 +60,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
             : null;
 
     protected override bool IsInExcludedOrganisation(MigrationRunContext context, LegacyReceivedInvoice document) =>
-        context.Organisations.IsExcluded(document.IntOrNull("ComID"), document.IntOrNull("BrnID"), null);
+        context.Organisations.IsExcluded(document.IntOrNull("ComID"), document.IntOrNull("BrnID"));
 
     protected override string SourceTableOf(LegacyReceivedInvoice document) => "SysDocPur";
 
@@ -135,7 +136,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         CancellationToken cancellationToken)
     {
         var scopeWhere = ScopeDateWhereClause(context);
-        var orgWhere = OrgExclusionSqlFilter.BuildWhereClause(MigrationModule.ReceivedInvoices, context.Organisations, null);
+        var orgWhere = OrgExclusionSqlFilter.BuildWhereClause(MigrationModule.ReceivedInvoices, context.Organisations);
         var sql = $"""
             SELECT TOP (@take) *
             FROM   dbo.SysDocPur
@@ -334,7 +335,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         {
             // internalId is not unique in this table, so without a UUID the document
             // cannot be identified or keyed.
-            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", document.InternalId, "uuid", "MissingKey",
+            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", document.InternalId, "uuid", MigrationIssue.Rules.MissingKey,
                 "The received invoice has no UUID. Because internalId is not unique in this table, a UUID is required to identify the document.",
                 IssueSeverity.Error));
             return null;
@@ -345,7 +346,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         var companyId = context.Organisations.Company(document.IntOrNull("ComID"));
         if (companyId is null)
         {
-            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", uuid, "ComID", "UnmappedOrganisation",
+            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", uuid, "ComID", MigrationIssue.Rules.UnmappedOrganisation,
                 $"Legacy company {document.IntOrNull("ComID")} is not mapped to a target company.",
                 IssueSeverity.Error));
             return null;
@@ -362,7 +363,7 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
         }
         if (!issuedDecoded.HasValue)
         {
-            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", uuid, "dateTimeIssued", "UnparseableDate",
+            context.Issues.Add(new MigrationIssue(Module, "SysDocPur", uuid, "dateTimeIssued", MigrationIssue.Rules.UnparseableDate,
                 $"Could not parse the issue date '{document.Str("dateTimeIssued")}' from the text column or the stored payload.",
                 IssueSeverity.Error));
             return null;
@@ -584,21 +585,20 @@ public sealed class ReceivedInvoiceMigrator : DocumentBatchMigrator<LegacyReceiv
             if (join.Kind != LineTaxJoinKind.Exact)
             {
                 context.Issues.Add(new MigrationIssue(Module, "SysDocPurTrnTax", uuid, "internalCode",
-                    "OrphanLineTax", LineTaxJoiner.Describe(join, tax.LineCode, lineIds.Count), IssueSeverity.Warning));
+                    MigrationIssue.Rules.OrphanLineTax, LineTaxJoiner.Describe(join, tax.LineCode, lineIds.Count), IssueSeverity.Warning));
                 // A non-matched join always records a warning. The row is still written when the
                 // joiner reports IsMatched under the configured OrphanLineTax option, and is
                 // dropped otherwise. A dropped tax does not consume an ordinal.
                 if (!join.IsMatched) continue;
             }
 
-            var lineId = join.LineId;
             ordinal++;
             // The key combines line, type, subtype and the count of written taxes. For example,
             // "U1|3|T1|V009|2" is the second written line tax of U1.
             var entityKey = $"{uuid}|{tax.LineCode}|{tax.TaxType}|{tax.SubType}|{ordinal}";
             buffer.BeginRow("SysDocPurTrnTax", entityKey);
             buffer.SetGuid("Id", context.IdFor(LineTaxEntity, entityKey));
-            buffer.SetGuid("ReceivedInvoiceTransactionId", lineId);
+            buffer.SetGuid("ReceivedInvoiceTransactionId", join.LineId);
             buffer.SetGuid("ReceivedInvoiceId", invoiceId);
             buffer.SetString("InternalId", document.InternalId);
             buffer.SetString("InternalIdnumberLines", tax.LineCode);
