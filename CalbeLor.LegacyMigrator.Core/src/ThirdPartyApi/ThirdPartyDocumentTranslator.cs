@@ -142,7 +142,7 @@ public static class ThirdPartyDocumentTranslator
         AddAddress(header, doc.Issuer?.Address);
         foreach (var key in header.Where(p => p.Value is null).Select(p => p.Key).ToList()) header.Remove(key);
 
-        var invoice = new LegacyReceivedInvoice { Header = header!, Uuid = record.SourceKey, InternalId = internalId };
+        var invoice = new LegacyReceivedInvoice { Header = header, Uuid = record.SourceKey, InternalId = internalId };
         AddLines(doc, internalId, invoice.Lines, invoice.Taxes, invoice.LineTaxes);
         return invoice;
     }
