@@ -1040,7 +1040,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             _state.PipelinePhase = MigrationPipelinePhase.Reconciling;
             // Reconciliation runs with no token, so a stop request after the run ends cannot
             // interrupt it.
-            var recon = await Reconciliation_RunAsync(environment).ConfigureAwait(true);
+            var recon = await RunReconciliationAsync(environment).ConfigureAwait(true);
             foreach (var line in recon.Lines)
                 Reconciliation.Add(line);
 
@@ -1100,7 +1100,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
         ApplyIssueFilter();
     }
 
-    private Task<ReconciliationReport> Reconciliation_RunAsync(MigrationEnvironment environment) =>
+    private Task<ReconciliationReport> RunReconciliationAsync(MigrationEnvironment environment) =>
         global::CalbeLor.LegacyMigrator.Core.Reporting.Reconciliation.RunAsync(
             _state.Profile,
             environment,
