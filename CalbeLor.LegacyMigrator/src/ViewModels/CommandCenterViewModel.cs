@@ -407,8 +407,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
         {
             var document = new MappingDocumentStore().FromProfile(_state.Profile);
             var package = MigrationPackageExporter.FromProfile(_state.Profile, document);
-            var path = await MigrationPackageExporter.ExportAsync(package, cancellationToken: cancellationToken);
-            PackagePath = path;
+            PackagePath = await MigrationPackageExporter.ExportAsync(package, cancellationToken: cancellationToken);
             Status = "Package exported (no secrets): " + PackagePath;
             Badge = "Packaged";
             _state.AppendActivity("Package", Status, "INF");
@@ -621,8 +620,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             }
 
             // The previous completed run is looked up relative to the current live run id.
-            var previous = await _analytics.GetPreviousCompletedRunAsync(_state.LiveRun.RunId);
-            CachedPreviousRun = previous;
+            CachedPreviousRun = await _analytics.GetPreviousCompletedRunAsync(_state.LiveRun.RunId);
         }
         catch (Exception ex)
         {
@@ -802,8 +800,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             if (!string.Equals(_activeAnalyticsRunId, live.RunId, StringComparison.Ordinal))
             {
                 _activeAnalyticsRunId = live.RunId;
-                var record = ToRunRecord(live, "Migrating");
-                await _analytics.StartRunAsync(record);
+                await _analytics.StartRunAsync(ToRunRecord(live, "Migrating"));
             }
 
             // Samples are written at most once every three seconds. With the one-second timer,
