@@ -504,8 +504,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             {
                 Owner = System.Windows.Application.Current?.MainWindow
             };
-            var confirmed = confirm.ShowDialog();
-            if (confirmed != true || confirm.WasCancelled)
+            if (confirm.ShowDialog() != true || confirm.WasCancelled)
             {
                 Status = "Production migration was not started.";
                 return;
