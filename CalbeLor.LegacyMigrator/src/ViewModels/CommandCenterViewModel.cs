@@ -311,7 +311,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             if (report.Level != SyncHealthLevel.Healthy)
             {
                 SyncErrors.Add(new SyncErrorItem(
-                    Core.Synchronization.Domain.SyncErrorCategory.System,
+                    SyncErrorCategory.System,
                     report.Message,
                     "Review connection settings, open Sync Jobs for details, or run a manual synchronization."));
             }

@@ -207,7 +207,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 }
                 var environment = await MigrationEnvironment.LoadSourceForApiClientAsync(_state.Profile, cancellationToken).ConfigureAwait(true);
                 _state.Environment = environment;
-                using var client = new Core.Adapters.ApiMigrationClientAdapter();
+                using var client = new ApiMigrationClientAdapter();
                 var handshake = await client.HandshakeAsync(_state.Profile, cancellationToken).ConfigureAwait(true);
                 if (!handshake.Compatible)
                 {
@@ -227,13 +227,13 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 {
                     // Server statuses map case-insensitively; any value other than Blocked or
                     // Warning, including unknown ones, counts as Passed.
-                    PreflightChecks.Add(new Core.Validation.PreflightCheck(
+                    PreflightChecks.Add(new PreflightCheck(
                         check.Name,
                         check.Status.Equals("Blocked", StringComparison.OrdinalIgnoreCase)
-                            ? Core.Validation.PreflightStatus.Blocked
+                            ? PreflightStatus.Blocked
                             : check.Status.Equals("Warning", StringComparison.OrdinalIgnoreCase)
-                                ? Core.Validation.PreflightStatus.Warning
-                                : Core.Validation.PreflightStatus.Passed,
+                                ? PreflightStatus.Warning
+                                : PreflightStatus.Passed,
                         check.Message,
                         check.Details ?? []));
                 }
@@ -365,7 +365,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
         }
     }
 
-    private static PreflightReport ToLocalPreflight(Contracts.MigrationPreflightReportDto report)
+    private static PreflightReport ToLocalPreflight(MigrationPreflightReportDto report)
     {
         var checks = report.Checks.Select(check => new PreflightCheck(
             check.Name,
@@ -502,7 +502,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 requiredPhrase: "MIGRATE PRODUCTION",
                 dryRunActive: _state.Profile.Options.DryRun)
             {
-                Owner = System.Windows.Application.Current?.MainWindow
+                Owner = Application.Current?.MainWindow
             };
             if (confirm.ShowDialog() != true || confirm.WasCancelled)
             {
@@ -607,7 +607,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
         Status = _state.Profile.Options.DryRun
             ? "API dry run in progress. Nothing is being written on the server."
             : "API migration in progress.";
-        using var client = new Core.Adapters.ApiMigrationClientAdapter();
+        using var client = new ApiMigrationClientAdapter();
         var migrationId = _apiSessionId
             ?? (await client.CreateSessionAsync(_state.Profile, _cancellation!.Token).ConfigureAwait(true)).MigrationId;
         _apiSessionId = migrationId;
