@@ -29,7 +29,7 @@ public sealed partial class AppState : ObservableObject
     private MigrationPipelinePhase _pipelinePhase = MigrationPipelinePhase.Created;
 
     [ObservableProperty]
-    private double _readinessPercent;
+    private double _readinessFraction;
 
     [ObservableProperty]
     private string _readinessSummary = "Run preflight to assess readiness.";
@@ -75,7 +75,7 @@ public sealed partial class AppState : ObservableObject
         Profile = profile;
         Environment = null;
         PipelinePhase = MigrationPipelinePhase.Created;
-        ReadinessPercent = 0;
+        ReadinessFraction = 0;
         ReadinessSummary = "Run preflight to assess readiness.";
         Recommendations.Clear();
         Activity.Clear();
@@ -175,7 +175,7 @@ public sealed partial class AppState : ObservableObject
     public void PublishReadiness(double overallFraction, string summary, bool canExecute,
         IEnumerable<MigrationRecommendation> recommendations)
     {
-        ReadinessPercent = overallFraction;
+        ReadinessFraction = overallFraction;
         ReadinessSummary = summary;
         // A failed preflight also logs its summary at WRN severity instead of INF.
         PreflightPassed = canExecute;

@@ -114,7 +114,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             switch (e.PropertyName)
             {
                 case nameof(AppState.PipelinePhase):
-                case nameof(AppState.ReadinessPercent):
+                case nameof(AppState.ReadinessFraction):
                 case nameof(AppState.ReadinessSummary):
                 case nameof(AppState.BottleneckLabel):
                 case nameof(AppState.MappingComplete):
@@ -125,7 +125,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
                 case nameof(AppState.ConnectionsComplete):
                     // These getters read straight from AppState, so their change notifications
                     // must be forwarded by name for bindings to update.
-                    OnPropertyChanged(nameof(ReadinessPercent));
+                    OnPropertyChanged(nameof(ReadinessFraction));
                     OnPropertyChanged(nameof(ReadinessSummary));
                     OnPropertyChanged(nameof(BottleneckLabel));
                     OnPropertyChanged(nameof(ThroughputSummary));
@@ -161,7 +161,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
     public bool IsConnected => _state.ConnectionsComplete;
     public ObservableCollection<MigrationRecommendation> Recommendations => _state.Recommendations;
     public ObservableCollection<ActivityItem> Activity => _state.Activity;
-    public double ReadinessPercent => _state.ReadinessPercent;
+    public double ReadinessFraction => _state.ReadinessFraction;
     public string ReadinessSummary => _state.ReadinessSummary;
     public string BottleneckLabel => _state.BottleneckLabel;
     public string ThroughputSummary => _state.ThroughputSummary;

@@ -78,7 +78,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
     public partial string ReportPath { get; set; } = string.Empty;
 
     [ObservableProperty]
-    public partial double ReadinessPercent { get; set; }
+    public partial double ReadinessFraction { get; set; }
 
     [ObservableProperty]
     public partial string ReadinessSummary { get; set; } = "Run preflight to calculate Migration Readiness.";
@@ -293,7 +293,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             if (Badge != "Blocked")
             {
                 CanStart = true;
-                Status = $"Preflight passed with {localReport.WarningCount} warning(s). {localReport.TotalDocuments:N0} document(s). Readiness {ReadinessPercent * 100:0.#}%.";
+                Status = $"Preflight passed with {localReport.WarningCount} warning(s). {localReport.TotalDocuments:N0} document(s). Readiness {ReadinessFraction * 100:0.#}%.";
                 Badge = "Ready";
             }
         }
@@ -338,7 +338,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
 
         var score = MigrationReadinessScorer.Score(preflight, profile, discovery);
         // The scorer works in percent and the property holds a fraction: 87.5 becomes 0.875.
-        ReadinessPercent = score.OverallPercent / 100.0;
+        ReadinessFraction = score.OverallPercent / 100.0;
         ReadinessSummary = $"Migration Readiness {score.OverallPercent:0.#}% — " + (score.CanExecute ? "ready to execute" : "blocked");
         DataQualitySummary = $"{score.DataQualityPercent:0.#}%";
         MappingCoverageSummary = $"{score.MappingCoveragePercent:0.#}%";
@@ -355,7 +355,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             _state.Profile,
             RecentRuns.Count > 0,
             _state.Telemetry.Snapshot());
-        _state.PublishReadiness(ReadinessPercent, ReadinessSummary, score.CanExecute, assistantRecommendations);
+        _state.PublishReadiness(ReadinessFraction, ReadinessSummary, score.CanExecute, assistantRecommendations);
         if (!score.CanExecute)
         {
             CanStart = false;

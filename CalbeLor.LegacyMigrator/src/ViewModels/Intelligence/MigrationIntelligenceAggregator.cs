@@ -126,7 +126,7 @@ public static class MigrationIntelligenceAggregator
     {
         if (live.Processed == 0)
         {
-            var readiness = (int)Math.Round(state.ReadinessPercent * 100);
+            var readiness = (int)Math.Round(state.ReadinessFraction * 100);
             return readiness == 0
                 ? new HealthScoreResult(0, "—", "Connect and run a migration to compute the health score.", InsightSeverity.Information)
                 : Scored(readiness, "Readiness from the last preflight. Run a migration for live health.");
@@ -194,7 +194,7 @@ public static class MigrationIntelligenceAggregator
             insights.Add(new(InsightSeverity.Warning, "Reconciliation is partial", $"{reconciliation.ReconciliationPercent:0.#}% of source documents reconciled."));
         if (live.Duplicates > 0)
             insights.Add(new(InsightSeverity.Information, $"{live.Duplicates:N0} duplicate(s) prevented", "These documents were already in the target and were skipped."));
-        if (state.ReadinessPercent > 0)
+        if (state.ReadinessFraction > 0)
             insights.Add(state.PreflightPassed
                 ? new(InsightSeverity.Healthy, "Preflight passed", state.ReadinessSummary)
                 : new(InsightSeverity.Warning, "Preflight is blocking the run", state.ReadinessSummary, "Resolve the blocked checks on Run."));
