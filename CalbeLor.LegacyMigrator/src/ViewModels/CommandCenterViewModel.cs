@@ -114,7 +114,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             switch (e.PropertyName)
             {
                 case nameof(AppState.PipelinePhase):
-                case nameof(AppState.ReadinessPercent):
+                case nameof(AppState.ReadinessFraction):
                 case nameof(AppState.ReadinessSummary):
                 case nameof(AppState.BottleneckLabel):
                 case nameof(AppState.MappingComplete):
@@ -125,7 +125,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
                 case nameof(AppState.ConnectionsComplete):
                     // These getters read straight from AppState, so their change notifications
                     // must be forwarded by name for bindings to update.
-                    OnPropertyChanged(nameof(ReadinessPercent));
+                    OnPropertyChanged(nameof(ReadinessFraction));
                     OnPropertyChanged(nameof(ReadinessSummary));
                     OnPropertyChanged(nameof(BottleneckLabel));
                     OnPropertyChanged(nameof(ThroughputSummary));
@@ -161,7 +161,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
     public bool IsConnected => _state.ConnectionsComplete;
     public ObservableCollection<MigrationRecommendation> Recommendations => _state.Recommendations;
     public ObservableCollection<ActivityItem> Activity => _state.Activity;
-    public double ReadinessPercent => _state.ReadinessPercent;
+    public double ReadinessFraction => _state.ReadinessFraction;
     public string ReadinessSummary => _state.ReadinessSummary;
     public string BottleneckLabel => _state.BottleneckLabel;
     public string ThroughputSummary => _state.ThroughputSummary;
@@ -311,7 +311,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             if (report.Level != SyncHealthLevel.Healthy)
             {
                 SyncErrors.Add(new SyncErrorItem(
-                    Core.Synchronization.Domain.SyncErrorCategory.System,
+                    SyncErrorCategory.System,
                     report.Message,
                     "Review connection settings, open Sync Jobs for details, or run a manual synchronization."));
             }
@@ -407,8 +407,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
         {
             var document = new MappingDocumentStore().FromProfile(_state.Profile);
             var package = MigrationPackageExporter.FromProfile(_state.Profile, document);
-            var path = await MigrationPackageExporter.ExportAsync(package, cancellationToken: cancellationToken);
-            PackagePath = path;
+            PackagePath = await MigrationPackageExporter.ExportAsync(package, cancellationToken: cancellationToken);
             Status = "Package exported (no secrets): " + PackagePath;
             Badge = "Packaged";
             _state.AppendActivity("Package", Status, "INF");
@@ -621,8 +620,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             }
 
             // The previous completed run is looked up relative to the current live run id.
-            var previous = await _analytics.GetPreviousCompletedRunAsync(_state.LiveRun.RunId);
-            CachedPreviousRun = previous;
+            CachedPreviousRun = await _analytics.GetPreviousCompletedRunAsync(_state.LiveRun.RunId);
         }
         catch (Exception ex)
         {
@@ -802,8 +800,7 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             if (!string.Equals(_activeAnalyticsRunId, live.RunId, StringComparison.Ordinal))
             {
                 _activeAnalyticsRunId = live.RunId;
-                var record = ToRunRecord(live, "Migrating");
-                await _analytics.StartRunAsync(record);
+                await _analytics.StartRunAsync(ToRunRecord(live, "Migrating"));
             }
 
             // Samples are written at most once every three seconds. With the one-second timer,

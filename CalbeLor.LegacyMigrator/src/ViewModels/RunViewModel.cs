@@ -78,7 +78,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
     public partial string ReportPath { get; set; } = string.Empty;
 
     [ObservableProperty]
-    public partial double ReadinessPercent { get; set; }
+    public partial double ReadinessFraction { get; set; }
 
     [ObservableProperty]
     public partial string ReadinessSummary { get; set; } = "Run preflight to calculate Migration Readiness.";
@@ -207,7 +207,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 }
                 var environment = await MigrationEnvironment.LoadSourceForApiClientAsync(_state.Profile, cancellationToken).ConfigureAwait(true);
                 _state.Environment = environment;
-                using var client = new Core.Adapters.ApiMigrationClientAdapter();
+                using var client = new ApiMigrationClientAdapter();
                 var handshake = await client.HandshakeAsync(_state.Profile, cancellationToken).ConfigureAwait(true);
                 if (!handshake.Compatible)
                 {
@@ -227,13 +227,13 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 {
                     // Server statuses map case-insensitively; any value other than Blocked or
                     // Warning, including unknown ones, counts as Passed.
-                    PreflightChecks.Add(new Core.Validation.PreflightCheck(
+                    PreflightChecks.Add(new PreflightCheck(
                         check.Name,
                         check.Status.Equals("Blocked", StringComparison.OrdinalIgnoreCase)
-                            ? Core.Validation.PreflightStatus.Blocked
+                            ? PreflightStatus.Blocked
                             : check.Status.Equals("Warning", StringComparison.OrdinalIgnoreCase)
-                                ? Core.Validation.PreflightStatus.Warning
-                                : Core.Validation.PreflightStatus.Passed,
+                                ? PreflightStatus.Warning
+                                : PreflightStatus.Passed,
                         check.Message,
                         check.Details ?? []));
                 }
@@ -293,7 +293,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             if (Badge != "Blocked")
             {
                 CanStart = true;
-                Status = $"Preflight passed with {localReport.WarningCount} warning(s). {localReport.TotalDocuments:N0} document(s). Readiness {ReadinessPercent * 100:0.#}%.";
+                Status = $"Preflight passed with {localReport.WarningCount} warning(s). {localReport.TotalDocuments:N0} document(s). Readiness {ReadinessFraction * 100:0.#}%.";
                 Badge = "Ready";
             }
         }
@@ -338,7 +338,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
 
         var score = MigrationReadinessScorer.Score(preflight, profile, discovery);
         // The scorer works in percent and the property holds a fraction: 87.5 becomes 0.875.
-        ReadinessPercent = score.OverallPercent / 100.0;
+        ReadinessFraction = score.OverallPercent / 100.0;
         ReadinessSummary = $"Migration Readiness {score.OverallPercent:0.#}% — " + (score.CanExecute ? "ready to execute" : "blocked");
         DataQualitySummary = $"{score.DataQualityPercent:0.#}%";
         MappingCoverageSummary = $"{score.MappingCoveragePercent:0.#}%";
@@ -355,7 +355,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             _state.Profile,
             RecentRuns.Count > 0,
             _state.Telemetry.Snapshot());
-        _state.PublishReadiness(ReadinessPercent, ReadinessSummary, score.CanExecute, assistantRecommendations);
+        _state.PublishReadiness(ReadinessFraction, ReadinessSummary, score.CanExecute, assistantRecommendations);
         if (!score.CanExecute)
         {
             CanStart = false;
@@ -365,7 +365,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
         }
     }
 
-    private static PreflightReport ToLocalPreflight(Contracts.MigrationPreflightReportDto report)
+    private static PreflightReport ToLocalPreflight(MigrationPreflightReportDto report)
     {
         var checks = report.Checks.Select(check => new PreflightCheck(
             check.Name,
@@ -502,10 +502,9 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
                 requiredPhrase: "MIGRATE PRODUCTION",
                 dryRunActive: _state.Profile.Options.DryRun)
             {
-                Owner = System.Windows.Application.Current?.MainWindow
+                Owner = Application.Current?.MainWindow
             };
-            var confirmed = confirm.ShowDialog();
-            if (confirmed != true || confirm.WasCancelled)
+            if (confirm.ShowDialog() != true || confirm.WasCancelled)
             {
                 Status = "Production migration was not started.";
                 return;
@@ -608,7 +607,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
         Status = _state.Profile.Options.DryRun
             ? "API dry run in progress. Nothing is being written on the server."
             : "API migration in progress.";
-        using var client = new Core.Adapters.ApiMigrationClientAdapter();
+        using var client = new ApiMigrationClientAdapter();
         var migrationId = _apiSessionId
             ?? (await client.CreateSessionAsync(_state.Profile, _cancellation!.Token).ConfigureAwait(true)).MigrationId;
         _apiSessionId = migrationId;
@@ -1040,7 +1039,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
             _state.PipelinePhase = MigrationPipelinePhase.Reconciling;
             // Reconciliation runs with no token, so a stop request after the run ends cannot
             // interrupt it.
-            var recon = await Reconciliation_RunAsync(environment).ConfigureAwait(true);
+            var recon = await RunReconciliationAsync(environment).ConfigureAwait(true);
             foreach (var line in recon.Lines)
                 Reconciliation.Add(line);
 
@@ -1100,7 +1099,7 @@ public sealed partial class RunViewModel : PageViewModel, IDisposable, IPageNavi
         ApplyIssueFilter();
     }
 
-    private Task<ReconciliationReport> Reconciliation_RunAsync(MigrationEnvironment environment) =>
+    private Task<ReconciliationReport> RunReconciliationAsync(MigrationEnvironment environment) =>
         global::CalbeLor.LegacyMigrator.Core.Reporting.Reconciliation.RunAsync(
             _state.Profile,
             environment,
