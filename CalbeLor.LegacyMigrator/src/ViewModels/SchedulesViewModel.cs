@@ -8,9 +8,6 @@ using CalbeLor.LegacyMigrator.Core.Synchronization;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Domain;
 using CalbeLor.LegacyMigrator.Core.Synchronization.Scheduling;
 using Serilog;
-using DayOfWeek = System.DayOfWeek;
-using DateTimeOffset = System.DateTimeOffset;
-using Guid = System.Guid;
 
 namespace CalbeLor.LegacyMigrator.ViewModels;
 
