@@ -214,7 +214,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
                 EditorName = "Invoices every 30 minutes";
                 // Options are picked by position, so reordering FrequencyTypes or DateStrategies
                 // changes which presets apply.
-                SelectedFrequencyType = FrequencyTypes[0];       // EveryNMinutes
+                SelectedFrequencyType = FrequencyTypes[0];       // EveryMinutes
                 EditorInterval = 30;
                 EditorSyncItemCodes = false;
                 EditorSyncSentInvoices = true;
@@ -234,7 +234,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
                 break;
             case "yesterday-0030":
                 EditorName = "Previous-day close-out";
-                SelectedFrequencyType = FrequencyTypes[2];       // DailyAt
+                SelectedFrequencyType = FrequencyTypes[2];       // Daily
                 SetDailyTimeParts(0, 30);
                 EditorSyncItemCodes = false;
                 EditorSyncSentInvoices = true;
@@ -244,7 +244,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
                 break;
             case "nightly-2am":
                 EditorName = "Nightly sync at 2:00 AM";
-                SelectedFrequencyType = FrequencyTypes[2];       // DailyAt
+                SelectedFrequencyType = FrequencyTypes[2];       // Daily
                 SetDailyTimeParts(2, 0);
                 // A chained assignment sets all four entity flags. Each setter still raises its
                 // own change, so the summary is rebuilt four times.
@@ -253,7 +253,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
                 break;
             case "weekday-6am":
                 EditorName = "Weekday morning sync";
-                SelectedFrequencyType = FrequencyTypes[3];       // WeeklyOnDays
+                SelectedFrequencyType = FrequencyTypes[3];       // Weekly
                 SetDailyTimeParts(6, 0);
                 foreach (var day in WeekDays)
                     day.IsSelected = day.Day >= DayOfWeek.Monday && day.Day <= DayOfWeek.Friday;
@@ -264,7 +264,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
                 break;
             case "hourly":
                 EditorName = "Hourly incremental sync";
-                SelectedFrequencyType = FrequencyTypes[1];       // EveryNHours
+                SelectedFrequencyType = FrequencyTypes[1];       // EveryHours
                 EditorInterval = 1;
                 EditorSyncItemCodes = EditorSyncSentInvoices = EditorSyncReceivedInvoices = EditorSyncReceipts = true;
                 SelectedDateStrategy = DateStrategies[0];
@@ -591,7 +591,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         EditorDateTo = DateTime.Today;
         EditorSpecificDate = DateTime.Today;
         SelectedDurationIndex = 3;
-        SelectedFrequencyType = FrequencyTypes[2]; // DailyAt
+        SelectedFrequencyType = FrequencyTypes[2]; // Daily
         EditorInterval = 30;
         SetDailyTimeParts(2, 0);
         EditorActiveFrom = null;
