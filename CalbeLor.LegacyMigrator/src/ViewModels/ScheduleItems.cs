@@ -124,8 +124,8 @@ public sealed class ScheduleListItem
         Enabled = schedule.Enabled;
         StatusLabel = schedule.Enabled ? "Enabled" : "Paused";
         // Null next or last run times show a placeholder rather than calling the formatter.
-        NextRun = schedule.NextRunUtc is { } n ? RelativeTimeFormatter.FormatUntil(n)! : "—";
-        LastRun = schedule.LastRunUtc is { } l ? RelativeTimeFormatter.FormatAgo(l)! : "Never";
+        NextRun = schedule.NextRunUtc is { } n ? RelativeTimeFormatter.FormatUntil(n) : "—";
+        LastRun = schedule.LastRunUtc is { } l ? RelativeTimeFormatter.FormatAgo(l) : "Never";
         LastStatus = schedule.LastRunStatus ?? "—";
         ActiveWindow = FormatActiveWindow(schedule);
     }

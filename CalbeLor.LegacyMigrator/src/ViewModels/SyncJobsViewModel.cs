@@ -40,7 +40,7 @@ public sealed class SyncJobListItem
         Failed = job.ValidationFailures.ToString("N0");
         Duplicates = job.DuplicatesPrevented.ToString("N0");
         // The same placeholder is used for blank or whitespace-only error text.
-        ErrorMessage = string.IsNullOrWhiteSpace(job.ErrorMessage) ? "—" : job.ErrorMessage!;
+        ErrorMessage = string.IsNullOrWhiteSpace(job.ErrorMessage) ? "—" : job.ErrorMessage;
         Summary = $"{job.RecordsProcessed:N0} processed · {job.RecordsInserted:N0} inserted · {job.RecordsSkipped:N0} already existed/skipped · {job.DuplicatesPrevented:N0} duplicates prevented · {job.ValidationFailures:N0} failed";
     }
 
