@@ -95,12 +95,12 @@ public sealed partial class ScheduleWeekDayItem : ObservableObject
     }
 
     public DayOfWeek Day { get; }
+    public string Label { get; }
+
     /// <summary>
     /// Raised through the PropertyChanged handler wired in the constructor, so setting IsSelected
     /// from code or from a bound check box both notify the owner.
     /// </summary>
-    public string Label { get; }
-
     [ObservableProperty]
     private bool _isSelected;
 
