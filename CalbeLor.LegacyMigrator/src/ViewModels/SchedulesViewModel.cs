@@ -105,7 +105,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
     /// <summary>
     /// Index 3 in DurationOptions is "Last 24 Hours".
     /// </summary>
-    [ObservableProperty] private int _selectedDurationIndex = 3;     // Last 24 Hours
+    [ObservableProperty] private int _selectedDurationIndex = (int)SyncDuration.Last24Hours;
     [ObservableProperty] private ScheduleOptionItem<ScheduleFrequencyType>? _selectedFrequencyType;
     [ObservableProperty] private int _editorInterval = 30;
     [ObservableProperty] private int _selectedDailyHour = 2;
@@ -590,7 +590,7 @@ public sealed partial class SchedulesViewModel : PageViewModel, IPageNavigationA
         EditorDateFrom = DateTime.Today.AddDays(-7);
         EditorDateTo = DateTime.Today;
         EditorSpecificDate = DateTime.Today;
-        SelectedDurationIndex = 3;
+        SelectedDurationIndex = (int)SyncDuration.Last24Hours;
         SelectedFrequencyType = FrequencyTypes[2]; // Daily
         EditorInterval = 30;
         SetDailyTimeParts(2, 0);
