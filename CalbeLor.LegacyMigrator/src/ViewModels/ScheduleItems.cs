@@ -95,12 +95,12 @@ public sealed partial class ScheduleWeekDayItem : ObservableObject
     }
 
     public DayOfWeek Day { get; }
+    public string Label { get; }
+
     /// <summary>
     /// Raised through the PropertyChanged handler wired in the constructor, so setting IsSelected
     /// from code or from a bound check box both notify the owner.
     /// </summary>
-    public string Label { get; }
-
     [ObservableProperty]
     private bool _isSelected;
 
@@ -124,8 +124,8 @@ public sealed class ScheduleListItem
         Enabled = schedule.Enabled;
         StatusLabel = schedule.Enabled ? "Enabled" : "Paused";
         // Null next or last run times show a placeholder rather than calling the formatter.
-        NextRun = schedule.NextRunUtc is { } n ? RelativeTimeFormatter.FormatUntil(n)! : "—";
-        LastRun = schedule.LastRunUtc is { } l ? RelativeTimeFormatter.FormatAgo(l)! : "Never";
+        NextRun = schedule.NextRunUtc is { } n ? RelativeTimeFormatter.FormatUntil(n) : "—";
+        LastRun = schedule.LastRunUtc is { } l ? RelativeTimeFormatter.FormatAgo(l) : "Never";
         LastStatus = schedule.LastRunStatus ?? "—";
         ActiveWindow = FormatActiveWindow(schedule);
     }
