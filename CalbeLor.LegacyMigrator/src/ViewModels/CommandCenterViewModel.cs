@@ -227,9 +227,9 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
     [ObservableProperty] private string _syncHealthLabel = "Waiting";
     [ObservableProperty] private string _lastSyncLabel = "—";
     [ObservableProperty] private string _nextSyncLabel = "—";
-    [ObservableProperty] private string _todayProcessedLabel = "—";
-    [ObservableProperty] private string _todayInsertedLabel = "—";
-    [ObservableProperty] private string _todayDuplicatesLabel = "—";
+    [ObservableProperty] private string _totalProcessedLabel = "—";
+    [ObservableProperty] private string _totalInsertedLabel = "—";
+    [ObservableProperty] private string _totalDuplicatesLabel = "—";
     [ObservableProperty] private string _syncKpiSummary = "Connect a destination first — synchronization health appears after Connections succeeds.";
 
     public ObservableCollection<SyncErrorItem> SyncErrors { get; } = [];
@@ -277,9 +277,9 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
             var duplicates = checkpoints.Sum(c => c.DuplicatesPrevented);
             var failures = checkpoints.Sum(c => c.RecordsFailed);
 
-            TodayProcessedLabel = processed.ToString("N0");
-            TodayInsertedLabel = inserted.ToString("N0");
-            TodayDuplicatesLabel = duplicates.ToString("N0");
+            TotalProcessedLabel = processed.ToString("N0");
+            TotalInsertedLabel = inserted.ToString("N0");
+            TotalDuplicatesLabel = duplicates.ToString("N0");
             SyncKpiSummary = failures > 0
                 ? $"{report.Message} · {failures:N0} record failure(s) logged."
                 : report.Message;
@@ -333,9 +333,9 @@ public sealed partial class CommandCenterViewModel : PageViewModel, IPageNavigat
         SyncHealthLabel = "Waiting";
         LastSyncLabel = "—";
         NextSyncLabel = "—";
-        TodayProcessedLabel = "—";
-        TodayInsertedLabel = "—";
-        TodayDuplicatesLabel = "—";
+        TotalProcessedLabel = "—";
+        TotalInsertedLabel = "—";
+        TotalDuplicatesLabel = "—";
         SyncKpiSummary = "Connect a destination first — synchronization health appears after Connections succeeds.";
         EntityStatuses.Clear();
         SyncErrors.Clear();
