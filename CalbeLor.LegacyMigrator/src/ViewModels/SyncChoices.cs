@@ -1,20 +1,20 @@
 namespace CalbeLor.LegacyMigrator.ViewModels;
 
-/// <summary>Destination choice for sync scaffold.</summary>
+/// <summary>Destination choice on the Synchronize page.</summary>
 public enum SyncDestinationChoice
 {
     Database,
     RestApi,
 }
 
-/// <summary>Source choice for sync scaffold.</summary>
+/// <summary>Source choice on the Synchronize page.</summary>
 public enum SyncSourceChoice
 {
     Mssql,
     ThirdPartyApi,
 }
 
-/// <summary>Scope choice for sync scaffold.</summary>
+/// <summary>Scope choice on the Synchronize page.</summary>
 public enum SyncScopeChoice
 {
     /// <summary>
