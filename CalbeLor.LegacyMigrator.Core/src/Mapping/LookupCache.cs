@@ -166,7 +166,7 @@ public sealed class LookupCache
     /// <summary>
     /// Returns the mapped branch id if it still exists on the target; otherwise falls back to the company's
     /// default branch. Returns <c>null</c> only when the company has no branches at all (which should not
-    /// happen post-new-mig; the smoke gate catches it).
+    /// happen once the target is set up).
     /// </summary>
     public Guid? ResolveExistingBranch(Guid? mappedBranchId, Guid companyId)
     {

@@ -6,7 +6,7 @@ namespace CalbeLor.LegacyMigrator.Core.Mapping;
 
 /// <summary>
 /// The deliverable: a single, round-trippable, version-controlled record of every decision the migration
-/// makes about the target. Stored as `mapping.json`; reviewed in PR.
+/// makes about the target. Saved as `<name>.json`, with a timestamped copy of each save.
 /// </summary>
 public sealed class MappingDocument
 {
