@@ -129,7 +129,7 @@ public sealed partial class OptionsViewModel : PageViewModel, IPageNavigationAwa
             value);
     }
 
-    public string? FallbackTimeZoneId
+    public string FallbackTimeZoneId
     {
         get => Options.FallbackTimeZoneId;
         set => SetOption(v => Options.FallbackTimeZoneId = v, value);
