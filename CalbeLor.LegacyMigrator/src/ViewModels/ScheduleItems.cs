@@ -78,7 +78,7 @@ public sealed partial class ScheduleWeekDayItem : ObservableObject
     /// Only one owner is kept; a later SetSelectionChangedHandler call replaces the earlier handler
     /// instead of adding to it.
     /// </summary>
-    private Action? selectionChanged;
+    private Action? _selectionChanged;
 
     public ScheduleWeekDayItem(DayOfWeek day, string label, bool isSelected = false)
     {
@@ -90,7 +90,7 @@ public sealed partial class ScheduleWeekDayItem : ObservableObject
         PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(IsSelected))
-                selectionChanged?.Invoke();
+                _selectionChanged?.Invoke();
         };
     }
 
@@ -104,7 +104,7 @@ public sealed partial class ScheduleWeekDayItem : ObservableObject
     [ObservableProperty]
     private bool _isSelected;
 
-    public void SetSelectionChangedHandler(Action handler) => selectionChanged = handler;
+    public void SetSelectionChangedHandler(Action handler) => _selectionChanged = handler;
 }
 
 public sealed class ScheduleListItem
